@@ -1,0 +1,10 @@
+using UnityEngine;
+
+internal static class BurstStartup
+{
+    [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
+    static void Initialize() {
+    // Reading the options initialises Burst before any kernel is requested.
+    var __compilerOptions = Unity.Burst.BurstCompiler.Options;
+    }
+}
