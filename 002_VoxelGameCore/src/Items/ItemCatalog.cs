@@ -124,9 +124,9 @@ namespace VoxelGame.Core.Items
             new ItemType(ItemId.Chest, BlockId.Chest, 100),
             new ItemType(ItemId.Kiln,  BlockId.Kiln,  100),
 
-            new ItemType(ItemId.Pickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 1, miningHeatMilliDegrees: 200, smeltingHeatMilliDegrees: 150)),
-            new ItemType(ItemId.Axe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 1, miningHeatMilliDegrees: 200, smeltingHeatMilliDegrees: 150)),
-            new ItemType(ItemId.Shovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 1, miningHeatMilliDegrees: 200, smeltingHeatMilliDegrees: 150)),
+            new ItemType(ItemId.Pickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 1, speedPercent: 200, durability: 150)),
+            new ItemType(ItemId.Axe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 1, speedPercent: 200, durability: 150)),
+            new ItemType(ItemId.Shovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 1, speedPercent: 200, durability: 150)),
 
             new ItemType(ItemId.Coal, BlockId.Air, 100, fuelTicks: 2000),
 
@@ -134,16 +134,16 @@ namespace VoxelGame.Core.Items
             new ItemType(ItemId.CopperIngot,  BlockId.Air, 100),
 
             // Tier 2: better than the first tools at the same work.
-            new ItemType(ItemId.CopperPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 2, miningHeatMilliDegrees: 300, smeltingHeatMilliDegrees: 300)),
-            new ItemType(ItemId.CopperAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 2, miningHeatMilliDegrees: 300, smeltingHeatMilliDegrees: 300)),
-            new ItemType(ItemId.CopperShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 2, miningHeatMilliDegrees: 300, smeltingHeatMilliDegrees: 300)),
+            new ItemType(ItemId.CopperPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 2, speedPercent: 300, durability: 300)),
+            new ItemType(ItemId.CopperAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 2, speedPercent: 300, durability: 300)),
+            new ItemType(ItemId.CopperShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 2, speedPercent: 300, durability: 300)),
 
             new ItemType(ItemId.Hematite,  BlockId.Air, 100),
             new ItemType(ItemId.WroughtIron, BlockId.Air, 100),
 
-            new ItemType(ItemId.IronPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 3, miningHeatMilliDegrees: 400, smeltingHeatMilliDegrees: 500)),
-            new ItemType(ItemId.IronAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 3, miningHeatMilliDegrees: 400, smeltingHeatMilliDegrees: 500)),
-            new ItemType(ItemId.IronShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 3, miningHeatMilliDegrees: 400, smeltingHeatMilliDegrees: 500)),
+            new ItemType(ItemId.IronPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 3, speedPercent: 400, durability: 500)),
+            new ItemType(ItemId.IronAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 3, speedPercent: 400, durability: 500)),
+            new ItemType(ItemId.IronShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 3, speedPercent: 400, durability: 500)),
 
             new ItemType(ItemId.CrushedMalachite,     BlockId.Air, 100),
             new ItemType(ItemId.MalachiteConcentrate, BlockId.Air, 100),
@@ -189,9 +189,9 @@ namespace VoxelGame.Core.Items
             new ItemType(ItemId.Steel,    BlockId.Air, 100),
 
             // Tier 4, the top tier.
-            new ItemType(ItemId.SteelPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 4, miningHeatMilliDegrees: 500, smeltingHeatMilliDegrees: 1000)),
-            new ItemType(ItemId.SteelAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 4, miningHeatMilliDegrees: 500, smeltingHeatMilliDegrees: 1000)),
-            new ItemType(ItemId.SteelShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 4, miningHeatMilliDegrees: 500, smeltingHeatMilliDegrees: 1000)),
+            new ItemType(ItemId.SteelPickaxe, BlockId.Air, 100, new ToolType(ToolKind.Pickaxe, tier: 4, speedPercent: 500, durability: 1000)),
+            new ItemType(ItemId.SteelAxe,     BlockId.Air, 100, new ToolType(ToolKind.Axe,     tier: 4, speedPercent: 500, durability: 1000)),
+            new ItemType(ItemId.SteelShovel,  BlockId.Air, 100, new ToolType(ToolKind.Shovel,  tier: 4, speedPercent: 500, durability: 1000)),
 
             new ItemType(ItemId.CementationFurnace, BlockId.CementationFurnace, 100),
             new ItemType(ItemId.MasonryBench,       BlockId.MasonryBench, 100),

@@ -250,9 +250,9 @@ public static class SaveFormat
         {
             writer.WriteBlockPos(container.Position);
             GameProtocol.WriteStacks(writer, container.Slots);
-            // withProgress must be false both here and in ReadContainers, or the body length will
+            // withSpeed must be false both here and in ReadContainers, or the body length will
             // not match.
-            GameProtocol.WriteMachineState(writer, container.Machine, withProgress: false);
+            GameProtocol.WriteMachineState(writer, container.Machine, withSpeed: false);
         }
 
         return writer.ToArray();
@@ -272,7 +272,7 @@ public static class SaveFormat
             {
                 var position = reader.ReadBlockPos();
                 var slots = GameProtocol.ReadStacks(reader);
-                var machine = GameProtocol.ReadMachineState(reader, withProgress: false);
+                var machine = GameProtocol.ReadMachineState(reader, withSpeed: false);
                 containers.Add(new SavedContainer(position, slots, machine));
             }
 

@@ -1226,10 +1226,10 @@ public static class GameProtocol
                 // The kind in the top two bits, the change of level in the low six.
                 writer.WriteByte((byte)((byte)news.Kind << 6 | (news.Delta & 0x3F)));
                 // The reader takes the extra fields by kind in exactly this way: a level only for
-                // Whole, and a flow byte for every kind but Moved. Changing which kind carries
+                // Whole, and a flow byte for every kind but Level. Changing which kind carries
                 // which field means changing both sides.
                 if (news.Kind == SurfaceNewsKind.Whole) writer.WriteUShort(news.Level);
-                if (news.Kind != SurfaceNewsKind.Moved) writer.WriteByte(news.Flow);
+                if (news.Kind != SurfaceNewsKind.Level) writer.WriteByte(news.Flow);
             }
         }
         else if (gameEvent is MachineActivityEvent machineActivity)
@@ -1516,7 +1516,7 @@ public static class GameProtocol
                         // moves by -31 to 31. A Whole news ignores its delta bits, because its
                         // level follows in full.
                         if (delta < -31) throw new ProtocolException($"A surface moved by {delta}.");
-                        if (kind == SurfaceNewsKind.Moved) news[i] = SurfaceNews.Moved(column, delta);
+                        if (kind == SurfaceNewsKind.Level) news[i] = SurfaceNews.Moved(column, delta);
                         else news[i] = kind == SurfaceNewsKind.LevelAndFlow
                             ? SurfaceNews.MovedAndFlows(column, delta, reader.ReadByte())
                             : SurfaceNews.Flows(column, reader.ReadByte());
@@ -1775,10 +1775,10 @@ public static class GameProtocol
                     var needed = ReadCount(reader);
                     var wait = (SaplingWait)reader.ReadByte();
 
-                    // This accepts every value up to SaplingWait.Nothing, so a new wait must be
+                    // This accepts every value up to SaplingWait.NoRoom, so a new wait must be
                     // numbered at or below it, or the bound moved. The same holds for the machine,
                     // pump and post waits below.
-                    if (wait > SaplingWait.Nothing)
+                    if (wait > SaplingWait.NoRoom)
                         throw new ProtocolException($"Invalid sapling wait {wait}.");
 
                     return BlockStatus.OfSapling(grown, needed, wait);
@@ -1827,7 +1827,7 @@ public static class GameProtocol
                     var targets = ReadCount(reader);
                     var wait = (PumpWait)reader.ReadByte();
 
-                    if (wait > PumpWait.NothingToDo)
+                    if (wait > PumpWait.NoPower)
                         throw new ProtocolException($"Invalid pump wait {wait}.");
 
                     return BlockStatus.OfPipe(liters, pumps, targets, wait, ReadPowerReading(reader));
@@ -1840,7 +1840,7 @@ public static class GameProtocol
             case BlockStatusKind.Post:
                 {
                     var wait = (PostWait)reader.ReadByte();
-                    if (wait > PostWait.Lit) throw new ProtocolException($"Invalid post wait {wait}.");
+                    if (wait > PostWait.SourceOnlyTakes) throw new ProtocolException($"Invalid post wait {wait}.");
                     var stack = ReadStack(reader);
                     var block = (BlockId)reader.ReadByte();
                     return BlockStatus.OfPost(wait, stack, block, ReadPowerReading(reader));

@@ -368,7 +368,7 @@ internal sealed class BlockActions : WorldSubsystem
         if (_pour.Count == 0 && !intoSea) return false;
 
         foreach (var (position, units) in _pour)
-            _simulation.SetBlockBy(player, position, BlockId.Water, BlockShapes.WaterState(units, masked: false));
+            _simulation.SetBlockBy(player, position, BlockId.Water, BlockShapes.WaterState(units, falling: false));
         return true;
     }
 
@@ -393,7 +393,7 @@ internal sealed class BlockActions : WorldSubsystem
         }
 
         foreach (var (position, amount) in _pour)
-            _simulation.SetBlockByNobody(position, BlockId.Water, BlockShapes.WaterState(amount, masked: false));
+            _simulation.SetBlockByNobody(position, BlockId.Water, BlockShapes.WaterState(amount, falling: false));
     }
 
     /// <summary>水は複数のセルへまたがる。根元から確かめ、置けるぶんを尋ねてから変更列を一度に作る。</summary>
@@ -477,7 +477,7 @@ internal sealed class BlockActions : WorldSubsystem
         int units = BlockShapes.WaterUnits(World.GetState(cell)) - 1;
         // Taking the last unit leaves air.
         return units > 0
-            ? _simulation.SetBlockBy(player, cell, BlockId.Water, BlockShapes.WaterState(units, masked: false))
+            ? _simulation.SetBlockBy(player, cell, BlockId.Water, BlockShapes.WaterState(units, falling: false))
             : _simulation.SetBlockBy(player, cell, BlockId.Air, 0);
     }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using VoxelGame.Core.Items;
 using BlockId = VoxelGame.Core.World.BlockId;
 using BlockPos = VoxelGame.Core.World.BlockPos;
+using BlockShapes = VoxelGame.Core.World.BlockShapes;
 using BuildPort = VoxelGame.Core.World.BuildPort;
 using MachineType = VoxelGame.Core.World.MachineType;
 

@@ -52,7 +52,7 @@ namespace VoxelGame.Core.Simulation
         }
 
         /// Nothing of its own to say - the game prints nothing for it.
-        public static BlockStatus Nothing { get; } = new BlockStatus(BlockStatusKind.Nothing);
+        public static BlockStatus Nothing { get; } = new BlockStatus(BlockStatusKind.None);
 
         /// A torch and the ticks it has left.
         public static BlockStatus OfTorch(int ticksLeft) =>
@@ -74,7 +74,7 @@ namespace VoxelGame.Core.Simulation
 
         /// A power part's own read: the reading off its network.
         public static BlockStatus OfPowerPart(PowerReading power) =>
-            new BlockStatus(BlockStatusKind.Power, power: power);
+            new BlockStatus(BlockStatusKind.PowerPart, power: power);
 
         /// <summary>
         /// A water wheel: the falling and flowing faces that turn it, the watts it

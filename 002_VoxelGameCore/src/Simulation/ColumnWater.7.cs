@@ -9,13 +9,19 @@ namespace VoxelGame.Core.Simulation;
 /// Water held as spans of open cells in columns, grouped in sixteen by sixteen tiles. Neighbouring spans exchange flow through links; tiles that hold still go to sleep on frozen rates and are caught up when woken.
 /// Every unit is a millionth of a block.
 /// </summary>
-internal sealed class ColumnWater
+internal sealed partial class ColumnWater
 {
     /// <summary>
     /// Volumes are whole numbers in these units, so a full cell holds 1,000,000. A cell level read
     /// from the world steps by 125,000, an eighth of this.
     /// </summary>
     public const long Block = 1000000L;
+
+    /// <summary>The eighths a full cell of water shows as, the steps of a cell level read from the world.</summary>
+    public const int WaterUnitsPerBlock = 8;
+
+    /// <summary>A span ceiling at or above this is open to the sky: open spans are kept with <see cref="int.MaxValue"/>.</summary>
+    public const int Unbounded = int.MaxValue / 2;
     internal const double DampSpeed = 0.02;
     /// <summary>
     /// Only the static MouthRise and FallABlock use these, since they cannot see an instance's

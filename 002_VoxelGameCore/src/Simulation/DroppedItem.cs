@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using VoxelGame.Core.Items;
 using VoxelGame.Core.Physics;
+using VoxelGame.Core.World;
 
 namespace VoxelGame.Core.Simulation
 {
@@ -63,7 +64,18 @@ namespace VoxelGame.Core.Simulation
 
         public bool TryGet(int itemId, out DroppedItem item) => _items.TryGetValue(itemId, out item);
 
-        public DroppedItem Spawn(ItemStack stack, Vector3 position, Vector3 velocity, int pickupDelayTicks, int ageTicks)
+        /// <summary>
+        /// Pops a stack out of a block's cell: from just below its centre, thrown up at the mined
+        /// item speed, as a mined block drops.
+        /// </summary>
+        public static void PopFrom(GameSimulation simulation, BlockPos position, ItemStack stack)
+        {
+            var from = new Vector3(position.X + 0.5f, position.Y + 0.5f - (1f / 8f), position.Z + 0.5f);
+            simulation.SpawnItem(stack, from, new Vector3(0f, simulation.Rules.MinedItemPopSpeed, 0f),
+                simulation.Rules.MinedItemPickupDelayTicks);
+        }
+
+        public DroppedItem Spawn(ItemStack stack, Vector3 position, Vector3 velocity, int pickupDelayTicks, int ageTicks, int thrower = 0)
         {
             // An empty stack spawns nothing, and the caller gets null back.
             if (stack.IsEmpty)
@@ -96,7 +108,7 @@ namespace VoxelGame.Core.Simulation
                 Math.Max(0, pickupDelayTicks),
                 Math.Max(0, ageTicks));
             _items.Add(item.Id, item);
-            _events.Add(new ItemSpawnedEvent(item.Id, item.Stack, item.Position));
+            _events.Add(new ItemSpawnedEvent(item.Id, item.Stack, item.Position, thrower));
             return item;
         }
 

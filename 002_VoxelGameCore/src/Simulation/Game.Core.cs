@@ -106,8 +106,8 @@ namespace VoxelGame.Core.Simulation
     {
         public TakeItemCommand(ItemId item, int slot, int count)
         {
-            // Air cannot be taken, whatever the slot and count.
-            if (item == ItemId.Air) throw new ArgumentOutOfRangeException(nameof(item));
+            // Nothing (None) cannot be taken, whatever the slot and count.
+            if (item == ItemId.None) throw new ArgumentOutOfRangeException(nameof(item));
             if (slot < 0) throw new ArgumentOutOfRangeException(nameof(slot));
             if (count < 1) throw new ArgumentOutOfRangeException(nameof(count));
             Item = item;

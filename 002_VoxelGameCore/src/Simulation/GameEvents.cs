@@ -19,6 +19,17 @@ namespace VoxelGame.Core.Simulation
         public int Turning { get; }
     }
 
+    /// <summary>A tree felled by a player, falling as <see cref="Fall"/> describes.</summary>
+    public sealed class TreeFellEvent : IGameEvent
+    {
+        public TreeFellEvent(TreeFall fall)
+        {
+            Fall = fall;
+        }
+
+        public TreeFall Fall { get; }
+    }
+
     public sealed class MechanicalTurningEvent : IGameEvent
     {
         public MechanicalTurningEvent(IReadOnlyList<NetworkTurning> networks, bool complete)

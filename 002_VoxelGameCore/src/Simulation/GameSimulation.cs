@@ -259,7 +259,7 @@ public sealed class GameSimulation
         foreach (var item in Items)
             destination.Add(new ItemSpawnedEvent(item.Id, item.Stack, item.Position));
         foreach (var tree in World.PlantedTrees.All)
-            destination.Add(new PlantedTreeEvent(tree, Remembered: true));
+            destination.Add(new PlantedTreeEvent(tree, planted: true));
         foreach (var subsystem in _subsystems)
             subsystem.AddJoinSnapshot(destination);
     }
@@ -359,13 +359,13 @@ public sealed class GameSimulation
     // The table below lists each announcer once with its own event maker and cadence.
     private void AddAnnouncers(PlayerEntity player)
     {
-        player.InventoryAnnouncer = player.AddAnnouncer(() => CreateInventoryEvent(player));
+        player.InventoryAnnouncer = player.AddAnnouncer(() => CreateInventoryEvent(player), atJoining: true);
         player.Inventory.Changed += player.InventoryAnnouncer.Mark;
-        player.HealthChanged += player.AddAnnouncer(() => CreateHealthEvent(player)).Mark;
-        player.CraftQueue.Changed += player.AddAnnouncer(() => CreateCraftQueueEvent(player)).Mark;
-        player.MiningChanged += player.AddAnnouncer(() => Blocks.MiningEventOf(player), cadenced: false).Mark;
-        player.Inventory.Changed += player.AddAnnouncer(() => HeldItemEventOf(player), cadenced: false).Mark;
-        player.ContainerAnnouncer = player.AddAnnouncer(() => ContainerBlocks.EventOf(player), cadenced: false);
+        player.HealthChanged += player.AddAnnouncer(() => CreateHealthEvent(player), atJoining: true).Mark;
+        player.CraftQueue.Changed += player.AddAnnouncer(() => CreateCraftQueueEvent(player), atJoining: true).Mark;
+        player.MiningChanged += player.AddAnnouncer(() => Blocks.MiningEventOf(player), atJoining: false).Mark;
+        player.Inventory.Changed += player.AddAnnouncer(() => HeldItemEventOf(player), atJoining: false).Mark;
+        player.ContainerAnnouncer = player.AddAnnouncer(() => ContainerBlocks.EventOf(player), atJoining: false);
     }
 
     // Observers see which tool a miner holds.
@@ -544,13 +544,13 @@ public sealed class GameSimulation
         if (!Blocks.CanReach(player, serve.Block) || !ContainerBlocks.TryGet(cell, out var contents))
             return;
         var type = World.Blocks.MachineTypeOf(World.GetBlock(cell));
-        bool done = serve.Action == ServeAction.Put
+        bool done = serve.Action == ServeAction.PutHeld
             ? type is { IsSite: true }
                 ? Sites.TryDeliverHeld(player, cell)
                 : InteractionRules.PutHeld(Content, player.Inventory, contents, type) > 0
             : InteractionRules.TakeProducts(contents, type, player.Inventory) > 0;
         if (!done)
-            Events.Add(new ChatMessageEvent(LocalText.Of(serve.Action == ServeAction.Put ? "chat.serve_nothing_fits" : "chat.serve_nothing_to_take"), player.Id));
+            Events.Add(new ChatMessageEvent(LocalText.Of(serve.Action == ServeAction.PutHeld ? "chat.serve_nothing_fits" : "chat.serve_nothing_to_take"), player.Id));
     }
 
     private void StepMovement(PlayerEntity player)

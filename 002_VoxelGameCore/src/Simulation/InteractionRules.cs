@@ -170,7 +170,7 @@ namespace VoxelGame.Core.Simulation
             // A port of kind Any passes whatever slot the machine chose. Other ports must list
             // fuel or input slots to fill them.
             if (port.Kind != PortKind.Any
-                && (port.Slots & (machine.IsFuel(slot) ? BuildPortSlots.Fuel : BuildPortSlots.Input)) == 0)
+                && (port.Slots & (machine.IsFuel(slot) ? PortSlots.Fuel : PortSlots.Inputs)) == 0)
                 return 0;
 
             ItemStack existing = contents.GetSlot(slot);
@@ -600,17 +600,17 @@ namespace VoxelGame.Core.Simulation
             // Pressing against a downward face gives facing 4. This value is used nowhere else
             // here.
             if (face == BlockPos.Down)
-                return BlockShapes.TapState(4, mounted: false);
+                return BlockShapes.TapState(4, opened: false);
             if (face == BlockPos.Up)
-                return BlockShapes.TapState(BlockShapes.StairStateFor(yawDegrees), mounted: false);
+                return BlockShapes.TapState(BlockShapes.StairStateFor(yawDegrees), opened: false);
             // The four side faces map to indices 0 to 3 in the order of TapFacings. Any other face
             // falls back to 0.
             for (int axis = 0; axis < 4; axis++)
             {
                 if (BlockShapes.TapFacings[axis] == face)
-                    return BlockShapes.TapState(axis, mounted: false);
+                    return BlockShapes.TapState(axis, opened: false);
             }
-            return BlockShapes.TapState(0, mounted: false);
+            return BlockShapes.TapState(0, opened: false);
         }
 
         /// <summary>Every cell a build's body fills — parts and open cells — as world coordinates.
@@ -659,6 +659,21 @@ namespace VoxelGame.Core.Simulation
                     blocked[kept++] = cell;
             }
             blocked.RemoveRange(kept, blocked.Count - kept);
+        }
+
+        /// <summary>The eight cells orbiting a wheel's end against its axis, in the wheel's own plane.</summary>
+        public static void WheelCells(BlockPos axle, byte state, List<BlockPos> cells)
+        {
+            cells.Clear();
+            // The ring lies across the axis: its horizontal offsets go along North for an X axis,
+            // otherwise along East.
+            BlockPos across = BlockShapes.ShaftAxis(state).X != 0 ? BlockPos.North : BlockPos.East;
+            // The 3 by 3 square minus its centre, top row first, gives eight cells. The list is
+            // cleared first, so it can be reused.
+            for (int vertical = 1; vertical >= -1; vertical--)
+                for (int along = -1; along <= 1; along++)
+                    if (vertical != 0 || along != 0)
+                        cells.Add(new BlockPos(axle.X + across.X * along, axle.Y + vertical, axle.Z + across.Z * along));
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace VoxelGame.Core.Simulation
             _markedOrder.Clear();
             if (changes != null)
             {
-                events.Add(new MachineActivityEvent(changes, atJoin: false));
+                events.Add(new MachineActivityEvent(changes, complete: false));
             }
         }
 
@@ -127,7 +127,7 @@ namespace VoxelGame.Core.Simulation
             // Dictionary order isn't fixed, so the join list is sorted by position to come out the
             // same every time.
             changes.Sort((a, b) => BlockNetworks<object>.Compare(a.Position, b.Position));
-            return new MachineActivityEvent(changes, atJoin: true);
+            return new MachineActivityEvent(changes, complete: true);
         }
 
         internal MachineActivity ToldAt(BlockPos position) =>

@@ -95,7 +95,7 @@ public sealed class PlayerEntity
 
     // Put and dig do not assume a tick, but arm the action to be carried out after the nearest movement.
     // This makes the placed block no longer orient the movement that it provoked.
-    internal Queue<(int ActivationTick, IPlayerCommand Command)> DeferredActions { get; } = new();
+    internal Queue<(int Queued, IPlayerCommand Command)> DeferredActions { get; } = new();
 
     /// <summary>Tick from which the player may chat again.</summary>
     internal long ChatFreeAtTick { get; set; } = long.MinValue / 2;
@@ -105,6 +105,12 @@ public sealed class PlayerEntity
 
     /// <summary>The same for digging.</summary>
     internal ActionStamp LastBreak { get; set; } = ActionStamp.Never;
+
+    /// <summary>When the player last swung a tool.</summary>
+    internal ActionStamp LastSwing { get; set; } = ActionStamp.Never;
+
+    /// <summary>The facing, in degrees, the player's last move was taken with.</summary>
+    public float YawDegrees { get; internal set; }
 
     /// <summary>Item type last named in an announcement.</summary>
     internal ItemId AnnouncedHeldItem { get; set; }
@@ -129,6 +135,9 @@ public sealed class PlayerEntity
     /// </summary>
     internal BlockPos? OpenContainer { get; set; }
     internal Inventory? OpenContainerContents { get; set; }
+
+    /// <summary>The cell the open container was opened from, whose reach keeps it open.</summary>
+    internal BlockPos? OpenedFrom { get; set; }
 
     /// <summary>The single block currently being mined, if there is one, and how long it has taken to dig.</summary>
     internal BlockPos? MiningBlock { get; private set; }

@@ -145,6 +145,21 @@ internal sealed class SaplingGrowth : WorldSubsystem
     /// <summary>Whether the bush at its current location has a sky above it and a place for the tree.</summary>
     public bool CanGrow(BlockPos position, out TreeShape tree) => WaitOf(position, out tree) is SaplingWait.None;
 
+    /// <summary>
+    /// The sky light that falls straight down to <paramref name="position"/>: 15 at the top of the
+    /// world, less each block's filter on the way, and none once a filter of 15 stops it.
+    /// </summary>
+    private static int SkyFromAbove(Func<BlockPos, BlockId> getBlock, BlockCatalog blocks, BlockPos position, int maxY)
+    {
+        int carried = 15;
+        for (int y = maxY - 1; y > position.Y && carried > 0; y--)
+        {
+            int filter = blocks.LightFilterOf(getBlock(new BlockPos(position.X, y, position.Z)));
+            carried = filter >= 15 ? 0 : Math.Max(0, carried - filter);
+        }
+        return carried;
+    }
+
     private SaplingWait WaitOf(BlockPos position, out TreeShape tree)
     {
         // The tree shape is computed even when the method returns a wait reason, so callers always
@@ -152,7 +167,7 @@ internal sealed class SaplingGrowth : WorldSubsystem
         tree = TreeShape.Planted(position, Bits(position), Trees.KindOf(World.GetBlock(position)));
 
         // A sapling needs nearly full sky light.
-        if (ChunkLighting.SkyFromAbove(
+        if (SkyFromAbove(
                 _getBlock, World.Blocks, position, World.Heights.MaxY) < 14)
             return SaplingWait.NoSky;
 

@@ -244,7 +244,7 @@ namespace VoxelGame.Core.Simulation
                 // is paid any speed.
                 if (_simulation.ContainerBlocks.FirstOut(route.Source.Value, route.SourcePort).IsEmpty)
                 {
-                    _waits[station] = PostWait.NoStock;
+                    _waits[station] = PostWait.NothingToSend;
                     _awake.Remove(station);
                 }
                 else
@@ -271,10 +271,10 @@ namespace VoxelGame.Core.Simulation
                 // Speed is capped at 1000, which is 80 units of progress a tick.
                 int speed = Math.Min(power.SpeedOf(station), MaxSpeed);
                 _capsules.TryGetValue(station, out Capsule held);
-                // An unpaid post marks itself NotFast and its capsule waits where it is.
+                // An unpaid post marks itself NoPower and its capsule waits where it is.
                 if (speed <= 0)
                 {
-                    _waits[station] = PostWait.NotFast;
+                    _waits[station] = PostWait.NoPower;
                     if (held != null)
                         SetSpeed(held, 0);
                     continue;
@@ -367,7 +367,7 @@ namespace VoxelGame.Core.Simulation
             }
             SetSpeed(capsule, 0);
             capsule.Blocked = true;
-            _waits[station] = PostWait.NoRoom;
+            _waits[station] = PostWait.Blocked;
         }
 
         /// <summary>Tells the posts watching a case to look again, because what is in it has changed.</summary>

@@ -69,7 +69,7 @@ namespace VoxelGame.Core.Simulation
                 if (units >= 8) continue;
 
                 // Adds exactly one unit per due update.
-                _simulation.SetBlockByNobody(position, BlockId.Well, BlockShapes.WellState(units + 1));
+                _simulation.SetBlockByNobody(position, BlockId.Well, BlockShapes.WellState(_simulation.World.GetState(position), units + 1));
             }
         }
     }

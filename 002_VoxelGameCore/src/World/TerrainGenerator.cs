@@ -415,7 +415,7 @@ public sealed class TerrainGenerator
             // The water level is never below the sea; the full-water top is the river's own only
             // where its water stands above the sea.
             return new TerrainColumn(
-                surface, 0, BlockId.Stone, 0, false, Biome.Wilderness, slope, temperature,
+                surface, 0, BlockId.Stone, 0, false, Biome.River, slope, temperature,
                 river.Water == int.MinValue ? sea : Math.Max(river.Water, sea), 0, BlockId.Air,
                 int.MinValue, 0, river.Water > sea ? river.FullTo : sea, TopUnitsOf(river));
         }
@@ -732,7 +732,7 @@ public sealed class TerrainGenerator
     public IReadOnlyList<(double X, double Z, int Water, bool Feature, bool Raised)> RiverCourseFrom(
         int blockX, int blockZ, int maxNodes = 1000, bool throughLakes = false)
         => _rivers?.CourseFrom(blockX, blockZ, maxNodes, throughLakes)
-           ?? Array.Empty<(double, double, int, bool, bool)>();
+           ?? new List<(double, double, int, bool, bool)>();
 
     /// <summary>Whether a node in the column rivers stands under this column.</summary>
     public bool IsRiverNodeAt(int blockX, int blockZ) => _rivers?.IsRiverAt(blockX, blockZ) ?? false;

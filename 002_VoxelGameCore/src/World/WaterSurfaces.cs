@@ -134,7 +134,7 @@ namespace VoxelGame.Core.World
                 if (item.Kind != SurfaceNewsKind.Whole)
                 {
                     // Non-whole news only touches a column holding exactly one level; with none or
-                    // several it is dropped. A Flow news keeps the level, a Rise news keeps the
+                    // several it is dropped. A Flow news keeps the level, a Level news keeps the
                     // flow, and any other kind changes both. The level is clamped to 0..MostLevel.
                     if (current != null && current.Length == 1)
                     {
@@ -142,7 +142,7 @@ namespace VoxelGame.Core.World
                         int level = item.Kind == SurfaceNewsKind.Flow ? surface.Level
                             : Math.Max(0, Math.Min(MostLevel, surface.Level + item.Delta));
                         current[0] = new Surface(level,
-                            item.Kind == SurfaceNewsKind.Rise ? surface.Flow : item.Flow);
+                            item.Kind == SurfaceNewsKind.Level ? surface.Flow : item.Flow);
                     }
                     continue;
                 }
