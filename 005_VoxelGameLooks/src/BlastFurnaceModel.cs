@@ -22,22 +22,22 @@ namespace VoxelGame.Looks
             new[]
             {
                 new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up,
-                    0f, 0f, MachineActivity.Burning, false, 0f,
+                    0f, 0f, MachineActivity.Lit, false, 0f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
                 new MovingGroup(BoardA, PartMotion.Slide, new Vector3(27, 26, 84), Vector3.up,
-                    BoardLift, 2f, MachineActivity.Running, true, 0f,
+                    BoardLift, 2f, MachineActivity.Driven, true, 0f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
                 new MovingGroup(LeatherA, PartMotion.Stretch, new Vector3(27, 15, 84), Vector3.up,
-                    BoardLift, 2f, MachineActivity.Running, true, 0f,
+                    BoardLift, 2f, MachineActivity.Driven, true, 0f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
                 new MovingGroup(BoardB, PartMotion.Slide, new Vector3(27, 26, 108), Vector3.up,
-                    BoardLift, 2f, MachineActivity.Running, true, 0.5f,
+                    BoardLift, 2f, MachineActivity.Driven, true, 0.5f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
                 new MovingGroup(LeatherB, PartMotion.Stretch, new Vector3(27, 15, 108), Vector3.up,
-                    BoardLift, 2f, MachineActivity.Running, true, 0.5f,
+                    BoardLift, 2f, MachineActivity.Driven, true, 0.5f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
                 new MovingGroup(Rocker, PartMotion.Rock, new Vector3(21, 52.5f, 96), Vector3.right,
-                    10f, 2f, MachineActivity.Running, true, 0f,
+                    10f, 2f, MachineActivity.Driven, true, 0f,
                     GroupShown.Always, StrokeCurve.Lift, GroupLevel.None, -1),
             }
         );

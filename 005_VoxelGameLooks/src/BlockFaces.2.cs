@@ -52,9 +52,6 @@ namespace VoxelGame.Looks
     /// </summary>
     public enum ItemHold : int { Lying = 0, Tool = 1 }
 
-    /// <summary>How a part is driven.</summary>
-    public enum PartDrive : byte { Network = 0, Lever = 1 }
-
     /// <summary>
     /// Values run from Swing = 0 to Turn = 6, in declaration order.
     /// </summary>
@@ -90,16 +87,5 @@ namespace VoxelGame.Looks
         Strainer, CurbStone, Shingle,
         Rope,
         Depth
-    }
-
-    /// <summary>
-    /// Which articulation the moving parts of a multiblock assemble from.
-    /// </summary>
-    public enum MovingModel : byte
-    {
-        /// <summary>
-        /// Shaft = 0, AngleGear = 1, Tap = 2, so reordering changes the stored numbers.
-        /// </summary>
-        Shaft, AngleGear, Tap
     }
 }

@@ -168,7 +168,7 @@ namespace VoxelGame.Looks
                             definition,
                             kind == 0
                                 ? BlockTile.Top
-                                : kind == 1 ? BlockTile.Side : BlockTile.Slope);
+                                : kind == 1 ? BlockTile.Side : BlockTile.Bottom);
                     }
 
                     tile++;
@@ -505,7 +505,7 @@ namespace VoxelGame.Looks
         {
             // This order must match the kind loop in the constructor. Offset 0 is the Top tile and
             // 1 the Side tile, and bottom faces read the third tile, which is painted as
-            // BlockTile.Slope.
+            // BlockTile.Bottom.
             return face == BlockFace.Top ? 0 : face == BlockFace.Bottom ? 2 : 1;
         }
 

@@ -92,7 +92,7 @@ namespace VoxelGame.Looks
                 bool lateral = tile != BlockTile.Side || NaturalTextures.HasOnePicture(material);
                 BlockFace face = tile == BlockTile.Top ? BlockFace.Top
                     : tile == BlockTile.Bottom ? BlockFace.Bottom : BlockFace.North;
-                return NaturalTextures.Pixel(material, lateral ? NaturalTextures.Face.Lateral : NaturalTextures.Face.Ends,
+                return NaturalTextures.Pixel(material, lateral ? NaturalTextures.Face.Top : NaturalTextures.Face.Side,
                     x, y, visual.GetColor(face), rock);
             }
             // Anything that is neither a surface nor a natural material falls through to the

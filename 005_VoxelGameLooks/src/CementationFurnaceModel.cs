@@ -59,5 +59,5 @@ public static class CementationFurnaceModel
     }
 
     public static readonly PartModel Model = new PartModel("CementationFurnace", Parts(),
-        new[] { new MovingGroup(0, PartMotion.Glow, Vector3.zero, Vector3.up, 0.0f, 0.0f, MachineActivity.Cementing) });
+        new[] { new MovingGroup(0, PartMotion.Glow, Vector3.zero, Vector3.up, 0.0f, 0.0f, MachineActivity.Lit) });
 }

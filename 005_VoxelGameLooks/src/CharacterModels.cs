@@ -289,7 +289,7 @@ namespace VoxelGame.Looks
         /// <summary>The lights carried on the body: the object's name, the bone it goes on, where and how big.</summary>
         private static readonly (string name, TechnicianLooks.BoneId bone, Vector3 place, Vector3 size)[] Lights =
         {
-            ("Chest Light", TechnicianLooks.BoneId.Chest, new Vector3(-0.07f, 1.29f, 0.118f), new Vector3(0.028f, 0.028f, 0.008f)),
+            ("Chest Light", TechnicianLooks.BoneId.Spine2, new Vector3(-0.07f, 1.29f, 0.118f), new Vector3(0.028f, 0.028f, 0.008f)),
             ("Backpack Light", TechnicianLooks.BoneId.Backpack, new Vector3(0f, 1.2f, -0.282f), new Vector3(0.036f, 0.17f, 0.008f)),
         };
 
@@ -341,7 +341,7 @@ namespace VoxelGame.Looks
             var hand = model.Find("Held Item");
             if (hand != null)
             {
-                hand.SetParent(bones[(int)TechnicianLooks.BoneId.WristR], false);
+                hand.SetParent(bones[(int)TechnicianLooks.BoneId.HandR], false);
                 // The grip becomes an offset from the wrist joint, since the item now hangs from
                 // that bone.
                 hand.localPosition = TechnicianLooks.GripAt - TechnicianLooks.WristAt;

@@ -8,7 +8,7 @@ namespace VoxelGame.Looks
     {
         /// <summary>
         /// One group covers every Glow seam and peep hole and also the Coke parts, so all of them
-        /// follow MachineActivity.Coking together.
+        /// follow MachineActivity.Lit together.
         /// </summary>
         private const int Fire = 0;
 
@@ -101,7 +101,7 @@ namespace VoxelGame.Looks
 
         public static readonly PartModel Model = new PartModel("CokeOven", Parts(), new[]
         {
-            new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0.0f, 0.0f, MachineActivity.Coking)
+            new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0.0f, 0.0f, MachineActivity.Lit)
         });
     }
 }

@@ -84,8 +84,8 @@ namespace VoxelGame.Looks
             P("chute lower", 24, 44, 40, 40, 60, 46, PartMaterial.Oak)
         }, new[]
         {
-            new MovingGroup(Lever, PartMotion.Swing, new Vector3(85, 107, 32), Vector3.forward, -10.7f, StrokesPerSecond, MachineActivity.Crushing),
-            new MovingGroup(Stamp, PartMotion.Slide, new Vector3(32, 21, 32), Vector3.up, 10.0f, StrokesPerSecond, MachineActivity.Crushing)
+            new MovingGroup(Lever, PartMotion.Swing, new Vector3(85, 107, 32), Vector3.forward, -10.7f, StrokesPerSecond, MachineActivity.Works),
+            new MovingGroup(Stamp, PartMotion.Slide, new Vector3(32, 21, 32), Vector3.up, 10.0f, StrokesPerSecond, MachineActivity.Works)
         });
     }
 }

@@ -69,9 +69,9 @@ namespace VoxelGame.Looks
         /// </summary>
         public static readonly PartModel Model = new PartModel("DispatchStation", Parts(), new[]
         {
-            new MovingGroup(Capsule, PartMotion.Slide, new Vector3(32, 30, 30), Vector3.up, 0.0f, 0.0f, MachineActivity.Dispatching, false, 0.0f,
+            new MovingGroup(Capsule, PartMotion.Slide, new Vector3(32, 30, 30), Vector3.up, 0.0f, 0.0f, MachineActivity.Works, false, 0.0f,
                 GroupShown.WhileOff),
-            new MovingGroup(Needle, PartMotion.Swing, new Vector3(44, 37.5f, 49.25f), Vector3.back, NeedleSwing, 0.5f, MachineActivity.Dispatching, false, 0.0f,
+            new MovingGroup(Needle, PartMotion.Swing, new Vector3(44, 37.5f, 49.25f), Vector3.back, NeedleSwing, 0.5f, MachineActivity.Works, false, 0.0f,
                 GroupShown.Always, StrokeCurve.Crank)
         });
     }

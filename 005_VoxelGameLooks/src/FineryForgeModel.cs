@@ -96,19 +96,19 @@ public static class FineryForgeModel
         => new(name, new UnityEngine.Vector3(x0, y0, z0), new UnityEngine.Vector3(x1, y1, z1), material, group);
 
     /// <summary>
-    /// Fire glows only on Poured activity. Board, leather and rocker follow Powered activity and
+    /// Fire glows only on Lit activity. Board, leather and rocker follow Driven activity and
     /// scale with power. The rocker pivot (15,48,34) is the centre of the post's x 12..18 and of
     /// the rocker's z 30..38, at its underside height.
     /// </summary>
     public static readonly PartModel Model = new("FineryForge", Parts(), new[]
     {
         new MovingGroup(Fire, PartMotion.Glow, UnityEngine.Vector3.zero, UnityEngine.Vector3.up, 0f, 0f,
-            VoxelGame.Core.Simulation.MachineActivity.Poured),
+            VoxelGame.Core.Simulation.MachineActivity.Lit),
         new MovingGroup(Board, PartMotion.Slide, new UnityEngine.Vector3(32f, 18f, 32f), UnityEngine.Vector3.up, BoardLift, 1f,
-            VoxelGame.Core.Simulation.MachineActivity.Powered, scalesWithPower: true),
+            VoxelGame.Core.Simulation.MachineActivity.Driven, perShaftTurn: true),
         new MovingGroup(Leather, PartMotion.Stretch, new UnityEngine.Vector3(32f, 6f, 32f), UnityEngine.Vector3.up, BoardLift, 1f,
-            VoxelGame.Core.Simulation.MachineActivity.Powered, scalesWithPower: true),
+            VoxelGame.Core.Simulation.MachineActivity.Driven, perShaftTurn: true),
         new MovingGroup(Rocker, PartMotion.Swing, new UnityEngine.Vector3(15f, 48f, 34f), UnityEngine.Vector3.forward, 13f, 1f,
-            VoxelGame.Core.Simulation.MachineActivity.Powered, scalesWithPower: true),
+            VoxelGame.Core.Simulation.MachineActivity.Driven, perShaftTurn: true),
     });
 }

@@ -45,7 +45,7 @@ public static class ItemLooks
     public static IReadOnlyList<ItemLook> All { get; } =
     [
         ItemLook.Voxels(
-            ItemId.Log,
+            ItemId.Beam,
             Beam,
             min: new Vector3(-0.76f, 0, -0.22f),
             max: new Vector3(0.76f, 0.43f, 0.22f),
@@ -65,9 +65,9 @@ public static class ItemLooks
         Tool(ItemId.Pickaxe, Pickaxe, PickaxeMin, PickaxeMax, StoneGrey),
         Tool(ItemId.Axe, Axe, AxeMin, AxeMax, StoneGrey),
         Tool(ItemId.Shovel, Shovel, ShovelMin, ShovelMax, StoneGrey),
-        Tool(ItemId.BronzePickaxe, CopperPickaxe, PickaxeMin, PickaxeMax, Copper),
-        Tool(ItemId.BronzeAxe, CopperAxe, AxeMin, AxeMax, Copper),
-        Tool(ItemId.BronzeShovel, CopperShovel, ShovelMin, ShovelMax, Copper),
+        Tool(ItemId.CopperPickaxe, CopperPickaxe, PickaxeMin, PickaxeMax, Copper),
+        Tool(ItemId.CopperAxe, CopperAxe, AxeMin, AxeMax, Copper),
+        Tool(ItemId.CopperShovel, CopperShovel, ShovelMin, ShovelMax, Copper),
         Tool(ItemId.IronPickaxe, IronPickaxe, PickaxeMin, PickaxeMax, IronGrey),
         Tool(ItemId.IronAxe, IronAxe, AxeMin, AxeMax, IronGrey),
         Tool(ItemId.IronShovel, IronShovel, ShovelMin, ShovelMax, IronGrey),
@@ -82,7 +82,7 @@ public static class ItemLooks
             swatchColor: CoalBlack,
             streaks: StreakAxis.X),
         ItemLook.Voxels(
-            ItemId.MalachiteLump,
+            ItemId.Malachite,
             MalachiteLump,
             min: new Vector3(-0.20f, 0, -0.18f),
             max: new Vector3(0.20f, 0.26f, 0.18f),
@@ -127,7 +127,7 @@ public static class ItemLooks
             swatchColor: CharcoalBlack,
             streaks: StreakAxis.X),
         ItemLook.Voxels(
-            ItemId.RawCopperLump,
+            ItemId.RawCopper,
             RawCopperLump,
             min: new Vector3(-0.19f, 0, -0.17f),
             max: new Vector3(0.19f, 0.24f, 0.17f),
@@ -136,7 +136,7 @@ public static class ItemLooks
             swatchColor: RawCopperBrown,
             streaks: StreakAxis.X),
         ItemLook.Voxels(
-            ItemId.HematiteLump,
+            ItemId.Hematite,
             HematiteLump,
             min: new Vector3(-0.20f, 0, -0.18f),
             max: new Vector3(0.20f, 0.26f, 0.18f),
@@ -145,7 +145,7 @@ public static class ItemLooks
             swatchColor: Rust,
             streaks: StreakAxis.X),
         ItemLook.Voxels(
-            ItemId.IronBar,
+            ItemId.WroughtIron,
             WroughtIronBar,
             min: new Vector3(-0.28f, 0, -0.14f),
             max: new Vector3(0.28f, 0.15f, 0.14f),
@@ -200,7 +200,7 @@ public static class ItemLooks
             streaks: StreakAxis.X),
 
         ItemLook.Voxels(
-            ItemId.SteelBar,
+            ItemId.Steel,
             SteelBar,
             min: new Vector3(-0.28f, 0, -0.14f),
             max: new Vector3(0.28f, 0.15f, 0.14f),
@@ -228,7 +228,7 @@ public static class ItemLooks
             swatchColor: WaterBlue,
             streaks: StreakAxis.Y),
         ItemLook.Voxels(
-            ItemId.PeatSod,
+            ItemId.DryPeat,
             DryPeatSod,
             min: new Vector3(-0.20f, 0, -0.13f),
             max: new Vector3(0.20f, 0.16f, 0.13f),

@@ -77,7 +77,7 @@ namespace VoxelGame.Looks {
                 new UnityEngine.Vector3(x1, y1, z1), material, group);
 
         /// <summary>
-        /// The grate and peep holes glow only on Poured activity.
+        /// The grate and peep holes glow only on Lit activity.
         /// </summary>
         public static readonly PartModel Model = new(
             "Kiln",
@@ -85,7 +85,7 @@ namespace VoxelGame.Looks {
             groups: new[]
             {
                 new MovingGroup(Fire, PartMotion.Glow, UnityEngine.Vector3.zero, UnityEngine.Vector3.up, 0f, 0f,
-                    VoxelGame.Core.Simulation.MachineActivity.Poured),
+                    VoxelGame.Core.Simulation.MachineActivity.Lit),
             });
     }
 }

@@ -84,7 +84,7 @@ namespace VoxelGame.Looks {
                 new UnityEngine.Vector3(x1, y1, z1), material, group);
 
         /// <summary>
-        /// The draw hole, poke hole and eye glow only on Poured activity.
+        /// The draw hole, poke hole and eye glow only on Lit activity.
         /// </summary>
         public static readonly PartModel Model = new(
             "LimeKiln",
@@ -92,7 +92,7 @@ namespace VoxelGame.Looks {
             groups: new[]
             {
                 new MovingGroup(Fire, PartMotion.Glow, UnityEngine.Vector3.zero, UnityEngine.Vector3.up, 0f, 0f,
-                    VoxelGame.Core.Simulation.MachineActivity.Poured),
+                    VoxelGame.Core.Simulation.MachineActivity.Lit),
             });
     }
 }

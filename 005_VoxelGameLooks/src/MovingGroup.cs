@@ -11,7 +11,7 @@ namespace VoxelGame.Looks {
         /// </summary>
         public const float RisingShare = 0.7f;
 
-        public MovingGroup(int id, PartMotion motion, Vector3 pivot, Vector3 axis, float amount, float strokesPerSecond, MachineActivity bit, bool perShaftTurn = false, float offset = 0f, GroupShown shown = GroupShown.Always, StrokeCurve curve = StrokeCurve.Lift, GroupLevel level = GroupLevel.None, int follows = -1) {
+        public MovingGroup(int id, PartMotion motion, Vector3 pivot, Vector3 axis, float amount = 0f, float strokesPerSecond = 0f, MachineActivity bit = MachineActivity.None, bool perShaftTurn = false, float offset = 0f, GroupShown shown = GroupShown.Always, StrokeCurve curve = StrokeCurve.Lift, GroupLevel level = GroupLevel.None, int follows = -1) {
             Id = id;
             Motion = motion;
             Pivot = pivot;

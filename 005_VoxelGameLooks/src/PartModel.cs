@@ -5,7 +5,7 @@ using UnityEngine;
 namespace VoxelGame.Looks {
     /// <summary>A machine's parts and the moving groups pivoting within it.</summary>
     public sealed class PartModel {
-        public PartModel(string name, IReadOnlyList<ModelPart> parts, IReadOnlyList<MovingGroup> groups = null) {
+        public PartModel(string name, IReadOnlyList<ModelPart> parts, params IReadOnlyList<MovingGroup> groups) {
             Name = name ?? throw new ArgumentNullException(nameof(name));
             Parts = parts ?? throw new ArgumentNullException(nameof(parts));
             Groups = groups ?? Array.Empty<MovingGroup>();

@@ -209,8 +209,8 @@ namespace VoxelGame.Looks {
                 if (across < cell[a] || across > cell[a] + 64f || up < cell[b] || up > cell[b] + 64f) continue;
                 cellMin = cell;
                 return port.Kind switch {
-                    PortKind.Export => PartPainter.PortCyan,
-                    PortKind.Gate => PartPainter.PortBlue,
+                    PortKind.TakesOut => PartPainter.PortCyan,
+                    PortKind.Door => PartPainter.PortBlue,
                     _ => PartPainter.PortOrange,
                 };
             }

@@ -12,38 +12,38 @@ namespace VoxelGame.Looks
         static readonly Dictionary<BlockId, PartModel> Rows = new Dictionary<BlockId, PartModel>
         {
             // ─── Raw-ore preparation ───
-            { BlockIds.Crusher,              CrusherModel.Model        },
-            { BlockIds.Washer,               WasherModel.Model         },
+            { BlockId.Crusher,              CrusherModel.Model        },
+            { BlockId.Washer,               WasherModel.Model         },
 
             // ─── Smelting & refining ───
-            { BlockIds.ShaftFurnace,         ShaftFurnaceModel.Model   },
-            { BlockIds.RefiningFurnace,      RefiningFurnaceModel.Model },
-            { BlockIds.BlastFurnace,         BlastFurnaceModel.Model   },
-            { BlockIds.PuddlingFurnace,      PuddlingFurnaceModel.Model },
-            { BlockIds.CokeOven,             CokeOvenModel.Model       },
-            { BlockIds.CementationFurnace,   CementationFurnaceModel.Model },
+            { BlockId.ShaftFurnace,         ShaftFurnaceModel.Model   },
+            { BlockId.RefiningFurnace,      RefiningFurnaceModel.Model },
+            { BlockId.BlastFurnace,         BlastFurnaceModel.Model   },
+            { BlockId.PuddlingFurnace,      PuddlingFurnaceModel.Model },
+            { BlockId.CokeOven,             CokeOvenModel.Model       },
+            { BlockId.CementationFurnace,   CementationFurnaceModel.Model },
 
             // ─── Forging & rolling ───
-            { BlockIds.FineryForge,          FineryForgeModel.Model    },
-            { BlockIds.Smithy,               SmithyModel.Model         },
-            { BlockIds.RollingMill,          RollingMillModel.Model    },
+            { BlockId.FineryForge,          FineryForgeModel.Model    },
+            { BlockId.Smithy,               SmithyModel.Model         },
+            { BlockId.RollingMill,          RollingMillModel.Model    },
 
             // ─── Lime & power ───
-            { BlockIds.LimeKiln,             LimeKilnModel.Model       },
-            { BlockIds.SteamEngine,          SteamEngineModel.Model    },
+            { BlockId.LimeKiln,             LimeKilnModel.Model       },
+            { BlockId.SteamEngine,          SteamEngineModel.Model    },
 
             // ─── Benches & misc ───
-            { BlockIds.MasonryBench,         MasonryBenchModel.Model   },
-            { BlockIds.JoinerBench,          JoinerBenchModel.Model    },
-            { BlockIds.Kiln,                 KilnModel.Model           },
-            { BlockIds.MixingTrough,         MixingTroughModel.Model   },
-            { BlockIds.StampMill,            StampMillModel.Model      },
-            { BlockIds.Sawmill,              SawmillModel.Model        },
-            { BlockIds.DryingRack,           DryingRackModel.Model     },
-            { BlockIds.Pump,                 PumpModel.Model           },
-            { BlockIds.Well,                 WellModel.Model           },
-            { BlockIds.DispatchStation,      DispatchStationModel.Model },
-            { BlockIds.WaterWheel,           WaterWheelModel.Model     },
+            { BlockId.MasonryBench,         MasonryBenchModel.Model   },
+            { BlockId.JoinerBench,          JoinerBenchModel.Model    },
+            { BlockId.Kiln,                 KilnModel.Model           },
+            { BlockId.MixingTrough,         MixingTroughModel.Model   },
+            { BlockId.StampMill,            StampMillModel.Model      },
+            { BlockId.Sawmill,              SawmillModel.Model        },
+            { BlockId.DryingRack,           DryingRackModel.Model     },
+            { BlockId.Pump,                 PumpModel.Model           },
+            { BlockId.Well,                 WellModel.Model           },
+            { BlockId.DispatchStation,      DispatchStationModel.Model },
+            { BlockId.WaterWheel,           WaterWheelModel.Model     },
         };
 
         /// <summary>

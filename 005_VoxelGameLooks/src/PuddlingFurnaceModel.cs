@@ -104,11 +104,11 @@ namespace VoxelGame.Looks
 
         /// <summary>
         /// Only the ash pit, door glow and ball are in the Fire group, and the group is tied to
-        /// MachineActivity.Burning.
+        /// MachineActivity.Lit.
         /// </summary>
         public static readonly PartModel Model = new PartModel("PuddlingFurnace", Parts(),
             // The glow of the ash pit, the door and the ball.
             new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0f, 0f,
-                MachineActivity.Burning, false, level: GroupLevel.None));
+                MachineActivity.Lit, false, level: GroupLevel.None));
     }
 }

@@ -27,17 +27,17 @@ namespace VoxelGame.Looks
             var p = new List<ModelPart>();
 
             p.Add(P("plinth", 14, 0, 6, 62, 6, 50, PartMaterial.OakDark));
-            p.Add(P("body", 16, 6, 8, 60, 40, 48, PartMaterial.Cast));
+            p.Add(P("body", 16, 6, 8, 60, 40, 48, PartMaterial.CastIron));
             p.Add(P("band", 15, 18, 7, 61, 20, 49, PartMaterial.Iron));
 
             // Vault and flue.
-            p.Add(P("vault low", 20, 40, 12, 56, 46, 44, PartMaterial.Cast));
-            p.Add(P("vault high", 24, 46, 16, 52, 50, 40, PartMaterial.Cast));
-            p.Add(P("flue", 34, 50, 22, 48, 64, 36, PartMaterial.Cast));
+            p.Add(P("vault low", 20, 40, 12, 56, 46, 44, PartMaterial.CastIron));
+            p.Add(P("vault high", 24, 46, 16, 52, 50, 40, PartMaterial.CastIron));
+            p.Add(P("flue", 34, 50, 22, 48, 64, 36, PartMaterial.CastIron));
 
             // Work door.
             p.Add(P("work door", 28, 10, 6, 48, 30, 8, PartMaterial.Iron));
-            p.Add(P("work fire", 32, 14, 5, 44, 24, 6, PartMaterial.Ember, Fire));
+            p.Add(P("work fire", 32, 14, 5, 44, 24, 6, PartMaterial.Glow, Fire));
 
             // Charging hopper.
             p.Add(P("in ring top", 20, 40, 62, 44, 44, 64, PartMaterial.Iron));
@@ -55,10 +55,10 @@ namespace VoxelGame.Looks
             // The charge fills the hopper's inside exactly: x 17..47 between the side walls, y
             // from the floor top at 17, and z 50..61 between front and back. The sticks lie on it
             // from y 59.
-            p.Add(P("charge", 17, 17, 50, 47, 59, 61, PartMaterial.Charge));
+            p.Add(P("charge", 17, 17, 50, 47, 59, 61, PartMaterial.Ore));
 
-            p.Add(P("sticks", 20, 59, 52, 44, 61, 55, PartMaterial.SmeltWood));
-            p.Add(P("sticks two", 22, 59, 56, 46, 61, 59, PartMaterial.SmeltWood));
+            p.Add(P("sticks", 20, 59, 52, 44, 61, 55, PartMaterial.Log));
+            p.Add(P("sticks two", 22, 59, 56, 46, 61, 59, PartMaterial.Log));
 
             // Hopper legs.
             p.Add(P("hopper leg west", 16, 0, 56, 20, 14, 60, PartMaterial.Iron));
@@ -82,7 +82,7 @@ namespace VoxelGame.Looks
             // The crank rod is in Board, so it rises and falls with the bellows top.
             p.Add(P("crank rod", 7, 15, 30, 10, 28, 34, PartMaterial.Iron, Board));
 
-            p.Add(P("spout", 60, 32, 26, 72, 35, 38, PartMaterial.CopperCap));
+            p.Add(P("spout", 60, 32, 26, 72, 35, 38, PartMaterial.Copper));
             // This glows with the work fire's group, with Copper passed as its cold material.
             p.Add(P("spout copper", 60, 35, 29, 72, 36, 35, PartMaterial.Glow, Fire,
                     PartMaterial.Copper));
@@ -93,7 +93,7 @@ namespace VoxelGame.Looks
             p.Add(P("leg front east", 118, 0, 12, 122, 24, 16, PartMaterial.Oak));
             p.Add(P("leg back east", 118, 0, 48, 122, 24, 52, PartMaterial.Oak));
             p.Add(P("bench top", 66, 24, 10, 124, 28, 54, PartMaterial.Oak));
-            p.Add(P("pole", 66, 28, 47, 112, 31, 50, PartMaterial.SmeltWood));
+            p.Add(P("pole", 66, 28, 47, 112, 31, 50, PartMaterial.Log));
 
             // A chute for the ingots.
             p.Add(P("chute floor", 112, 28, 22, 124, 31, 42, PartMaterial.Iron));
@@ -133,21 +133,21 @@ namespace VoxelGame.Looks
         }
 
         /// <summary>
-        /// The fire glows under Workout or Cooling, while the board and leather move only under
-        /// Running. Both share BoardLift, rate 1 and the Lift curve, so their strokes stay matched.
+        /// The fire glows under Works or Lit, while the board and leather move only under
+        /// Driven. Both share BoardLift, rate 1 and the Lift curve, so their strokes stay matched.
         /// The board's pivot y 13 is its underside, and the leather's y 6 is the base of its 6..13
         /// span.
         /// </summary>
         public static readonly PartModel Model = new PartModel("RefiningFurnace", Parts(), new[]
         {
             new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0, 0,
-                            PinBit.Workout | PinBit.Cooling,
+                            PinBit.Works | PinBit.Lit,
                             false, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(Board, PartMotion.Slide, new Vector3(8, 13, 32), Vector3.up,
-                            BoardLift, 1, PinBit.Running,
+                            BoardLift, 1, PinBit.Driven,
                             true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(Leather, PartMotion.Stretch, new Vector3(8, 6, 32), Vector3.up,
-                            BoardLift, 1, PinBit.Running,
+                            BoardLift, 1, PinBit.Driven,
                             true, 0, GroupShown.Always, StrokeCurve.Lift),
         });
     }

@@ -156,17 +156,17 @@ namespace VoxelGame.Looks
         public static readonly PartModel Model = new PartModel("RollingMill", Parts(), new[]
         {
             new MovingGroup(Bar, PartMotion.Glow, Vector3.zero, Vector3.up, 0, 0,
-                            PinBit.Workout, false, 0, GroupShown.WhileOn, StrokeCurve.Lift),
+                            PinBit.Works, false, 0, GroupShown.WhileOn, StrokeCurve.Lift),
             new MovingGroup(LowerRoll, PartMotion.Turn, new Vector3(96, 28, 32), Vector3.back, 0, 1,
-                            PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(UpperRoll, PartMotion.Turn, new Vector3(96, 46, 32), Vector3.forward, 0, 1,
-                            PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(LowerPinion, PartMotion.Turn, new Vector3(96, 75, 84), Vector3.back, 0, 1,
-                            PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(UpperPinion, PartMotion.Turn, new Vector3(96, 78, 100), Vector3.forward, 0, 1,
-                            PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(DriveShaft, PartMotion.Turn, new Vector3(96, 32, 118), Vector3.forward, 0, 1,
-                            PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
         });
     }
 }

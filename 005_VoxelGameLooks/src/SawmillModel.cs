@@ -141,13 +141,13 @@ namespace VoxelGame.Looks
         public static readonly PartModel Model = new PartModel("Sawmill", Parts(), new[]
         {
             new MovingGroup(Blade, PartMotion.Turn, new Vector3(BladeX, BladeY, 32), Vector3.forward,
-                            0, BladeGearing, PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            0, BladeGearing, PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
             new MovingGroup(DrivePulley, PartMotion.Turn, new Vector3(14, 31, 42), Vector3.forward,
-                            0, BladeGearing, PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            0, BladeGearing, PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
 
             // The shaft turns about its own long axis, x.
             new MovingGroup(DriveShaft, PartMotion.Turn, new Vector3(0, 32, 32), Vector3.right,
-                            0, 1, PinBit.Running, true, 0, GroupShown.Always, StrokeCurve.Lift),
+                            0, 1, PinBit.Driven, true, 0, GroupShown.Always, StrokeCurve.Lift),
         });
     }
 }

@@ -127,31 +127,31 @@ namespace VoxelGame.Looks
             Parts(),
             new[]
             {
-                new MovingGroup(group: Fire, motion: PartMotion.Glow,
-                    pivot: Vector3.zero, axis: Vector3.up, travel: 0f, turns: 0f),
+                new MovingGroup(id: Fire, motion: PartMotion.Glow,
+                    pivot: Vector3.zero, axis: Vector3.up, amount: 0f, strokesPerSecond: 0f),
                 // Each top board slides with its rod and its leather stretches
                 // with it; the back side runs half a stroke behind the front.
-                new MovingGroup(group: FrontBoard, motion: PartMotion.Slide,
+                new MovingGroup(id: FrontBoard, motion: PartMotion.Slide,
                     pivot: new Vector3(97f, 22f, 21f), axis: Vector3.up,
-                    travel: BoardLift, turns: StrokesPerTurn,
-                    activity: MachineActivity.Working),
-                new MovingGroup(group: FrontLeather, motion: PartMotion.Stretch,
+                    amount: BoardLift, strokesPerSecond: StrokesPerTurn,
+                    bit: MachineActivity.Works),
+                new MovingGroup(id: FrontLeather, motion: PartMotion.Stretch,
                     pivot: new Vector3(97f, 12f, 21f), axis: Vector3.up,
-                    travel: BoardLift, turns: StrokesPerTurn,
-                    activity: MachineActivity.Working),
-                new MovingGroup(group: BackBoard, motion: PartMotion.Slide,
+                    amount: BoardLift, strokesPerSecond: StrokesPerTurn,
+                    bit: MachineActivity.Works),
+                new MovingGroup(id: BackBoard, motion: PartMotion.Slide,
                     pivot: new Vector3(97f, 22f, 43f), axis: Vector3.up,
-                    travel: BoardLift, turns: StrokesPerTurn,
-                    activity: MachineActivity.Working, phase: 0.5f),
-                new MovingGroup(group: BackLeather, motion: PartMotion.Stretch,
+                    amount: BoardLift, strokesPerSecond: StrokesPerTurn,
+                    bit: MachineActivity.Works, offset: 0.5f),
+                new MovingGroup(id: BackLeather, motion: PartMotion.Stretch,
                     pivot: new Vector3(97f, 12f, 43f), axis: Vector3.up,
-                    travel: BoardLift, turns: StrokesPerTurn,
-                    activity: MachineActivity.Working, phase: 0.5f),
+                    amount: BoardLift, strokesPerSecond: StrokesPerTurn,
+                    bit: MachineActivity.Works, offset: 0.5f),
                 // The rocker rocks about its pin with the strokes.
-                new MovingGroup(group: Rocker, motion: PartMotion.Rock,
+                new MovingGroup(id: Rocker, motion: PartMotion.Rock,
                     pivot: new Vector3(106f, 42.5f, 32f), axis: Vector3.right,
-                    travel: 12f, turns: StrokesPerTurn,
-                    activity: MachineActivity.Working),
+                    amount: 12f, strokesPerSecond: StrokesPerTurn,
+                    bit: MachineActivity.Works),
             });
     }
 }

@@ -155,16 +155,16 @@ namespace VoxelGame.Looks
             Parts(),
             new[]
             {
-                new MovingGroup(group: Fire, motion: PartMotion.Glow,
-                    pivot: Vector3.zero, axis: Vector3.up, travel: 0f, turns: 0f),
+                new MovingGroup(id: Fire, motion: PartMotion.Glow,
+                    pivot: Vector3.zero, axis: Vector3.up, amount: 0f, strokesPerSecond: 0f),
                 // The helve swings on its pin, four blows to a turn of the shaft.
-                new MovingGroup(group: Helve, motion: PartMotion.Swing,
-                    pivot: new Vector3(141f, 44f, 32f), axis: Vector3.back, travel: HammerLift,
-                    turns: BlowsPerTurn, activity: MachineActivity.Working),
+                new MovingGroup(id: Helve, motion: PartMotion.Swing,
+                    pivot: new Vector3(141f, 44f, 32f), axis: Vector3.back, amount: HammerLift,
+                    strokesPerSecond: BlowsPerTurn, bit: MachineActivity.Works),
                 // The cam ring turns about X with the shaft, once to its turn.
-                new MovingGroup(group: Cams, motion: PartMotion.Turn,
+                new MovingGroup(id: Cams, motion: PartMotion.Turn,
                     pivot: new Vector3(169f, 32f, 32f), axis: Vector3.right,
-                    travel: 0f, turns: 1f, activity: MachineActivity.Working),
+                    amount: 0f, strokesPerSecond: 1f, bit: MachineActivity.Works),
             });
     }
 }

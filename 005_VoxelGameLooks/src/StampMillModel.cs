@@ -32,16 +32,16 @@ namespace VoxelGame.Looks
             var groups = new System.Collections.Generic.List<MovingGroup>();
             // The cam pivot (0, 96, 32) lies on the shaft's axis, since Y 92..100 and Z 28..36
             // centre at 96 and 32.
-            groups.Add(new MovingGroup(group: Cams, motion: PartMotion.Turn,
+            groups.Add(new MovingGroup(id: Cams, motion: PartMotion.Turn,
                 pivot: new Vector3(0f, 96f, 32f), axis: Vector3.right,
-                travel: 0f, turns: 1f, activity: MachineActivity.Working));
+                amount: 0f, strokesPerSecond: 1f, bit: MachineActivity.Works));
             // Staggered by a third of a stroke each, so the stems never come
             // down all at once.
             for (int i = 0; i < StemX.Length; i++)
-                groups.Add(new MovingGroup(group: FirstStem + i, motion: PartMotion.Slide,
+                groups.Add(new MovingGroup(id: FirstStem + i, motion: PartMotion.Slide,
                     pivot: new Vector3(StemX[i] + 3f, 22f, 22f), axis: Vector3.up,
-                    travel: StemLift, turns: 2f, activity: MachineActivity.Working,
-                    phase: i / 3f));
+                    amount: StemLift, strokesPerSecond: 2f, bit: MachineActivity.Works,
+                    offset: i / 3f));
             return groups.ToArray();
         }
 

@@ -168,14 +168,14 @@ namespace VoxelGame.Looks
         /// </summary>
         public static readonly PartModel Model = new PartModel("SteamEngine", Parts(), new[]
         {
-            new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0, 0, MachineActivity.Running),
-            new MovingGroup(Crank, PartMotion.Turn, new Vector3(50, 32, 32), Vector3.right, 0, 1, MachineActivity.Running, inside: true),
-            new MovingGroup(Crosshead, PartMotion.Slide, new Vector3(96, 60, 32), Vector3.down, 16, 1, MachineActivity.Running, true, 0, GroupShown.Always, StrokeCurve.Crank, GroupLevel.None, -1),
-            new MovingGroup(Rod, PartMotion.Rock, new Vector3(96, 60, 32), Vector3.left, 23.6f, 1, MachineActivity.Running, true, 0, GroupShown.Always, StrokeCurve.Crank, GroupLevel.None, Crosshead),
-            new MovingGroup(Governor, PartMotion.Turn, new Vector3(45, 0, 32), Vector3.up, 0, 2, MachineActivity.Running, inside: true),
-            new MovingGroup(BallFront, PartMotion.Swing, new Vector3(45, 91, 30), Vector3.right, 25, 0, MachineActivity.Idle, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
-            new MovingGroup(BallBack, PartMotion.Swing, new Vector3(45, 91, 34), Vector3.left, 25, 0, MachineActivity.Idle, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
-            new MovingGroup(Sleeve, PartMotion.Slide, new Vector3(45, 73, 32), Vector3.up, 6, 0, MachineActivity.Idle, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
+            new MovingGroup(Fire, PartMotion.Glow, Vector3.zero, Vector3.up, 0, 0, MachineActivity.Lit),
+            new MovingGroup(Crank, PartMotion.Turn, new Vector3(50, 32, 32), Vector3.right, 0, 1, MachineActivity.Driven, perShaftTurn: true),
+            new MovingGroup(Crosshead, PartMotion.Slide, new Vector3(96, 60, 32), Vector3.down, 16, 1, MachineActivity.Driven, true, 0, GroupShown.Always, StrokeCurve.Crank, GroupLevel.None, -1),
+            new MovingGroup(Rod, PartMotion.Rock, new Vector3(96, 60, 32), Vector3.left, 23.6f, 1, MachineActivity.Driven, true, 0, GroupShown.Always, StrokeCurve.Crank, GroupLevel.None, Crosshead),
+            new MovingGroup(Governor, PartMotion.Turn, new Vector3(45, 0, 32), Vector3.up, 0, 2, MachineActivity.Driven, perShaftTurn: true),
+            new MovingGroup(BallFront, PartMotion.Swing, new Vector3(45, 91, 30), Vector3.right, 25, 0, MachineActivity.None, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
+            new MovingGroup(BallBack, PartMotion.Swing, new Vector3(45, 91, 34), Vector3.left, 25, 0, MachineActivity.None, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
+            new MovingGroup(Sleeve, PartMotion.Slide, new Vector3(45, 73, 32), Vector3.up, 6, 0, MachineActivity.None, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Speed, Governor),
         });
     }
 }

@@ -133,8 +133,8 @@ namespace VoxelGame.Looks
 
         public static readonly PartModel Model = new PartModel("Washer", Parts(), new[]
         {
-            new MovingGroup(PumpRod, PartMotion.Slide, new Vector3(15, 54, 31), Vector3.up, 6, 1, MachineActivity.Running, inside: true),
-            new MovingGroup(Stream, PartMotion.Flow, new Vector3(96, 40, 32), Vector3.right, StreamSpeed, 0, MachineActivity.Slow),
+            new MovingGroup(PumpRod, PartMotion.Slide, new Vector3(15, 54, 31), Vector3.up, 6, 1, MachineActivity.Driven, perShaftTurn: true),
+            new MovingGroup(Stream, PartMotion.Flow, new Vector3(96, 40, 32), Vector3.right, StreamSpeed, 0, MachineActivity.Driven),
         });
     }
 }

@@ -123,7 +123,7 @@ namespace VoxelGame.Looks
         // The whole wheel turns about its axle.
         public static readonly PartModel Model = new PartModel("WaterWheel", Parts(), new[]
         {
-            new MovingGroup(Wheel, PartMotion.Turn, new Vector3(96, 96, 32), Vector3.forward, 0, 0.25f, MachineActivity.Idle, inside: true),
+            new MovingGroup(Wheel, PartMotion.Turn, new Vector3(96, 96, 32), Vector3.forward, 0, 0.25f, MachineActivity.None, perShaftTurn: true),
         });
     }
 }

@@ -84,32 +84,7 @@ namespace VoxelGame.Looks
 
         public static readonly PartModel Model = new PartModel("Well", Parts(), new[]
         {
-            new MovingGroup(Water, PartMotion.Slide, new Vector3(32, 24, 32), Vector3.down, Fall, 0, MachineActivity.Idle, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Lacking, -1),
+            new MovingGroup(Water, PartMotion.Slide, new Vector3(32, 24, 32), Vector3.down, Fall, 0, MachineActivity.None, false, 0, GroupShown.Always, StrokeCurve.Lift, GroupLevel.Lacking, -1),
         });
-    }
-
-    /// <summary>
-    /// The look of a block's moving part: the block, its model, how it is driven and how it
-    /// turns.
-    /// </summary>
-    public sealed class MovingPartLook
-    {
-        /// <summary>
-        /// Every value is set here once, and the properties have no setters. turnsPerSecond is 0.6
-        /// unless given.
-        /// </summary>
-        public MovingPartLook(BlockId block, MovingModel model, PartDrive drive,
-            bool turnsOnItsAxis = false, bool isOpenModel = false, float turnsPerSecond = 0.6f)
-        {
-            Block = block; Model = model; Drive = drive;
-            TurnsOnItsAxis = turnsOnItsAxis; IsOpenModel = isOpenModel; TurnsPerSecond = turnsPerSecond;
-        }
-
-        public BlockId Block { get; }
-        public MovingModel Model { get; }
-        public PartDrive Drive { get; }
-        public bool TurnsOnItsAxis { get; }
-        public bool IsOpenModel { get; }
-        public float TurnsPerSecond { get; }
     }
 }
