@@ -34,6 +34,9 @@ public sealed class TickClock
     /// </summary>
     public int MaxTicksPerAdvance { get; }
 
+    /// <summary>Ticks dropped by the cap so far.</summary>
+    public long DroppedTicks { get; private set; }
+
     /// <summary>
     /// How far between the last simulation state and the next the moment being drawn falls, from
     /// 0 (just simulated) up to but not including 1 (the next tick's worth banked).
@@ -67,6 +70,7 @@ public sealed class TickClock
 
         // Ticks beyond the cap were already drained above, so they are dropped, not deferred. With
         // a cap of 5, a 0.2 s gap counts 10 ticks and runs 5.
+        DroppedTicks += Math.Max(0, ticks - MaxTicksPerAdvance);
         return Math.Min(ticks, MaxTicksPerAdvance);
     }
 }

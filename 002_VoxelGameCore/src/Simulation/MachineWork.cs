@@ -44,6 +44,7 @@ namespace VoxelGame.Core.Simulation
 
             // Starts the power tick before any machine asks its network anything.
             mechanicalPower.BeginTick();
+            Activities.BeginDriven();
 
             // Every mechanical machine first says whether it wants power, so each network knows its
             // whole demand before any speed is asked for.
@@ -98,6 +99,10 @@ namespace VoxelGame.Core.Simulation
                 // Non-mechanical machines get full speed, and Step ignores the value unless the
                 // type is driven or sped up by power.
                 int speed = type.Power == PowerKind.Mechanical ? mechanicalPower.SpeedOf(position) : MachineProcess.FullSpeed;
+                if (type.Power == PowerKind.Mechanical && speed > 0)
+                {
+                    Activities.SetDriven(position);
+                }
                 process.Step(recipes, itemCatalog, contents, speed, tick);
             }
 

@@ -114,8 +114,8 @@ namespace VoxelGame.App
             benchmark._frameRate = frameRate;
 
             // The seed is fixed, so every run builds on the same terrain.
-            return GameLaunchRequest.SinglePlayer(WorldName, seed: 12345, GameMode.Creative,
-                terrainGenerator: benchmark._scenario == Terraces ? TerraceArena.World(12345) : null,
+            return GameLaunchRequest.SinglePlayer(WorldName, newWorldSeed: 12345, GameMode.Sandbox,
+                newWorldTerrain: benchmark._scenario == Terraces ? TerraceArena.World(12345) : null,
                 waterThreads: waterThreads);
         }
 
@@ -135,7 +135,7 @@ namespace VoxelGame.App
                 DontDestroyOnLoad(benchmark.gameObject);
             }
 
-            return GameLaunchRequest.SinglePlayer(ArenaWorldName, seed: 12345, GameMode.Creative);
+            return GameLaunchRequest.SinglePlayer(ArenaWorldName, newWorldSeed: 12345, GameMode.Sandbox);
         }
 
         /// <summary>
@@ -169,7 +169,7 @@ namespace VoxelGame.App
                     .TrimStart(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)));
 
             // When no player is found, the copy is played from its spawn.
-            if (!WorldStore.StandAsNewestPlayer(saveFolder: copy, "Player"))
+            if (!WorldStore.StandAsNewestPlayer(directory: copy, "Player"))
                 Debug.LogWarning("[Flood benchmark] The save holds no player: the copy is played from its spawn.");
             Debug.Log($"[Flood benchmark] Copied the save into {copy} in {reading.ElapsedMilliseconds} ms " +
                 $"(the menu's frame: the benchmark's, not the game's).");
@@ -364,7 +364,7 @@ namespace VoxelGame.App
             _stepsAtBuild = simulation.WaterSteps;
             if (_scenario == Terraces)
             {
-                _floor = TerraceArena.Build(world, corner, hole: false);
+                _floor = TerraceArena.Build(world, corner, soaks: false);
                 _origin = new BlockPos(corner.X, _floor, corner.Z);
                 return;
             }
@@ -393,7 +393,7 @@ namespace VoxelGame.App
                 Fill(world, 0, Arena - 1, y + 1, y + 5, 0, Arena - 1, BlockId.Stone);        // the rim
                 Fill(world, 1, Arena - 2, y + 1, y + 5, 1, Arena - 2, BlockId.Air);          // the pool inside it
                 // The water fills y + 1 to y + 4 and leaves the rim's top layer empty.
-                Fill(world, 1, Arena - 2, y + 1, y + 4, 1, Arena - 2, BlockId.Sea, BlockShapes.FullSea);
+                Fill(world, 1, Arena - 2, y + 1, y + 4, 1, Arena - 2, BlockId.Water, BlockShapes.FullSea);
             }
             else
             {
@@ -405,7 +405,7 @@ namespace VoxelGame.App
                 Fill(world, 0, 13, y + 1, y + 9, 3, Arena - 4, BlockId.Stone);
                 Fill(world, 1, 12, y + 9, y + 9, 4, Arena - 5, BlockId.Air);
                 // The lake is x 1 to 12, z 4 to 43, and y + 1 to y + 8, a 12 by 40 by 8 block.
-                Fill(world, 1, 12, y + 1, y + 8, 4, Arena - 5, BlockId.Sea, BlockShapes.FullWater);
+                Fill(world, 1, 12, y + 1, y + 8, 4, Arena - 5, BlockId.Water, BlockShapes.FullWater);
             }
         }
 
@@ -568,7 +568,7 @@ namespace VoxelGame.App
                     {
                         var position = new BlockPos(_origin.X + x, y, _origin.Z + z);
                         blocks++;
-                        if (world.GetBlock(position) == BlockId.Sea)
+                        if (world.GetBlock(position) == BlockId.Water)
                             units += BlockShapes.WaterUnits(world.GetState(position));
                     }
             // A block is taken as 8 units. The cave's chamber is 40 by 40 by 3, so 4800 blocks and

@@ -330,8 +330,8 @@ namespace VoxelGame.Audio
 
         /// <summary>Whether the player is hitting with their hand rather than a tool.</summary>
         public bool StrikesByHand(int player) =>
-            !_held.TryGetValue(player, out var held) || held == ItemId.Empty || Connection == null ||
-            Connection.ContentOrDefault().Items.ToolOf(held) is not { } tool || tool.Kind == ToolKind.Hand;
+            !_held.TryGetValue(player, out var held) || held == ItemId.None || Connection == null ||
+            Connection.ContentOrDefault().Items.ToolOf(held) is not { } tool || tool.Kind == ToolKind.None;
 
         private SoundMaterial MaterialOf(BlockId block) => SoundMaterials.Of(_world != null ? _world.Blocks : BlockCatalog.Default, block);
 

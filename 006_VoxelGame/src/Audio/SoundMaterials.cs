@@ -17,9 +17,6 @@ namespace VoxelGame.Audio
             switch (block)
             {
                 case BlockId.Leaves:
-                case BlockId.Bush:
-                case BlockId.BushAutumn:
-                case BlockId.BushDebug:
                     return SoundMaterial.Leaves;
 
                 case BlockId.Glass:
@@ -28,7 +25,6 @@ namespace VoxelGame.Audio
                 case BlockId.Sand:
                 case BlockId.Gravel:
                 case BlockId.Snow:
-                case BlockId.CoarseDirt:
                     return SoundMaterial.Sand;
 
                 default:

@@ -230,7 +230,7 @@ namespace VoxelGame.Player
         /// <summary>True while the place would deliver the held blocks into a building site's recipe.</summary>
         public bool TargetDeliversToSite =>
             HasTarget && World != null && _inventory != null
-            && World.GetBlock(Target.Block.ToVector3Int()) == BlockId.BuildingSite
+            && World.GetBlock(Target.Block.ToVector3Int()) == BlockId.ConstructionSite
             && InteractionRules.IsSiteMaterial(GameConnections.ContentOrDefault(Connection).Recipes, _inventory.Inventory.SelectedStack.Item);
 
         /// <summary>True while the target block has a container face (storage, a tank, ...).</summary>
@@ -346,8 +346,8 @@ namespace VoxelGame.Player
             bool placeHeld = _input != null && _input.IsPlaceHeld;
 
             // Each new press starts a sweep on its button; the sweep lasts while that button stays down.
-            UpdateServe(ref _breakServe, serving && breakPressed, canInteract && breakHeld, ServeAction.Break);
-            UpdateServe(ref _placeServe, serving && placePressed, canInteract && placeHeld, ServeAction.Place);
+            UpdateServe(ref _breakServe, serving && breakPressed, canInteract && breakHeld, ServeAction.TakeProducts);
+            UpdateServe(ref _placeServe, serving && placePressed, canInteract && placeHeld, ServeAction.PutHeld);
             // Holding the serve button, or either button still sweeping, keeps the plain repeats
             // stopped even after serve is released.
             bool serveOwned = serving || _breakServe.Active || _placeServe.Active;

@@ -253,7 +253,7 @@ namespace VoxelGame.Player
             _model.gameObject.layer = gameObject.layer;
 
             Transform[] bones = VoxelGame.Looks.CharacterModels.MakeBones(
-                _model, VoxelGame.Looks.TechnicianLooks.BoneId.RightArm,
+                _model, VoxelGame.Looks.TechnicianLooks.BoneId.ClavicleR,
                 7 );
             _bones = bones;
             // Grip(false) puts the fingers in a fist as soon as the bones exist.

@@ -151,7 +151,7 @@ namespace VoxelGame.Player
         /// </summary>
         public static bool IsHeldByHandle( ItemId item ) =>
             VoxelGame.Looks.ItemLooks.TryGet( item, out VoxelGame.Looks.ItemLook look ) &&
-            look.Hold == VoxelGame.Looks.ItemHold.Handle;
+            look.Hold == VoxelGame.Looks.ItemHold.Tool;
 
         /// <summary>Places a held item's child at the hand's grip: scaled
         /// by the item's size and turned by how it is held.</summary>
@@ -183,7 +183,7 @@ namespace VoxelGame.Player
 
             // The child's position cancels the turned, scaled grip. For example, a grip at (0,
             // 0.5, 0) with scale 0.6 and no turn puts the child at (0, -0.3, 0).
-            bool byHandle = look.Hold == VoxelGame.Looks.ItemHold.Handle;
+            bool byHandle = look.Hold == VoxelGame.Looks.ItemHold.Tool;
 
             // A tool in the fingers is scaled 0.6 × 0.7 = 0.42. Another item with a look and
             // DisplayScale 2 gets max(0.35, 0.56) = 0.56; with DisplayScale 1, the floor of 0.35

@@ -319,7 +319,7 @@ namespace VoxelGame.Player
                 if ( !Core.World.VoxelRaycast.Raycast(
                     VoxelGame.World.CoreConversions.ToNumerics( eye + offsets[i] ),
                     VoxelGame.World.CoreConversions.ToNumerics( back ),
-                    _distance, grid, ref hit ) )
+                    _distance, grid, out hit ) )
                     continue;
 
                 clear = Mathf.Min( clear, hit.Distance );

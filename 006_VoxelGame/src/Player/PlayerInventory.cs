@@ -139,7 +139,7 @@ namespace VoxelGame.Player
                     // connected.
                     Select(pick.Slot);
                     return true;
-                case PickAction.Swap:
+                case PickAction.Move:
                     // Moves the whole stack from the source slot into the chosen slot.
                     return RequestMove(pick.FromSlot, pick.Slot, Inventory.GetSlot(pick.FromSlot).Count);
                 case PickAction.Take:
@@ -276,7 +276,7 @@ namespace VoxelGame.Player
             {
                 // Only machines that pull power from output are polled; the answer arrives as a
                 // BlockStatusEvent.
-                if (OpenContainerBlock.HasValue && OpenMachineType?.Power == PowerKind.PullsFromOutput &&
+                if (OpenContainerBlock.HasValue && OpenMachineType?.Power == PowerKind.Mechanical &&
                     Time.unscaledTime - _powerAskedAt >= PowerAskSeconds)
                 {
                     _powerAskedAt = Time.unscaledTime;
@@ -431,8 +431,8 @@ namespace VoxelGame.Player
             OpenContainerBlock = null;
             OpenContainerKind = BlockId.Air;
             OpenMachineState = default;
-            OpenMachineRecipe = RecipeId.Nothing;
-            OpenMachineChosen = RecipeId.Nothing;
+            OpenMachineRecipe = RecipeId.None;
+            OpenMachineChosen = RecipeId.None;
             OpenContainerWater = 0;
             OpenMachinePower = default;
             HasOpenMachinePower = false;

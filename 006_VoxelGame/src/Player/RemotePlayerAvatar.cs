@@ -182,9 +182,9 @@ namespace VoxelGame.Player
             if (_interpolator == null) return;
 
             _interpolator.Advance(Time.deltaTime);
-            System.Numerics.Vector3 position = default;
+            System.Numerics.Vector3 position;
             // Without a sample, the previous transform and shown state are kept.
-            if (!_interpolator.TrySample(ref position, ref _shown)) return;
+            if (!_interpolator.TrySample(out position, out _shown)) return;
 
             transform.position = position.ToUnity();
 

@@ -119,7 +119,8 @@ namespace VoxelGame.Player
             RemotePlayerAvatar spawned = Instantiate(_avatarPrefab, transform);
 
             // The model goes on before Initialize, which builds the name tag at the top of the body.
-            CharacterModels.Apply(spawned.transform.Find("Model"));
+            CharacterModels.Apply(spawned.transform.Find("Model"),
+                spawned.TryGetComponent(out CharacterHands hands) ? hands.Material : null);
             spawned.Initialize(
                 playerId, playerName, state, GameConnections.MovementOrDefault(Connection));
             GiveLooks(spawned);

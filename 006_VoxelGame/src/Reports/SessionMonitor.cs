@@ -8,7 +8,7 @@ using VoxelGame.App;
 using VoxelGame.Audio;
 using VoxelGame.Core.Protocol;
 using VoxelGame.Core.Simulation;
-using VoxelGame.Core.Store;
+using VoxelGame.Core.Persistence;
 using VoxelGame.Core.World;
 using VoxelGame.Networking;
 using VoxelGame.UI;

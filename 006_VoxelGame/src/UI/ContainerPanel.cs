@@ -230,7 +230,7 @@ internal sealed class ContainerPanel : IGamepadTargets
     }
 
     /// <summary>Lists each recipe row and the Store Alike button for the controller.</summary>
-    public void ListTargets(List<(int Id, RectTransform Rect)> into)
+    public void ListTargets(List<(int id, RectTransform target)> into)
     {
         if (!IsShown)
             return;
@@ -487,7 +487,7 @@ internal sealed class ContainerPanel : IGamepadTargets
         }
 
         // The control under a chest: a way to file everything of a plain stack away.
-        _storeAlike = UiButtons.Create(_rect, "Store Alike", "container.store_alike", UiIcon.None, labelSize: 16, label: out _);
+        _storeAlike = UiButtons.Create(_rect, "Store Alike", "container.store_alike", UiIcon.None, primary: false, fontSize: 16, label: out _);
         Place(_storeAlike.transform as RectTransform, Padding,
             -TitleHeight - contentHeight - MachineRowGap,
             contentWidth, ButtonHeight);
@@ -567,7 +567,7 @@ internal sealed class ContainerPanel : IGamepadTargets
         if (build == 0 || recipes == null || !TryFind(recipes, build, out var recipe))
         {
             _siteBuild = null;
-            LocalizedLabel.Attach(line, "site.builds", upper: true);
+            LocalizedLabel.Attach(line, "site.builds", upperCase: true);
             for (int i = 0; recipes != null && i < recipes.Count; i++)
             {
                 var made = recipes[i];
@@ -643,7 +643,7 @@ internal sealed class ContainerPanel : IGamepadTargets
         int slotRows = (slots + Columns - 1) / Columns;
         y -= slotRows * (cell.y + spacing.y) + MachineRowGap;
         var cancel = UiButtons.Create(_siteBody, "Cancel Build", "site.cancel",
-            UiIcon.None, labelSize: 18, label: out _);
+            UiIcon.None, primary: false, fontSize: 18, label: out _);
         Place(cancel.transform as RectTransform, 0f, y, width, ButtonHeight);
         cancel.onClick.AddListener(window.CancelSiteBuild);
     }
@@ -735,7 +735,7 @@ internal sealed class ContainerPanel : IGamepadTargets
                 gaugeX + gaugeWidth - fireX, UiPalette.Warning);
             yBelow = rowY - cell.y - 4f;
         }
-        if (machine.Power == PowerKind.Steam)
+        if (machine.Power == PowerKind.Mechanical)
         {
             // With a tank, its line takes yBelow and the power line sits one status line lower.
             float addY = machine.HasTank ? yBelow - StatusHeight : yBelow;
@@ -789,7 +789,7 @@ internal sealed class ContainerPanel : IGamepadTargets
         heading.alignment = TextAnchor.MiddleLeft;
         heading.raycastTarget = false;
         Place(heading.rectTransform, Padding, top, width, RecipesHeaderHeight);
-        LocalizedLabel.Attach(heading, "machine.recipes", upper: true);
+        LocalizedLabel.Attach(heading, "machine.recipes", upperCase: true);
 
         float y = top - RecipesHeaderHeight;
         var culture = CultureInfo.InvariantCulture;

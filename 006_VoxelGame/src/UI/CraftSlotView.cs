@@ -62,7 +62,7 @@ namespace VoxelGame.UI
         /// <remarks>
         /// The count reads over the bottom-right corner, like the HUD's hotbar count.
         /// </remarks>
-        public static CraftSlotView Create(Transform parent, string name, float size, bool clickable)
+        public static CraftSlotView Create(Transform parent, string name, float size, bool clickable = false)
         {
             var go = new GameObject(name, typeof(RectTransform), typeof(Image), typeof(CanvasGroup));
             var rect = (RectTransform)go.transform;

@@ -156,7 +156,7 @@ namespace VoxelGame.UI
         private int Craftable(Recipe recipe, int limit) =>
             _inventory == null || _crafting == null
                 ? 0
-                : CraftPlanner.MostCrafts(_crafting.Recipes, MakerId.Player, _inventory, recipe, limit);
+                : CraftPlanner.MostCrafts(_crafting.Recipes, MakerId.Hand, _inventory, recipe, limit);
 
         private IReadOnlyList<Recipe> HandRecipes =>
             _crafting != null ? _crafting.HandRecipes : Array.Empty<Recipe>();
@@ -175,7 +175,7 @@ namespace VoxelGame.UI
             // When Build has already run, the queue holds the earlier references, so it is
             // configured again with the new ones and the same sizes Build passes.
             if (_queue != null) _queue.Configure(crafting, blockAppearance, blockIcons,
-                DetailSlotSize, 6, 10, showArrow: true);
+                DetailSlotSize, 6, 10, cancelOnClick: true);
         }
 
         /// <summary>Its one button: opens the recipe tree window -- the inventory
@@ -297,7 +297,7 @@ namespace VoxelGame.UI
 
         // ---- gamepad navigation (IGamepadTargets) ---------------------------
 
-        public void ListTargets(List<(int target, RectTransform rect)> into)
+        public void ListTargets(List<(int id, RectTransform target)> into)
         {
             for (int i = 0; i < _tabOrder.Count; i++)
                 into.Add((FirstTabTarget + i, (RectTransform)_tabs[_tabOrder[i]].background.transform));
@@ -550,7 +550,7 @@ namespace VoxelGame.UI
             float queueTop = detailTop - DetailsHeight - 8f;
             var hint = CreateText(panel, "Hint", string.Empty, UiPalette.MutedText, 14, FontStyle.Normal,
                 TextAnchor.MiddleLeft);
-            LocalizedLabel.Attach(hint, "craft.hint", rebuild: false);
+            LocalizedLabel.Attach(hint, "craft.hint");
             Place(hint.rectTransform, Padding, queueTop, inner, 20);
 
             var queueTitle = CreateText(panel, "Queue Label", string.Empty, UiPalette.MutedText, 16,
@@ -561,7 +561,7 @@ namespace VoxelGame.UI
             queueRect.SetParent(panel, false);
             Place(queueRect, Padding, queueTop - 54, inner, 120);
             _queue = queueRect.gameObject.AddComponent<CraftQueueView>();
-            _queue.Configure(_crafting, _blockAppearance, _blockIcons, DetailSlotSize, 6, 10, showArrow: true);
+            _queue.Configure(_crafting, _blockAppearance, _blockIcons, DetailSlotSize, 6, 10, cancelOnClick: true);
 
             _built = true;
         }
@@ -656,7 +656,7 @@ namespace VoxelGame.UI
         private void AddRecipeSlot()
         {
             int index = _recipeSlots.Count;
-            var slot = CraftSlotView.Create(_grid, $"Recipe {index + 1}", SlotSize, clickReceiver: true);
+            var slot = CraftSlotView.Create(_grid, $"Recipe {index + 1}", SlotSize, clickable: true);
             PlaceSlot(slot, (index % Columns) * (SlotSize + SlotSpacing), -(index / Columns) * (SlotSize + SlotSpacing));
             // index is captured once, and slot i always stands for _shown[i], so reused slots stay
             // correct across categories.

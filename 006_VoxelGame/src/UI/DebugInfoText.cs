@@ -4,6 +4,7 @@ using System.Numerics;
 using System.Text;
 using VoxelGame.Core.Simulation;
 using VoxelGame.Core.World;
+using VoxelGame.World;
 
 namespace VoxelGame.UI
 {

@@ -394,7 +394,7 @@ namespace VoxelGame.UI
                 }
             }
 
-            ItemId[] members = ItemGroups.MembersOf(ingredient);
+            IReadOnlyList<ItemId> members = ItemGroups.MembersOf(ingredient);
             // bestHeld starts at -1, so the first member wins when none is held. The strict
             // comparison keeps the earlier member on a tie.
             ItemId best = members[0];

@@ -194,7 +194,7 @@ namespace VoxelGame.UI
             foreach (InventoryActions.LoadMove move in _loadMoves)
             {
                 if (_playerInventory.RequestMove(
-                    ContainerSide.Inventory, move.FromSlot, ContainerSide.Container, move.ToSlot, move.Count))
+                    ContainerSide.Player, move.FromSlot, ContainerSide.Open, move.ToSlot, move.Count))
                 {
                     ++made;
                 }
@@ -285,7 +285,7 @@ namespace VoxelGame.UI
         // The container a slot id addresses.
         private ContainerSide SideOf(int slot)
         {
-            return IsContainerSlot(slot) ? ContainerSide.Container : ContainerSide.Inventory;
+            return IsContainerSlot(slot) ? ContainerSide.Open : ContainerSide.Player;
         }
 
         // The id without its offset.
@@ -542,9 +542,9 @@ namespace VoxelGame.UI
             if (container != null && IsItemSlot(slot))
             {
                 ItemStack stack = InventoryAt(slot).GetSlot(IndexOf(slot));
-                ContainerSide side = IsContainerSlot(slot) ? ContainerSide.Inventory : ContainerSide.Container;
+                ContainerSide side = IsContainerSlot(slot) ? ContainerSide.Player : ContainerSide.Open;
                 // Into a machine the item goes to the slot the machine picks for it.
-                int target = side == ContainerSide.Container && _playerInventory.OpenContainerIsMachine
+                int target = side == ContainerSide.Open && _playerInventory.OpenContainerIsMachine
                     ? InventoryActions.MachineTarget(container, _playerInventory.OpenMachineType,
                         _playerInventory.Content, stack)
                     : InventoryActions.TransferTarget(

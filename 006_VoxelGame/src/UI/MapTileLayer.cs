@@ -113,7 +113,7 @@ namespace VoxelGame.UI
 			if (_tiles.TryGetValue(key, out var have))
 				return have;
 
-			var texture = new Texture2D(World.MapTile.Size, World.MapTile.Size, TextureFormat.RGBA32, true)
+			var texture = new Texture2D(World.ExploredMap.TileSize, World.ExploredMap.TileSize, TextureFormat.RGBA32, true)
 			{
 				name = $"Map Tile {tile.X} {tile.Z}", wrapMode = TextureWrapMode.Clamp, filterMode = _filter,
 				hideFlags = HideFlags.DontSave,
@@ -126,8 +126,8 @@ namespace VoxelGame.UI
 			// Pivot at the bottom-left, anchored to the content's centre, so tile (X, Z) starts
 			// X·Size, Z·Size from that centre.
 			image.rectTransform.pivot = Vector2.zero;
-			image.rectTransform.anchoredPosition = new Vector2(tile.X, tile.Z) * World.MapTile.Size;
-			image.rectTransform.sizeDelta = new Vector2(World.MapTile.Size, World.MapTile.Size);
+			image.rectTransform.anchoredPosition = new Vector2(tile.X, tile.Z) * World.ExploredMap.TileSize;
+			image.rectTransform.sizeDelta = new Vector2(World.ExploredMap.TileSize, World.ExploredMap.TileSize);
 			image.texture = texture;
 			image.color = Tint;
 			image.raycastTarget = false;
@@ -150,7 +150,7 @@ namespace VoxelGame.UI
 		}
 
 		private readonly RectTransform _content;
-		private readonly Color32[] _pixels = new Color32[World.MapTile.Size * World.MapTile.Size];
+		private readonly Color32[] _pixels = new Color32[World.ExploredMap.TileSize * World.ExploredMap.TileSize];
 		private readonly Dictionary<long, TileView> _tiles = new Dictionary<long, TileView>();
 		/// <summary>
 		/// Point until SetZoom is first called, as that is the enum's default.

@@ -23,8 +23,8 @@ namespace VoxelGame.UI
         public static PickerCategory Of(GameContent content, ItemId item)
         {
             // Checked first, so a tool stays in Tools even if it also places a block or is
-            // crafted. Make and Break count as tools here without a tool entry.
-            if (content.Items.ToolOf(item) != null || item == ItemId.Make || item == ItemId.Break)
+            // crafted.
+            if (content.Items.ToolOf(item) != null)
                 return PickerCategory.Tools;
 
             var block = content.Items.PlacedBlock(item);
@@ -39,7 +39,7 @@ namespace VoxelGame.UI
                 || block == VoxelGame.Core.World.BlockId.Chest)
                 return PickerCategory.Machines;
 
-            if (content.Blocks.ShapeOf(block) == VoxelGame.Core.World.BlockShape.Slab)
+            if (content.Blocks.ShapeOf(block) == VoxelGame.Core.World.BlockShape.Stairs)
                 return PickerCategory.Building;
 
             // Output 0 of a recipe is its main product and any later output a by-product. An item

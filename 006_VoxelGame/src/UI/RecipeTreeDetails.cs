@@ -343,7 +343,7 @@ namespace VoxelGame.UI
             // alternative.
             foreach (var node in layout.Nodes)
                 if (node.IsProcess && ReferenceEquals(node.Recipe, recipe)) process = node;
-            if (process != null && process.Alternative != ItemId.Empty)
+            if (process != null && process.Alternative != ItemId.None)
                 summary += " · " + nameOf(process.Alternative);
 
             BeginFlow(Left + CardX, Left + CardX + CardInner, 22f);
@@ -359,17 +359,11 @@ namespace VoxelGame.UI
             EndFlow();
 
             var machine = layout.MachineItemOf(recipe.Maker);
-            if (machine != ItemId.Empty)
+            if (machine != ItemId.None)
             {
                 BeginFlow(Left + CardX, Left + CardX + CardInner, LineHeight);
                 FlowText(Texts.Get("recipes.build_first"), WindowStyle.Muted, BodySize, FontStyle.Normal);
                 FlowLink(machine, nameOf);
-                // Furnace recipes also link the wooden plank after the machine to build.
-                if (recipe.Maker == MakerId.Furnace)
-                {
-                    FlowText(Texts.Get("recipes.and_beside"), WindowStyle.Muted, BodySize, FontStyle.Normal);
-                    FlowLink(ItemId.WoodenPlank, nameOf);
-                }
                 EndFlow();
             }
             _y += CardPad;

@@ -385,11 +385,6 @@ namespace VoxelGame.UI {
             if (machine != 0 && !machines.Contains(machine)) {
                 machines.Add(machine);
             }
-            // A waterworks step also lists ItemId.Hand, once, in addition to any machine item
-            // found for it.
-            if (recipe.Maker == MakerId.Waterworks && !machines.Contains(ItemId.Hand)) {
-                machines.Add(ItemId.Hand);
-            }
             // Works out how many runs of the recipe are needed. Wanting 3 from a recipe that makes
             // 2 means 1.5 runs, so an ingredient counted 4 per run contributes 6.
             double steps = quantity / recipe.Output.Count;
@@ -500,22 +495,18 @@ namespace VoxelGame.UI {
         /// their own.
         /// </summary>
         private static bool IsCommon(ItemId item) {
-            return item == ItemId.Stick || item == ItemId.ClayBall || item == ItemId.Stone
-                || item == ItemId.OreRubble || item == ItemId.IronOre || item == ItemId.IronBar
-                || item == ItemId.Bloom || item == ItemId.CopperOre || item == ItemId.Cobblestone;
+            return item == ItemId.Stone || item == ItemId.Hematite || item == ItemId.WroughtIron
+                || item == ItemId.Malachite;
         }
 
         /// <summary>
         /// The special cases come first so they win over the tool and recipe checks below.
         /// </summary>
         public ItemKind KindOf(ItemId item) {
-            if (item == ItemId.Hand) {
-                return ItemKind.Machine;
-            }
             if (item == ItemId.Slag) {
                 return ItemKind.ByProduct;
             }
-            if (item == ItemId.IronBar) {
+            if (item == ItemId.WroughtIron) {
                 return ItemKind.Material;
             }
             if (_content.Items.ToolOf(item) != null) {
@@ -541,37 +532,27 @@ namespace VoxelGame.UI {
         public static MakerClass MakerOf(MakerId maker) {
             switch (maker) {
                 case MakerId.Hand: return MakerClass.Hand;
-                case MakerId.Forge: case MakerId.Bellows: case MakerId.Mill: case MakerId.Loom:
-                case MakerId.Kiln: case MakerId.Foundation: return MakerClass.Structure;
-                case MakerId.Waterworks: return MakerClass.Water;
-                case MakerId.Airworks: return MakerClass.Air;
+                case MakerId.Kiln: return MakerClass.Structure;
                 default: return MakerClass.Heat;
             }
         }
 
         private int BandOf(ItemId item) {
             switch (item) {
-                case ItemId.Twig: case ItemId.PlantFibre: case ItemId.Gravel: case ItemId.Sand:
-                case ItemId.Stick: case ItemId.Stone: case ItemId.Flint: case ItemId.FlintChip:
-                case ItemId.Limestone: case ItemId.LimestoneBlock: case ItemId.Marble: case ItemId.MarbleBlock:
-                case ItemId.Sandstone: case ItemId.Wood: case ItemId.WoodenPlank: case ItemId.Flax:
-                case ItemId.Yarn: case ItemId.Cloth: case ItemId.DryFibre: case ItemId.ClayBall:
-                case ItemId.Loess:
+                case ItemId.Gravel: case ItemId.Sand:
+                case ItemId.Stone:
+                case ItemId.Limestone: case ItemId.LimestoneBlock:
+                case ItemId.Sandstone: case ItemId.Wood:
                     return 0;
-                case ItemId.Kindling: case ItemId.Charcoal: case ItemId.Coal: case ItemId.Coke:
-                case ItemId.Firewood: case ItemId.Charge: case ItemId.Slag: case ItemId.Pottery:
-                case ItemId.PotteryClay: case ItemId.Clay: case ItemId.WorkedStone: case ItemId.QuernStone:
-                case ItemId.GraniteChunk: case ItemId.Coil:
+                case ItemId.Charcoal: case ItemId.Coal: case ItemId.Coke:
+                case ItemId.Slag:
+                case ItemId.Clay:
                     return 1;
-                case ItemId.Copper: case ItemId.CopperOre: case ItemId.CopperWire: case ItemId.CopperCoil:
-                case ItemId.AlloySand:
+                case ItemId.CopperIngot: case ItemId.Malachite:
                     return 2;
-                case ItemId.IronWire: case ItemId.IronShaft: case ItemId.IronGear:
-                case ItemId.SteelWire: case ItemId.SteelShaft: case ItemId.SteelGear: case ItemId.SteelCoil:
-                case ItemId.IronOre: case ItemId.OreRubble: case ItemId.IronBar: case ItemId.Bloom:
+                case ItemId.IronShaft: case ItemId.IronGear:
+                case ItemId.Hematite: case ItemId.WroughtIron:
                     return 3;
-                case ItemId.Heat:
-                    return 4;
             }
             // Items not listed fall into a band by kind: tools with heat in band 4, blocks in 5,
             // machines in 6, and anything else in 0.

@@ -895,10 +895,6 @@ namespace VoxelGame.UI
                 return Texts.Get("recipes.hand");
             }
             GameContent content = GameConnections.ContentOrDefault(Connection);
-            if (recipe.Maker == MakerId.BlastFurnace)
-            {
-                return SlotDisplay.BlockName(content, BlockId.BlastFurnaceBottom) + " + " + SlotDisplay.BlockName(content, BlockId.BlastFurnaceTop);
-            }
             // The first block whose machine uses this maker gives the name.
             foreach (BlockType type in content.Blocks.Types)
             {
@@ -1048,7 +1044,7 @@ namespace VoxelGame.UI
             string titleText = Texts.Get("recipes.title").ToUpper(CultureInfo.CurrentCulture);
             Text title = WindowStyle.Label(bar, "Title", titleText, WindowStyle.Text, 22, FontStyle.Bold, TextAnchor.MiddleLeft);
             title.horizontalOverflow = HorizontalWrapMode.Overflow;
-            LocalizedLabel.Attach(title, "recipes.title", upper: true);
+            LocalizedLabel.Attach(title, "recipes.title", upperCase: true);
             float titleWidth = Measure(titleText, 22, FontStyle.Bold);
             WindowStyle.TopLeft(title.rectTransform, x, -2f, titleWidth + 4f, BarHeight - 2f);
 
@@ -1068,7 +1064,7 @@ namespace VoxelGame.UI
             string cokeText = Texts.Get("recipes.coke");
             float cokeWidth = Measure(cokeText, 15, FontStyle.Bold) + 50f;
             Button coke = WindowStyle.SmallButton(bar, "Coke Switch", cokeText, 15, () => SetCoke(!_coke), out Text cokeLabel, out Image cokeFrame);
-            WindowStyle.TopLeft(coke.transform, x, -15f, cokeWidth, 34f);
+            WindowStyle.TopLeft((RectTransform)coke.transform, x, -15f, cokeWidth, 34f);
             cokeLabel.alignment = TextAnchor.MiddleLeft;
             cokeLabel.rectTransform.offsetMin = new Vector2(38f, 0f);
             LocalizedLabel.Attach(cokeLabel, "recipes.coke");
@@ -1083,7 +1079,7 @@ namespace VoxelGame.UI
 
             _search = WindowStyle.Field(bar, "Search Field", Texts.Get("recipes.search"), 15);
             LocalizedLabel.Attach(_search.placeholder as Text, "recipes.search");
-            WindowStyle.TopLeft(_search.transform, x, -15f, SearchWidth, 34f);
+            WindowStyle.TopLeft((RectTransform)_search.transform, x, -15f, SearchWidth, 34f);
             _search.onValueChanged.AddListener(OnSearchChanged);
             _search.onEndEdit.AddListener(OnSearchEnded);
             BuildResults(panel, x);
@@ -1092,7 +1088,7 @@ namespace VoxelGame.UI
             Text hint = WindowStyle.Label(bar, "Hint", Texts.Get("recipes.hint"), WindowStyle.Muted, 14, FontStyle.Normal, TextAnchor.MiddleLeft);
             hint.horizontalOverflow = HorizontalWrapMode.Wrap;
             LocalizedLabel.Attach(hint, "recipes.hint");
-            GamepadHint.Attach(hint, "recipes.hint.gamepad");
+            GamepadHint.Attach(hint, "recipes.hint.gamepad", false);
             // The close button takes the right side, so the hint fits to it and wraps where there is no room.
             hint.rectTransform.anchorMin = new Vector2(0f, 0f);
             hint.rectTransform.anchorMax = new Vector2(1f, 1f);
@@ -1122,7 +1118,7 @@ namespace VoxelGame.UI
                 // ignores as out of range.
                 int index = i;
                 Button row = WindowStyle.SmallButton(results.transform, "Result " + i, string.Empty, 15, () => ChooseSearchResult(index), out Text name, out Image frame, 3);
-                WindowStyle.TopLeft(row.transform, 4f, -4f - i * ResultHeight, ResultsWidth - 8f, ResultHeight - 2f);
+                WindowStyle.TopLeft((RectTransform)row.transform, 4f, -4f - i * ResultHeight, ResultsWidth - 8f, ResultHeight - 2f);
                 name.alignment = TextAnchor.MiddleLeft;
                 name.rectTransform.offsetMin = new Vector2(12f, 0f);
                 Text detail = WindowStyle.Label(row.transform, "Detail", string.Empty, WindowStyle.Muted, 13, FontStyle.Normal, TextAnchor.MiddleRight);
@@ -1144,7 +1140,7 @@ namespace VoxelGame.UI
             {
                 LocalizedLabel.Attach(label, key);
             }
-            WindowStyle.TopLeft(button.transform, x, y, width, height);
+            WindowStyle.TopLeft((RectTransform)button.transform, x, y, width, height);
             // Returns the button's right edge, so the caller can place the next control after it.
             return x + width;
         }
@@ -1164,8 +1160,7 @@ namespace VoxelGame.UI
             _builtFor = content;
             _layout = new RecipeTreeLayout(content,
                 (item, count) => count.ToString() + "× " + SlotDisplay.ItemName(content, item),
-                label => Measure(label, 13, FontStyle.Normal),
-                nodeWidth: 156f);
+                label => Measure(label, 13, FontStyle.Normal));
             // A new layout has to be drawn before the window counts as prepared.
             _drawn = false;
             LayoutsBuilt++;

@@ -441,13 +441,13 @@ namespace VoxelGame.UI
             Place(Label(panel, "Title Label", "report.title_label"), 40f, 108f, 820f, 26f);
             _titleField = CreateField(panel, "Title Field", 26, false, out Text placeholder);
             LocalizedLabel.Attach(placeholder, "report.title_hint", false);
-            Place(_titleField.transform, 40f, 138f, 820f, 58f);
+            Place((RectTransform)_titleField.transform, 40f, 138f, 820f, 58f);
             _titleField.characterLimit = 200;
 
             // --- Description -----------------------------------------------
             Place(Label(panel, "Description Label", "report.description_label"), 40f, 216f, 820f, 26f);
             _descriptionField = CreateField(panel, "Description Field", 22, true, out _descriptionHint);
-            Place(_descriptionField.transform, 40f, 246f, 820f, 200f);
+            Place((RectTransform)_descriptionField.transform, 40f, 246f, 820f, 200f);
             // This limit must match the 10000 shown by the counter in Refresh.
             _descriptionField.characterLimit = 10000;
 
@@ -463,10 +463,10 @@ namespace VoxelGame.UI
 
             // --- Attachments -----------------------------------------------
             _attachLog = CreateToggle(panel, "Attach Log", "report.attach_log");
-            Place(_attachLog.transform, 40f, 508f, 608f, 36f);
+            Place((RectTransform)_attachLog.transform, 40f, 508f, 608f, 36f);
 
             _attachScreenshot = CreateToggle(panel, "Attach Screenshot", "report.attach_screenshot");
-            Place(_attachScreenshot.transform, 40f, 554f, 608f, 36f);
+            Place((RectTransform)_attachScreenshot.transform, 40f, 554f, 608f, 36f);
 
             RectTransform shotHolder = CreateImage("Screenshot Frame", panel, UiPalette.Graphite);
             AddOutline(shotHolder.gameObject, UiPalette.PanelStroke, 2f);
@@ -484,9 +484,9 @@ namespace VoxelGame.UI
             Place(_status.rectTransform, 40f, 612f, 820f, 56f);
 
             _sendButton = UiButtons.Create(panel, "Send Button", null, UiIcon.Send, true, 28, out _sendText);
-            Place(_sendButton.transform, 520f, 676f, 340f, 70f);
+            Place((RectTransform)_sendButton.transform, 520f, 676f, 340f, 70f);
             _cancelButton = UiButtons.Create(panel, "Cancel Button", null, UiIcon.Back, false, 28, out _cancelText);
-            Place(_cancelButton.transform, 160f, 676f, 340f, 70f);
+            Place((RectTransform)_cancelButton.transform, 160f, 676f, 340f, 70f);
 
             _sendButton.onClick.AddListener(Submit);
             _cancelButton.onClick.AddListener(Close);

@@ -40,7 +40,7 @@ namespace VoxelGame.UI
         private static readonly (BlockId Block, string Key, string Sign)[] Layers =
         {
             (BlockId.Limestone, "help.limestone_beds", "limestone"),
-            (BlockId.FloodClay, "help.flood_clay", "clay"),
+            (BlockId.Clay, "help.flood_clay", "clay"),
             (BlockId.Peat, "help.peat_bogs", "peat"),
             (BlockId.Gravel, "help.sand_shores", "sand")
         };

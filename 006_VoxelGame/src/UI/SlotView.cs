@@ -44,7 +44,7 @@ namespace VoxelGame.UI
         // -1 = ingen mätare; sätts av Show.
         public float ShownDurability { get; private set; } = -1f;
 
-        public void Show(ItemStack stack, SlotLook look, bool selected)
+        public void Show(ItemStack stack, SlotLook look, bool selected = false)
         {
             SlotDisplay.Show(_icon, _swatch, _count, _selectionFrame, stack, look, selected);
             ShowWear(look.DurabilityLeft);

@@ -147,7 +147,7 @@ namespace VoxelGame.UI
 
       switch (status.Kind)
       {
-        case BlockStatusKind.BuildSite:
+        case BlockStatusKind.Site:
           return SiteText(content, status);
         case BlockStatusKind.Torch:
           return SlotDisplay.TorchTimeLeft(status.TorchTicksLeft);
@@ -158,9 +158,9 @@ namespace VoxelGame.UI
           string grown = Texts.Get("status.grown", done.ToString(invariant));
           switch (status.SaplingWait)
           {
-            case SaplingWait.OpenSky:
+            case SaplingWait.NoSky:
               return grown + " · " + Texts.Get("status.waiting_sky");
-            case SaplingWait.Room:
+            case SaplingWait.NoRoom:
               return grown + " · " + Texts.Get("status.waiting_room");
             default:
               return grown;
@@ -202,7 +202,7 @@ namespace VoxelGame.UI
             ? Texts.Get("status.spring", status.SpringLiters.ToString(invariant))
             : Texts.Get("status.spring_shut");
 
-        case BlockStatusKind.Wheel:
+        case BlockStatusKind.WaterWheel:
           if (status.WheelWatts <= 0)
             return Texts.Get("status.wheel_no_water");
           // A wheel with falling water is described by the falling count. The flowing count is
@@ -227,7 +227,7 @@ namespace VoxelGame.UI
       {
         switch (status.PumpWait)
         {
-          case PumpWait.NoDrive:
+          case PumpWait.NoPower:
             return Texts.Get("status.no_drive");
           case PumpWait.NoWater:
             return Texts.Get("status.pump_no_water");
@@ -245,7 +245,7 @@ namespace VoxelGame.UI
       }
 
       // A tap says whether it is open, and when it is, how much water its network holds.
-      if (block == BlockId.TapBlock)
+      if (block == BlockId.Tap)
       {
         if (!BlockShapes.TapIsOpen(state))
           return Texts.Get("status.tap_closed");
@@ -273,15 +273,15 @@ namespace VoxelGame.UI
           return Texts.Get("status.post_two_stations");
         case PostWait.MoreEnds:
           return Texts.Get("status.post_more_ends");
-        case PostWait.Nowhere:
+        case PostWait.LeadsNowhere:
           return Texts.Get("status.post_nowhere");
         case PostWait.NoStation:
           return Texts.Get("status.post_no_station");
-        case PostWait.TargetOnly:
+        case PostWait.TargetOnlyGives:
           return Texts.Get("status.post_target_only_gives");
-        case PostWait.SourceOnly:
+        case PostWait.SourceOnlyTakes:
           return Texts.Get("status.post_source_only_takes");
-        case PostWait.Nothing:
+        case PostWait.NothingToSend:
           return Texts.Get("status.post_nothing");
         case PostWait.NoPower:
           return Texts.Get("status.post_no_power");
@@ -317,7 +317,7 @@ namespace VoxelGame.UI
       // through their network. Anything else that is not a conductor gets null, which hides the
       // row.
       MachineType machine = status.Kind == BlockStatusKind.Machine ? content.Blocks.MachineTypeOf(block) : null;
-      if (machine != null && machine.Power == PowerKind.Generator)
+      if (machine != null && machine.IsSupplier)
         return MachinePowerText(machine, status.Power, status.Machine);
 
       if (status.Kind == BlockStatusKind.Pipe && PipeGrid.IsPump(content.Blocks, block))
@@ -326,7 +326,7 @@ namespace VoxelGame.UI
       if (status.Kind == BlockStatusKind.Post && TubeGrid.IsStation(content.Blocks, block))
         return NetworkText(status.Power);
 
-      return status.Kind == BlockStatusKind.Power ? NetworkText(status.Power) : null;
+      return status.Kind == BlockStatusKind.PowerPart ? NetworkText(status.Power) : null;
     }
 
     /// <summary>What one machine has to say about its power: how it is driven, and at what rate.</summary>
@@ -343,13 +343,13 @@ namespace VoxelGame.UI
           (speed * 100 / 1000).ToString(CultureInfo.InvariantCulture));
       }
 
-      if (machine == null || machine.PowerUse == PowerUse.None)
+      if (machine == null || machine.Power == PowerKind.None)
         return NetworkText(power);
 
       // A machine only counts as driven when it is in a network that has some supply.
       bool provided = power.InNetwork && power.SupplyWatts > 0;
 
-      if (machine.PowerUse == PowerUse.OnOff)
+      if (machine.PowerUse == PowerUse.Pumps)
       {
         if (!provided)
           return Texts.Get("status.no_drive_pump");
@@ -386,7 +386,7 @@ namespace VoxelGame.UI
 
       switch (status.MachineWait)
       {
-        case MachineWait.NoInputs:
+        case MachineWait.Missing:
           StringBuilder missing = new();
           for (int i = 0; i < build.Inputs.Count; i++)
           {
@@ -402,7 +402,7 @@ namespace VoxelGame.UI
           }
           return thing + " · " + Texts.Get("status.site_missing", missing.ToString());
 
-        case MachineWait.NoBuildRoom:
+        case MachineWait.NoRoom:
           return thing + " · " + Texts.Get("status.site_no_room");
       }
 
@@ -620,7 +620,7 @@ namespace VoxelGame.UI
     {
       // This must match what the server answers. If it wrongly says no, the block is never asked
       // about. If it wrongly says yes, the lines stay hidden because they were hidden on arrival.
-      return InteractionRules.IsBurningTorch(block) || Trees.IsSapling(block) || block == BlockId.LumiberYard || block == BlockId.Sawbench
+      return InteractionRules.IsBurningTorch(block) || Trees.IsSapling(block)
         || content.Blocks.MachineTypeOf(block) != null
         || PowerGrid.IsConductor(content.Blocks, block) || PipeGrid.IsPart(content.Blocks, block) || TubeGrid.IsTube(block);
     }

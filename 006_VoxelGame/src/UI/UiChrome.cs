@@ -401,7 +401,7 @@ namespace VoxelGame.UI
         }
 
         /// <summary>Smallest of several signed distances, float.MaxValue for an empty list.</summary>
-        private static float Min(params float[] distances)
+        internal static float Min(params float[] distances)
         {
             // Starting at float.MaxValue makes an empty list yield float.MaxValue, which Paint
             // turns into alpha 0.
@@ -411,13 +411,13 @@ namespace VoxelGame.UI
         }
 
         /// <summary>Circle of <paramref name="radius"/> around (<paramref name="cx"/>, <paramref name="cy"/>).</summary>
-        private static float Circle(float x, float y, float cx, float cy, float radius)
+        internal static float Circle(float x, float y, float cx, float cy, float radius)
         {
             return Length(x - cx, y - cy) - radius;
         }
 
         /// <summary>Capsule from (<paramref name="ax"/>, <paramref name="ay"/>) to (<paramref name="bx"/>, <paramref name="by"/>) with round ends.</summary>
-        private static float Segment(float x, float y, float ax, float ay, float bx, float by, float radius)
+        internal static float Segment(float x, float y, float ax, float ay, float bx, float by, float radius)
         {
             float px = x - ax, py = y - ay, vx = bx - ax, vy = by - ay;
             var length2 = vx * vx + vy * vy;
@@ -455,6 +455,14 @@ namespace VoxelGame.UI
             var outside = Length(Math.Max(dx, 0f), Math.Max(dy, 0f));
             var inside = Math.Min(Math.Max(dx, dy), 0f);
             return outside + inside;
+        }
+
+        /// <summary>Box centred on (<paramref name="cx"/>, <paramref name="cy"/>) with half-sizes <paramref name="halfWidth"/> and <paramref name="halfHeight"/> and corners rounded by <paramref name="radius"/>; negative inside.</summary>
+        internal static float RoundBox(float x, float y, float cx, float cy, float halfWidth, float halfHeight, float radius)
+        {
+            var dx = Math.Abs(x - cx) - (halfWidth - radius);
+            var dy = Math.Abs(y - cy) - (halfHeight - radius);
+            return Length(Math.Max(dx, 0f), Math.Max(dy, 0f)) + Math.Min(Math.Max(dx, dy), 0f) - radius;
         }
 
         /// <summary>The perimeter of the rectangle with the given corners as a stroke of half-width <paramref name="radius"/>.</summary>

@@ -33,13 +33,11 @@ namespace VoxelGame.World
             // A port face gets the tile of its kind where one is given, otherwise the plain tile.
             int TileOf(Vector3Int cell, Vector3Int face, int plain)
             {
-                // A negative tile means there is none of that kind. Both output kinds share one
-                // tile.
+                // A negative tile means there is none of that kind.
                 switch (shape.PortAt(turn, new BlockPos(cell.x, cell.y, cell.z), new BlockPos(face.x, face.y, face.z)).Kind)
                 {
-                    case PortKind.Output:
-                    case PortKind.OutputHold: return takesOutTile < 0 ? plain : takesOutTile;
-                    case PortKind.Input: return putsInTile < 0 ? plain : putsInTile;
+                    case PortKind.TakesOut: return takesOutTile < 0 ? plain : takesOutTile;
+                    case PortKind.PutsIn: return putsInTile < 0 ? plain : putsInTile;
                     case PortKind.Shaft: return shaftTile < 0 ? plain : shaftTile;
                     case PortKind.Water: return waterTile < 0 ? plain : waterTile;
                     default: return plain;

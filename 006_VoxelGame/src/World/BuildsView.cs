@@ -99,7 +99,7 @@ namespace VoxelGame.World
 			if (!found)
 				return false;
 			foreach (var piece in build.Pieces)
-				if (piece.Group.HasValue && piece.Group.Value.Id == group && piece.Group.Value.Motion == PartMotion.Roll)
+				if (piece.Group.HasValue && piece.Group.Value.Id == group && piece.Group.Value.Motion == PartMotion.Flow)
 				{
 					runs = piece.Moving;
 					return true;
@@ -174,7 +174,7 @@ namespace VoxelGame.World
 			var turn = 0;
 			// A lid cell resolves to its group's main; any cell that doesn't resolve to itself
 			// loses what it showed.
-			if (!BuildCells.TryResolve(view, main, ref resolved, ref shape, ref turn) || resolved != main)
+			if (!BuildCells.TryResolve(view, main, out resolved, out shape, out turn) || resolved != main)
 			{
 				Remove(main);
 				return false;
@@ -203,8 +203,8 @@ namespace VoxelGame.World
 				{
 					var pivot = PartModelBuilder.PivotOf(group, shape, turn);
 					var piece = AddPiece(build, $"Group {group.Id}", pivot, parts.Material);
-					var flow = group.Motion == PartMotion.Roll ? new List<Vector3>() : null;
-					var cool = group.Motion == PartMotion.Heat && PartModelBuilder.HasColdLook(parts.Model, group.Id)
+					var flow = group.Motion == PartMotion.Flow ? new List<Vector3>() : null;
+					var cool = group.Motion == PartMotion.Glow && PartModelBuilder.HasColdLook(parts.Model, group.Id)
 						? new List<Vector2>()
 						: null;
 					PartModelBuilder.Fill(piece.Mesh, parts.Sheet, shape, turn, group.Id, 0f, 1000f, pivot,
@@ -223,7 +223,7 @@ namespace VoxelGame.World
 					piece.Length = parts.Model.LengthOf(group.Id, AxisOf(group.Axis));
 					// Other motions start as moving, so their first idle update goes through the
 					// reset in `Move` and sets them at rest.
-					piece.Moving = group.Motion != PartMotion.Heat && group.Motion != PartMotion.Roll;
+					piece.Moving = group.Motion != PartMotion.Glow && group.Motion != PartMotion.Flow;
 					piece.Seen = group.IsSeen(false);
 					piece.Renderer.enabled = piece.Seen;
 				}
@@ -334,7 +334,7 @@ namespace VoxelGame.World
 			}
 
 			// A heated piece's look is its colours and pixels, not its position.
-			if (group.Motion == PartMotion.Heat)
+			if (group.Motion == PartMotion.Glow)
 			{
 				if (active != piece.Moving)
 				{
@@ -349,7 +349,7 @@ namespace VoxelGame.World
 			}
 
 			// A runner is moved by the shader; nothing moves here but its flag.
-			if (group.Motion == PartMotion.Roll)
+			if (group.Motion == PartMotion.Flow)
 			{
 				if (active != piece.Moving)
 				{
@@ -382,7 +382,7 @@ namespace VoxelGame.World
 			}
 
 			piece.Moving = active;
-			if (group.Motion == PartMotion.Spin)
+			if (group.Motion == PartMotion.Turn)
 				// A shaft-turned spindle keeps where it got to while nothing turns it.
 				piece.Transform.localRotation = Quaternion.AngleAxis((active || perShaft) ? piece.Phase * 360f : 0f, piece.Axis);
 			else
@@ -395,11 +395,11 @@ namespace VoxelGame.World
 		{
 			switch (group.Motion)
 			{
-				case PartMotion.Tilt:
-				case PartMotion.Doubletap:
+				case PartMotion.Swing:
+				case PartMotion.Rock:
 					piece.Transform.localRotation = Quaternion.AngleAxis(group.Amount * reach, piece.Axis);
 					break;
-				case PartMotion.Scale:
+				case PartMotion.Stretch:
 					// A group of no length isn't stretched. Amount 8 at reach 0.5 over length 16
 					// gives 1.25 along the axis.
 					var stretch = piece.Length > 0 ? group.Amount * reach / piece.Length : 0f;
@@ -414,16 +414,16 @@ namespace VoxelGame.World
 			}
 		}
 
-		/// <summary>Where a group's level reads from: `GroupLevel.Work` is the known turning of
-		/// the block, `GroupLevel.Fill` how full its well is.</summary>
+		/// <summary>Where a group's level reads from: `GroupLevel.Speed` is the known turning of
+		/// the block, `GroupLevel.Lacking` how full its well is.</summary>
 		float LevelOf(BlockPos main, GroupLevel level)
 		{
 			switch (level)
 			{
-				case GroupLevel.Work:
+				case GroupLevel.Speed:
 					// 1000 is taken as full turning; anything above still reads 1.
 					return _parts == null ? 0f : Mathf.Clamp01(_parts.KnownTurningOf(main) / 1000f);
-				case GroupLevel.Fill:
+				case GroupLevel.Lacking:
 					// With 2 of 8 units, the level is 1 − 2/8 = 0.75.
 					return 1f - BlockShapes.WellUnits(_world.GetState(main)) / 8f;
 			}
@@ -498,8 +498,8 @@ namespace VoxelGame.World
 
 		void Light(Piece piece, byte brightest)
 		{
-			var heated = piece.Moving && piece.Group.HasValue && piece.Group.Value.Motion == PartMotion.Heat;
-			var spinning = piece.Group.HasValue && piece.Group.Value.Motion == PartMotion.Spin;
+			var heated = piece.Moving && piece.Group.HasValue && piece.Group.Value.Motion == PartMotion.Glow;
+			var spinning = piece.Group.HasValue && piece.Group.Value.Motion == PartMotion.Turn;
 			var changed = false;
 			for (var at = 0; at < piece.Fronts.Count; at += 4)
 			{

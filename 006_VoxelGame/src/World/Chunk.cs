@@ -230,13 +230,13 @@ namespace VoxelGame.World
 
             public void DestroyMeshes()
             {
-                if (_mesh != null) Destroy(_mesh);
+                if (_mesh != null) UnityEngine.Object.Destroy(_mesh);
             }
 
             public void Destroy()
             {
                 DestroyMeshes();
-                if (_object != null) Destroy(_object);
+                if (_object != null) UnityEngine.Object.Destroy(_object);
             }
         }
 

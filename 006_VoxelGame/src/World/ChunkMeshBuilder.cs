@@ -87,10 +87,28 @@ namespace VoxelGame.World
         /// (see <see cref="WorldOf"/>).</summary>
         private BlockPos _origin;
 
-        /// <summary>The cells whose blocks a moving part look draws
-        /// (<see cref="MovingPartLook"/>), collected through
+        /// <summary>The cells whose blocks a model draws, collected through
         /// <see cref="BuildSection"/>; null through any other build.</summary>
-        private List<Vector3Int> _turningParts;
+        private ModelCells _models;
+
+        /// <summary>
+        /// The cells of one section drawn by models rather than by the chunk mesh: moving parts
+        /// (<see cref="MovingPartLook"/>) and builds (blocks with a build shape).
+        /// </summary>
+        public sealed class ModelCells
+        {
+            public readonly List<Vector3Int> MovingParts = new List<Vector3Int>();
+            public readonly List<Vector3Int> Builds = new List<Vector3Int>();
+
+            public void Clear()
+            {
+                MovingParts.Clear();
+                Builds.Clear();
+            }
+        }
+
+        /// <summary>The blocks around the chunk being built, in world positions.</summary>
+        public IBlockView Area { get; set; }
 
         /// <summary>How soaked the block whose faces are being added is,
         /// 0..1 (see <see cref="Soaked"/>).</summary>
@@ -135,37 +153,49 @@ namespace VoxelGame.World
         }
 
         /// <summary>
+        /// Builds the mesh of blocks lying loose, away from any world: no
+        /// neighbours and no stored light, with <paramref name="origin"/> as
+        /// the world position of the chunk's local (0, 0, 0). The mesh is the
+        /// builder's own, so the next build overwrites it.
+        /// </summary>
+        public MeshData BuildLoose(ChunkData chunk, BlockPos origin)
+        {
+            if (chunk == null) throw new ArgumentNullException(nameof(chunk));
+            Build(chunk, chunk.Heights.MinY, chunk.Heights.MaxY, _ownOpaque, null, true, null, null, origin);
+            return _ownOpaque;
+        }
+
+        /// <summary>
         /// Builds the mesh of one 16-block section of a chunk into
         /// <paramref name="opaque"/>, lit by <paramref name="light"/> and
         /// <paramref name="lightSampler"/>. Blocks outside the chunk are read
         /// through <paramref name="neighborSampler"/>, their states through
-        /// <paramref name="stateSampler"/>. The cells whose blocks a moving
-        /// part look draws are collected into <paramref name="turningParts"/>
-        /// when it is given.
+        /// <paramref name="stateSampler"/>. The cells whose blocks a model
+        /// draws are collected into <paramref name="models"/> when it is given.
         /// </summary>
         public void BuildSection(ChunkData chunk, int section, MeshData opaque,
             NeighborBlockSampler neighborSampler, ChunkLight light,
             NeighborLightSampler lightSampler, NeighborStateSampler stateSampler,
-            List<Vector3Int> turningParts = null)
+            ModelCells models = null)
         {
             if (chunk == null) throw new ArgumentNullException(nameof(chunk));
 
             int fromY = chunk.Heights.BottomOf(section);
-            // The caller's list is emptied first, so afterwards it holds only this section's
+            // The caller's lists are emptied first, so afterwards they hold only this section's
             // cells.
-            turningParts?.Clear();
-            _turningParts = turningParts;
+            models?.Clear();
+            _models = models;
             try
             {
-                // The null check sits inside the try so that _turningParts is still cleared when
-                // it throws.
+                // The null check sits inside the try so that _models is still cleared when it
+                // throws.
                 Build(chunk, fromY, fromY + 16, opaque ?? throw new ArgumentNullException(nameof(opaque)),
                     neighborSampler, true, light, lightSampler,
                     VoxelMath.ChunkOrigin(chunk.Coordinate), stateSampler);
             }
             finally
             {
-                _turningParts = null;
+                _models = null;
             }
         }
 
@@ -212,16 +242,23 @@ namespace VoxelGame.World
 
                         // A block a moving part look draws is recorded; an
                         // open model adds nothing to the chunk mesh.
-                        if (_turningParts != null && MovingPartLooks.TryGet(block, out MovingPartLook turning))
+                        if (_models != null && MovingPartLooks.TryGet(block, out MovingPartLook turning))
                         {
                             // The cell is recorded before the water and shape checks. A closed
                             // model still goes on to add its faces to the chunk mesh.
-                            _turningParts.Add(new Vector3Int(x, y, z));
+                            _models.MovingParts.Add(new Vector3Int(x, y, z));
                             if (turning.IsOpenModel) continue;
                         }
 
+                        // A build is drawn by its part model, not by the chunk mesh.
+                        if (_models != null && _blocks.BuildShapeOf(block) != null)
+                        {
+                            _models.Builds.Add(new Vector3Int(x, y, z));
+                            continue;
+                        }
+
                         // Water cells add no faces here.
-                        if (block == BlockTypes.Water) continue;
+                        if (block == BlockId.Water) continue;
 
                         Vector3Int position = new Vector3Int(x, y, z);
                         // Read by AddFace and AddPartFace through the field, so it must be set
@@ -300,7 +337,7 @@ namespace VoxelGame.World
         /// </summary>
         private float SurfaceOver(Vector3Int front)
         {
-            if (BlockAt(_chunk, front, _blockSampler) != BlockTypes.Water) return float.NaN;
+            if (BlockAt(_chunk, front, _blockSampler) != BlockId.Water) return float.NaN;
 
             Vector3Int cell = front;
             // The climb stops after eight cells. If water still stands above the last cell
@@ -325,7 +362,7 @@ namespace VoxelGame.World
         /// </summary>
         private bool IsStandingWater(Vector3Int cell)
         {
-            return BlockAt(_chunk, cell, _blockSampler) == BlockTypes.Water;
+            return BlockAt(_chunk, cell, _blockSampler) == BlockId.Water;
         }
 
         /// <summary>
@@ -489,7 +526,7 @@ namespace VoxelGame.World
         /// The colour of a face with one light across it: skylight and
         /// blocklight spread to 0..255, no occlusion.
         /// </summary>
-        private static Color32 FlatLight(byte light)
+        internal static Color32 FlatLight(byte light)
         {
             return new Color32(
                 (byte)(ChunkLighting.Sky(light) * 17),
@@ -563,8 +600,9 @@ namespace VoxelGame.World
         private void AddParts(Vector3Int position, BlockId block, IReadOnlyList<Aabb> parts, ChunkData chunk, NeighborBlockSampler neighborSampler)
         {
             BlockShape shape = _blocks.ShapeOf(block);
-            // Fences and walls drop their sliver faces and map the tile whole onto each piece.
-            bool thin = shape == BlockShape.Fence || shape == BlockShape.Wall;
+            // Fences and walls would drop their sliver faces and map the tile whole onto each
+            // piece; this version has neither shape.
+            bool thin = false;
             foreach (Aabb part in parts)
             {
                 Vector3 min = new Vector3(part.Min.X, part.Min.Y, part.Min.Z);
@@ -633,7 +671,7 @@ namespace VoxelGame.World
 
             BlockShape covering = _blocks.ShapeOf(adjacent);
             // The covering side is named from the neighbour: it faces -normal.
-            return covering != BlockShape.None && _blocks.IsDrawn(adjacent)
+            return covering != BlockShape.Cube && _blocks.IsDrawn(adjacent)
                 && BlockShapes.CoversSide(covering, chunk.GetState(neighbor.x, neighbor.y, neighbor.z),
                     new BlockPos(-normal.x, -normal.y, -normal.z));
         }
@@ -794,9 +832,9 @@ namespace VoxelGame.World
         private static BlockId BlockAt(ChunkData chunk, Vector3Int local, NeighborBlockSampler neighborSampler)
         {
             // Outside the chunk's heights every cell reads as air, even when a sampler is given.
-            if (!chunk.Heights.Contains(local.y)) return BlockTypes.Air;
+            if (!chunk.Heights.Contains(local.y)) return BlockId.Air;
             if (chunk.Contains(local.x, local.y, local.z)) return chunk.GetBlock(local.x, local.y, local.z);
-            return neighborSampler == null ? BlockTypes.Air : neighborSampler(local);
+            return neighborSampler == null ? BlockId.Air : neighborSampler(local);
         }
 
         /// <summary>
@@ -815,7 +853,7 @@ namespace VoxelGame.World
                 // Translucent blocks also count as closing the top. A shaped block counts only if
                 // drawn and covering its bottom side.
                 return _blocks.IsOpaque(inside) || _blocks.IsTranslucent(inside)
-                    || (_blocks.IsDrawn(inside) && _blocks.ShapeOf(inside) != BlockShape.None
+                    || (_blocks.IsDrawn(inside) && _blocks.ShapeOf(inside) != BlockShape.Cube
                         && BlockShapes.CoversSide(_blocks.ShapeOf(inside), chunk.GetState(local.x, local.y, local.z), BlockPos.Down));
             }
 

@@ -109,7 +109,7 @@ namespace VoxelGame.World
                 BlockPos position = item.Key;
                 Site site = item.Value;
                 // The site hides while its cell holds no construction block.
-                bool shown = _world.GetBlock(new Vector3Int(position.X, position.Y, position.Z)) == BlockId.Construction;
+                bool shown = _world.GetBlock(new Vector3Int(position.X, position.Y, position.Z)) == BlockId.ConstructionSite;
                 // SetActive is called only when the state changes.
                 if (site.Root.activeSelf != shown) site.Root.SetActive(shown);
                 if (!shown) continue;

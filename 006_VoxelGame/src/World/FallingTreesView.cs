@@ -149,7 +149,7 @@ namespace VoxelGame.World
         static int Biggest()
         {
             int most = 0;
-            foreach (TreeKind kind in new[] { TreeKind.Oak, TreeKind.Pine })
+            foreach (TreeKind kind in new[] { TreeKind.Broadleaf, TreeKind.Spruce })
             {
                 int tallest = 0;
                 // The tallest trunk any of the first 256 seeds gives.
@@ -338,7 +338,7 @@ namespace VoxelGame.World
             BlockTextureAtlas atlas = _world.Looks.Atlas;
             if (wood)
             {
-                Rect bark = atlas.GetUvRect(block, BlockFace.Side, false, 0, default);
+                Rect bark = atlas.GetUvRect(block, BlockFace.North, false, 0, default);
                 Rect cutWood = atlas.GetUvRect(block, BlockFace.Top, false, 0, default);
                 // Indices 0 and 1 are cut from the side tile as bark; 2 and 3 from the top tile as
                 // cut wood.
@@ -350,7 +350,7 @@ namespace VoxelGame.World
             }
             else
             {
-                Rect leaves = atlas.GetUvRect(block, BlockFace.Side, false, 0, default);
+                Rect leaves = atlas.GetUvRect(block, BlockFace.North, false, 0, default);
                 found = new Mesh[LeafPieces];
                 for (int i = 0; i < LeafPieces; i++)
                     found[i] = EffectParticles.Cube(Spot(leaves, LeafPixels, i), block + " Leaf");

@@ -261,7 +261,7 @@ namespace VoxelGame.World
 			byte state = _world.GetState(block);
 			var axis = BlockShapes.ShaftAxis(state);
 			int variant = look.Model == MovingModel.Shaft ? ShaftVariant(block, axis)
-				: look.Model == MovingModel.GearFrame ? GearSides(block)
+				: look.Model == MovingModel.AngleGear ? GearSides(block)
 				: look.Model == MovingModel.Tap ? TapVariant(block, state) : 0;
 			if (_parts.TryGetValue(block, out var ready))
 			{
@@ -270,7 +270,7 @@ namespace VoxelGame.World
 				// pass re-measures its jet. Any other state change rebuilds it.
 				if (ReferenceEquals(ready.Look, look) && ready.Variant == variant)
 				{
-					if (ready.State == state || look.Drive == PartDrive.Driven)
+					if (ready.State == state || look.Drive == PartDrive.Lever)
 					{
 						ready.State = state;
 						return;
@@ -303,7 +303,7 @@ namespace VoxelGame.World
 					// The shaft's mesh sits on the root itself, so the root is its one piece.
 					part.Pieces.Add(root);
 					break;
-				case MovingModel.GearFrame:
+				case MovingModel.AngleGear:
 					// The frame stands still on its block; the crown wheel and
 					// every pinion that meshes with it ride it.
 					AddPiece(part, root, looks.GetGearFrameMesh(variant), Vector3.zero, true);
@@ -520,7 +520,7 @@ namespace VoxelGame.World
 			foreach (var pair in _parts)
 			{
 				var part = pair.Value;
-				if (part.Look.Drive == PartDrive.Driven)
+				if (part.Look.Drive == PartDrive.Lever)
 				{
 					// Swung between open and closed, as the animation reads.
 					float angle = MechanicalModels.TapLeverTurn(BlockShapes.TapIsOpen(part.State));
@@ -535,7 +535,7 @@ namespace VoxelGame.World
 				}
 				// A part off every network keeps its last angle and stands still.
 				if (part.Turning == 0) continue;
-				if (part.Look.Model == MovingModel.GearFrame)
+				if (part.Look.Model == MovingModel.AngleGear)
 				{
 					// The crown wheel half a pinion's swing; the pinions at full,
 					// about their own axes.
@@ -556,7 +556,7 @@ namespace VoxelGame.World
 				foreach (var pair in _parts)
 				{
 					ApplyLight(pair.Key, pair.Value);
-					if (pair.Value.Look.Drive == PartDrive.Driven) UpdateTapStream(pair.Key, pair.Value);
+					if (pair.Value.Look.Drive == PartDrive.Lever) UpdateTapStream(pair.Key, pair.Value);
 				}
 			}
 		}
@@ -604,7 +604,7 @@ namespace VoxelGame.World
 				for (int at = 0; at < ports.Count; at++)
 				{
 					var port = ports[at];
-					if (port.Kind != PortKind.Power) continue;
+					if (port.Kind != PortKind.Shaft) continue;
 					// The port's cell plus its face is the neighbouring block outside the port,
 					// where the network's conductor would stand.
 					if (_turningOf.TryGetValue(root + port.Cell + port.Face, out int lane)

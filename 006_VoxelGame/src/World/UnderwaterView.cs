@@ -51,14 +51,14 @@ namespace VoxelGame.World
         {
             Vector3Int cell = Vector3Int.FloorToInt(point);
             Vector3Int under = cell;
-            if (world.GetBlock(cell) != BlockId.WATER)
+            if (world.GetBlock(cell) != BlockId.Water)
             {
                 // With the eye in air, the water's surface may lie in the cell below, so the depth
                 // is measured from there and comes out negative.
                 under = cell + Vector3Int.down;
-                if (world.GetBlock(under) != BlockId.WATER) return float.NegativeInfinity;
+                if (world.GetBlock(under) != BlockId.Water) return float.NegativeInfinity;
             }
-            else if (world.GetBlock(cell + Vector3Int.up) == BlockId.WATER)
+            else if (world.GetBlock(cell + Vector3Int.up) == BlockId.Water)
             {
                 // Water above the cell: the depth counts from the cell's top plus one block.
                 return 1f + (cell.y + 1 - point.y);
