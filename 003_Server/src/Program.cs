@@ -135,7 +135,7 @@ string threadsFrom = config.WaterThreads == null
 Console.WriteLine(threadsFrom);
 Console.WriteLine(config.Admins.Count > 0
     ? $"Admins: {string.Join(", ", config.Admins)}."
-    : "No admins: no player may use /setgamemode or /setgametime, only this console (set 'admins' in server.ini).");
+    : "No admins: no player may use /gamemode or /setgametime, only this console (set 'admins' in server.ini).");
 
 using var saved = new ManualResetEventSlim(false);
 

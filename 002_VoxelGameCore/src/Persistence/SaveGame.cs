@@ -136,7 +136,8 @@ public sealed class SaveGame
     public PlayerEntity AddPlayer(string name, int spawnX, int spawnZ)
     {
         PlayerRecord? record = null;
-        if (_leftPlayers.TryGetValue(name, out PlayerRecord? left)) record = left.Named(name);
+        // One who left and comes back before that was written is taken from what they left with.
+        if (_leftPlayers.Remove(name, out PlayerRecord? left)) record = left.Named(name);
         else if (Store != null && Store.TryLoadPlayer(name, out PlayerRecord? saved)) record = saved!.Named(name);
         record ??= new PlayerRecord(name, mode: DefaultMode);
 
@@ -255,16 +256,16 @@ public sealed class SaveGame
             simulation.BurningTorches.ToList(), simulation.GrowingSaplings.ToList(),
             simulation.World.PlantedTrees.All.ToList(), water, simulation.PostCapsules.ToList());
         _lastSaveTick = simulation.CurrentTick;
-        return new Prepared(save, chunks, players.Keys.ToList(), water);
+        return new Prepared(save, chunks, players, water);
     }
 
     private void Written(Prepared prepared)
     {
-        foreach (string name in prepared.Players)
+        // A player who left is kept until the record written is the one they left with.
+        foreach (KeyValuePair<string, PlayerRecord> player in prepared.Players)
         {
-            // A player who joined again since is saved from the world from now on.
-            if (!Simulation.Players.Any(player => string.Equals(player.Name, name, StringComparison.OrdinalIgnoreCase)))
-                _leftPlayers.Remove(name);
+            if (_leftPlayers.TryGetValue(player.Key, out PlayerRecord? left) && ReferenceEquals(left, player.Value))
+                _leftPlayers.Remove(player.Key);
         }
     }
 
@@ -279,7 +280,7 @@ public sealed class SaveGame
         => new(player.Name, player.State.Position, player.Inventory.GetSnapshot(), player.Inventory.SelectedSlot,
             player.Mode, player.State.IsFlying, player.Health, player.CraftQueue.GetSnapshot(), player.CraftQueue.ProgressTicks);
 
-    private sealed record Prepared(PreparedSave Save, List<ChunkData> Chunks, List<string> Players, WaterRecords Water);
+    private sealed record Prepared(PreparedSave Save, List<ChunkData> Chunks, Dictionary<string, PlayerRecord> Players, WaterRecords Water);
 
     private sealed record BackgroundSave(Prepared Prepared, bool AtLeave, double Taken, Task<double> Task);
 

@@ -136,7 +136,7 @@ public sealed class GameServer : IDisposable
 
     /// <summary>Wraps a fresh world that has no player data yet and is not written anywhere.</summary>
     public GameServer(GameSimulation simulation, int spawnX = 0, int spawnZ = 0)
-        : this(SaveGame.Unsaved(simulation, GameMode.Creative), spawnX, spawnZ)
+        : this(SaveGame.Unsaved(simulation, GameMode.Sandbox), spawnX, spawnZ)
     { }
 
     public event Action<string>? Log;
@@ -778,7 +778,7 @@ public sealed class GameServer : IDisposable
         using var stream = typeof(GameServer).Assembly.GetManifestResourceStream("Languages.en.txt")
             ?? throw new InvalidOperationException("The server is built without its English language file.");
         using var reader = new StreamReader(stream, System.Text.Encoding.UTF8);
-        return Language.Parse("en", reader.ReadToEnd(), baseline: null);
+        return Language.Parse("en", reader.ReadToEnd(), fallback: null);
     }
 
     private void LogChat(ChatMessageEvent chat)

@@ -37,7 +37,7 @@ public sealed class ServerConfig
         "# Used only when the world is created; each player keeps their own mode after that.",
         "mode = survival",
         "",
-        "# Players who may use admin commands such as /setgamemode: names separated by commas, ignoring case.",
+        "# Players who may use admin commands such as /gamemode: names separated by commas, ignoring case.",
         "# Players are known by name only, so whoever joins under a listed name is an admin.",
         "admins =",
         "",
