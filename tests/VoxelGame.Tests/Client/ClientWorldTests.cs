@@ -13,6 +13,7 @@ using Xunit;
 namespace VoxelGame.Tests.Client;
 
 /// <summary>The client's world as the game joins it: a connection that answers chunk requests the way the host does.</summary>
+[Collection(nameof(VoxelGame.Tests.Player.PlayerRunTests))]
 public class ClientWorldTests
 {
     /// <summary>Serves a flat world's chunks as copies, as LocalGameHost does.</summary>
