@@ -265,7 +265,7 @@ namespace VoxelGame.Core.Items
     public static class ItemGroups
     {
         /// <summary>
-        /// Hands out the shared Groups array as a read-only list; these four ids are exactly the
+        /// Hands out the shared Groups array as a read-only list; these ids are exactly the
         /// ones MembersOfGroup answers for.
         /// </summary>
         public static IReadOnlyList<ItemId> All => Groups;
@@ -278,7 +278,7 @@ namespace VoxelGame.Core.Items
 
         /// <summary>
         /// What an ingredient stands for: the group's members, or the one
-        /// item itself. One list to ask rather than four cases repeated
+        /// item itself. One list to ask rather than the cases repeated
         /// everywhere that totals or books an ingredient up.
         /// </summary>
         public static IReadOnlyList<ItemId> MembersOf(ItemId ingredient) =>
@@ -347,6 +347,7 @@ namespace VoxelGame.Core.Items
                 case ItemId.AnyWood: return Woods;
                 case ItemId.AnyFoliage: return Foliage;
                 case ItemId.AnyCoal: return Coals;
+                case ItemId.AnyAggregate: return Aggregates;
                 // Null marks a plain item, and IsGroup, MembersOf and Matches all depend on it.
                 default: return null;
             }
@@ -366,10 +367,12 @@ namespace VoxelGame.Core.Items
 
         private static readonly ItemId[] Coals = { ItemId.Coal, ItemId.Charcoal };
 
+        private static readonly ItemId[] Aggregates = { ItemId.Gravel, ItemId.StoneChippings };
+
         // What All returns.
         private static readonly ItemId[] Groups =
         {
-            ItemId.AnyStone, ItemId.AnyWood, ItemId.AnyFoliage, ItemId.AnyCoal
+            ItemId.AnyStone, ItemId.AnyWood, ItemId.AnyFoliage, ItemId.AnyCoal, ItemId.AnyAggregate
         };
     }
 

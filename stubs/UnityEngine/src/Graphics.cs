@@ -197,6 +197,7 @@ namespace UnityEngine
         /// <summary>The first enabled camera tagged MainCamera.</summary>
         public static Camera main => All.FirstOrDefault(c => c && c.isActiveAndEnabled && c.CompareTag("MainCamera"));
         public static Camera current => main;
+        internal static Camera[] Enabled() => All.Where(c => c && c.isActiveAndEnabled).OrderBy(c => c.depth).ToArray();
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }
         public float fieldOfView { get; set; } = 60f;
@@ -409,6 +410,16 @@ namespace UnityEngine.Rendering
         public static RenderPipeline currentPipeline => null;
         public static event Action<ScriptableRenderContext, Camera> beginCameraRendering;
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
+
+        /// <summary>The end of a frame: each enabled camera is "drawn", its callbacks raised (nothing is drawn).</summary>
+        internal static void RenderCameras()
+        {
+            foreach (var camera in Camera.Enabled())
+            {
+                beginCameraRendering?.Invoke(default, camera);
+                endCameraRendering?.Invoke(default, camera);
+            }
+        }
     }
 
     public static class GraphicsSettings

@@ -120,7 +120,8 @@ namespace UnityEngine.InputSystem
         public static new Mouse current { get; private set; }
         public Mouse() : base("Mouse")
         {
-            scroll = Add(new Vector2Control("scroll"));
+            // The wheel's turns, with up and down as buttons (<Mouse>/scroll/up), as Unity's delta control has.
+            scroll = Add(new StickControl("scroll"));
             leftButton = Add(new ButtonControl("leftButton"));
             rightButton = Add(new ButtonControl("rightButton"));
             middleButton = Add(new ButtonControl("middleButton"));
@@ -264,7 +265,11 @@ namespace UnityEngine.InputSystem
             var layout = path.Substring(1, close - 1);
             var rest = path.Substring(close + 1).Trim('/');
             foreach (var d in InputSystem.OfLayout(layout))
-                if (d.enabled && d.TryGetChildControl(rest) is { } c) yield return c;
+            {
+                // "<Button>" stands for every button of the device.
+                if (d.enabled && rest == "<Button>") foreach (var b in d.Controls.Values.OfType<ButtonControl>()) yield return b;
+                else if (d.enabled && d.TryGetChildControl(rest) is { } c) yield return c;
+            }
         }
 
         /// <summary>The strongest bound control's value, and the control it came from.</summary>
@@ -566,5 +571,22 @@ namespace UnityEngine.InputSystem.UI
         public float scrollDeltaPerTick { get; set; } = 6f;
         public float moveRepeatDelay { get; set; } = 0.5f;
         public float moveRepeatRate { get; set; } = 0.1f;
+
+        /// <summary>The module's gamepad part: the d-pad or the left stick moves the selection along its
+        /// navigation, South presses the selected control.</summary>
+        void Update()
+        {
+            var events = GetComponent<UnityEngine.EventSystems.EventSystem>();
+            var selected = events == null ? null : events.currentSelectedGameObject;
+            if (Gamepad.current is not { } pad || selected == null || !selected.activeInHierarchy) return;
+            bool Pushed(System.Func<StickControl, ButtonControl> side) => side(pad.dpad).wasPressedThisFrame || side(pad.leftStick).wasPressedThisFrame;
+            if (selected.TryGetComponent(out UnityEngine.UI.Selectable control)
+                && (Pushed(c => c.up) ? control.FindSelectableOnUp() : Pushed(c => c.down) ? control.FindSelectableOnDown()
+                    : Pushed(c => c.left) ? control.FindSelectableOnLeft() : Pushed(c => c.right) ? control.FindSelectableOnRight() : null) is { } next)
+                next.Select();
+            else if (pad.buttonSouth.wasPressedThisFrame)
+                foreach (var handler in selected.GetComponents<UnityEngine.EventSystems.ISubmitHandler>())
+                    handler.OnSubmit(new UnityEngine.EventSystems.BaseEventData(events));
+        }
     }
 }

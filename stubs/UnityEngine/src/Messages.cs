@@ -50,17 +50,16 @@ static class Messages
     {
         bool now = go.activeInHierarchy;
         if (was == now) return;
-        Visit(go, now);
-    }
-
-    static void Visit(GameObject go, bool now)
-    {
-        if (!go.activeSelf) return;
-        foreach (var c in go.Components.ToArray())
+        // The components there are now: one made while the others wake (in an Awake) wakes as it is
+        // added, and takes no second OnEnable here.
+        var components = new List<Component>();
+        Collect(go, components, true);
+        foreach (var c in components)
         {
-            if (c._destroyed || c is Transform) continue;
+            if (c._destroyed) continue;
             if (now)
             {
+                if (!c.gameObject.activeInHierarchy) continue;
                 if (!Awake.Contains(c)) Wake(c);
                 else if (c is Behaviour b && b.enabled) Send(c, "OnEnable");
             }
@@ -70,7 +69,14 @@ static class Messages
                 if (c is MonoBehaviour mb) Coroutines.StopAll(mb);
             }
         }
-        foreach (var child in go.transform.Children.ToArray()) Visit(child.gameObject, now);
+    }
+
+    /// <summary>The object switched on or off itself, and those below it that are on of their own.</summary>
+    static void Collect(GameObject go, List<Component> components, bool switched = false)
+    {
+        if (!switched && !go.activeSelf) return;
+        components.AddRange(go.Components.Where(c => c is not Transform));
+        foreach (var child in go.transform.Children) Collect(child.gameObject, components);
     }
 
     internal static void Destroyed(Component c, bool wasActive)

@@ -19,8 +19,8 @@ public static class StandIn
     public static List<string> SceneNames { get; } = new();
     /// <summary>Builds a scene's objects when SceneManager.LoadScene swaps scenes.</summary>
     public static Action<string> SceneBuilder { get; set; }
-    /// <summary>Set once Application.Quit went through.</summary>
-    public static bool QuitRequested { get; internal set; }
+    /// <summary>Set once Application.Quit went through; a host that starts the game again clears it.</summary>
+    public static bool QuitRequested { get; set; }
 
     internal static bool InFrame;
     static readonly List<(Object Target, float At)> Doomed = new();
@@ -37,7 +37,7 @@ public static class StandIn
                         m.Invoke(null, null);
     }
 
-    /// <summary>One frame: a pending scene load, input, answered web requests, Start for new behaviours, Update, coroutines, LateUpdate, end-of-frame coroutines, then the objects destroyed this frame.</summary>
+    /// <summary>One frame: a pending scene load, input, answered web requests, Start for new behaviours, Update, coroutines, LateUpdate, the cameras' render callbacks, end-of-frame coroutines, then the objects destroyed this frame.</summary>
     public static void RunFrame(float deltaTime)
     {
         Time.Advance(deltaTime);
@@ -51,6 +51,7 @@ public static class StandIn
             Messages.Broadcast("Update");
             Coroutines.Pump(false);
             Messages.Broadcast("LateUpdate");
+            Rendering.RenderPipelineManager.RenderCameras();
             Coroutines.Pump(true);
         }
         finally { InFrame = false; }

@@ -262,6 +262,15 @@ namespace UnityEngine.UI
             DeactivateInputField();
         }
         public override void Select() { base.Select(); if (shouldActivateOnSelect) ActivateInputField(); }
+        /// <summary>A hidden field stops taking keys.</summary>
+        protected virtual void OnDisable() => DeactivateInputField();
+        /// <summary>Enter ends the editing of a field that takes no new lines: onSubmit, then onEndEdit.</summary>
+        protected virtual void Update()
+        {
+            if (m_Focused && lineType != LineType.MultiLineNewline && InputSystem.Keyboard.current is { } keys
+                && (keys.enterKey.wasPressedThisFrame || keys.numpadEnterKey.wasPressedThisFrame))
+                OnSubmit(null);
+        }
     }
 
     [RequireComponent(typeof(RectTransform))]

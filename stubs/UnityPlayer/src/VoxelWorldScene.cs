@@ -64,7 +64,8 @@ static class VoxelWorldScene
 
         var avatarPrototype = new GameObject("Remote Player");
         avatarPrototype.SetActive(false);
-        Child(avatarPrototype.transform, "Model", rect: false);
+        var avatarModel = Child(avatarPrototype.transform, "Model", rect: false).transform;
+        var avatarHeld = Child(avatarModel, "Held Item", rect: false).AddComponent<HeldItemView>();
         var avatar = Add<RemotePlayerAvatar>(avatarPrototype);
         Add<BlockyCharacterAnimator>(avatarPrototype);
         var avatarHands = Add<CharacterHands>(avatarPrototype);
@@ -129,6 +130,8 @@ static class VoxelWorldScene
         // Last, so it lies over the rest while the world opens.
         var loading = View<LoadingScreen>(canvas, "Loading Screen");
 
+        // The crafting panel builds its tabs in Awake from the recipes its scene references give.
+        craftingPanel.Configure(inventoryWindow, crafting, inventory, appearance, icons, recipeTree);
         // Awake first, then Configure, as the classes expect.
         scene.Activate();
         bootstrap.Configure(GameBootstrap.ConnectionMode.SinglePlayer, host, remote, world, motor, playerCamera,
@@ -136,14 +139,13 @@ static class VoxelWorldScene
         dayNight.Configure(sun);
         icons.Configure(world);
         hands.Configure(animator, heldItem);
-        avatarHands.Configure(avatarPrototype.GetComponent<BlockyCharacterAnimator>(), null);
+        avatarHands.Configure(avatarPrototype.GetComponent<BlockyCharacterAnimator>(), avatarHeld);
         remotePlayers.Configure(avatar);
         playerCamera.Configure(playerObject.transform, input, model);
         arm.Configure(localHands);
         modals.Configure(input, cursor);
         inventoryWindow.Configure(inventoryPanel, slotTemplate, backpack, hotbarRow, dragIcon, dragSwatch, dragCount,
             inventory, appearance, modals, icons, dragImage);
-        craftingPanel.Configure(inventoryWindow, crafting, inventory, appearance, icons, recipeTree);
         recipeTree.Configure(modals, icons);
         chat.Configure(modals);
         map.Configure(modals, bootstrap);
@@ -192,8 +194,8 @@ static class VoxelWorldScene
         input.ConfigureBlockActions(
             Button("Attack", "<Mouse>/leftButton", "<Gamepad>/rightTrigger"),
             Button("Place", "<Mouse>/rightButton", "<Gamepad>/leftTrigger"),
-            Button("PreviousBlock", "<Gamepad>/dpad/left"),
-            Button("NextBlock", "<Gamepad>/dpad/right"),
+            Button("PreviousBlock", "<Mouse>/scroll/up", "<Gamepad>/dpad/left"),
+            Button("NextBlock", "<Mouse>/scroll/down", "<Gamepad>/dpad/right"),
             Button("HotbarSlot", "<Keyboard>/1", "<Keyboard>/2", "<Keyboard>/3", "<Keyboard>/4", "<Keyboard>/5",
                 "<Keyboard>/6", "<Keyboard>/7", "<Keyboard>/8", "<Keyboard>/9", "<Keyboard>/0"));
         input.ConfigureItemActions(Button("DropItem", "<Keyboard>/q", "<Gamepad>/dpad/down"),

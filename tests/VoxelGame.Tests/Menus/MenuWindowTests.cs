@@ -1,0 +1,173 @@
+using System.Runtime.CompilerServices;
+using System.Text;
+using UnityEngine;
+using VoxelGame.Audio;
+using VoxelGame.UI;
+using Xunit;
+
+namespace VoxelGame.Tests.Menus;
+
+/// <summary>
+/// The game's windows (map, chat, pause menu, settings, overlays, gamepad) played by the stand-in player from the
+/// main menu, as a new user would, and read off its screen.
+/// </summary>
+[Collection(nameof(VoxelGame.Tests.Player.PlayerRunTests))]
+public sealed class MenuWindowTests : IDisposable
+{
+    private readonly string _data = Directory.CreateTempSubdirectory("vg-menus-").FullName;
+    private readonly StringWriter _screen = new();
+    private readonly StringBuilder _log = new();
+
+    public MenuWindowTests() => Application.logMessageReceivedThreaded += Logged;
+
+    private void Logged(string message, string stack, LogType type)
+    {
+        lock (_log) _log.AppendLine(message);
+    }
+
+    public void Dispose()
+    {
+        Application.logMessageReceivedThreaded -= Logged;
+        StandIn.QuitRequested = false;
+        // A pad plugged in by a step stays with the process: unplug it for the runs after this one.
+        if (UnityEngine.InputSystem.Gamepad.current is { } pad) UnityEngine.InputSystem.InputSystem.RemoveDevice(pad);
+        VoxelGame.App.DeviceInUse.ForgetTheGamepad();
+        Directory.Delete(_data, true);
+    }
+
+    [Fact]
+    public void MapShowsTheWorldAndKeepsAMarkerAfterLeaving()
+    {
+        var screens = Play(NewWorld("Mapland").Concat([
+            "key M", "frames 30", "click +", "click Contours", "drag Map/Stage 40 0", "screen",
+            "click Center", "tap Map/Stage right", "type Name Field Camp", "click Icon House", "click Color 2", "click Save",
+            "key N", "frames 2", "screen", "key N", "key Escape", "click Main menu", "frames 30", "click Single player",
+        ]).Concat(Open("click Play")).Concat(["key M", "frames 2", "screen"]));
+
+        var maps = screens.Where(screen => screen.Contains("tiles shown")).ToArray();
+        Assert.Contains("Spawn", maps[0]);
+        Assert.Matches(@"Map: [1-9]\d* tiles shown, zoom 2 px : 1, centre \(-48, 5\), contours off, 0 markers", maps[0]);
+        Assert.Contains("walking, 1 markers", maps[1]);
+        Assert.Contains("Camp", maps[2]);
+        Assert.Contains("1 markers", maps[2]);
+    }
+
+    [Fact]
+    public void ChatSendsAMessageAndACommandAndShowsTheAnswer()
+    {
+        var screens = Play(NewWorld("Chatland").Concat([
+            "key T", "type Chat Field hello there", "key Enter", "key T", "type Chat Field /help", "key Enter", "frames 5", "screen",
+        ]));
+
+        Assert.Contains("Player:\n  hello there", screens[^1].Replace("\r", ""));
+        Assert.Contains("/help - Lists the commands you may use.", screens[^1]);
+        Assert.Equal(0.5f, ChatView.LineAlpha(10.75f, 10f, 1.5f));
+    }
+
+    [Fact]
+    public void PauseMenuStopsTheGameAndEscapeClosesTheOpenWindowFirst()
+    {
+        var screens = Play(NewWorld("Pauseland").Concat([
+            "key M", "key Escape", "screen", "key Escape", "screen", "click Settings", "key Escape", "screen",
+            "click Report Bug", "screen", "key Escape", "click Resume", "screen", "key Escape", "click Quit",
+        ]));
+
+        Assert.DoesNotContain("PAUSED", screens[^5]);
+        Assert.DoesNotContain("Map:", screens[^5]);
+        Assert.Contains("PAUSED", screens[^4]);
+        Assert.Contains("Game time: stopped", screens[^4]);
+        Assert.Contains("PAUSED", screens[^3]);
+        Assert.DoesNotContain("Settings Window:", screens[^3]);
+        Assert.Contains("Report Dialog:", screens[^2]);
+        Assert.DoesNotContain("Game time: stopped", screens[^1]);
+        Assert.Contains("[World] Saved on leaving", Logged());
+    }
+
+    [Fact]
+    public void SettingsAreAppliedAndKeptAfterARestart()
+    {
+        Play([
+            "click Settings", "slide Volume Slider 0.5", "slide View Distance Slider 6", "slide Frame Rate Slider 3",
+            "click Language Button", "click Language en", "click Back", "quit",
+        ]);
+        var screens = Play(["click Settings", "screen", "quit"]);
+
+        Assert.Contains("Volume Slider: 0.5", screens[^1]);
+        Assert.Contains("6 chunks (96 blocks)", screens[^1]);
+        Assert.Contains("120 frames a second", screens[^1]);
+        Assert.Contains("[ENGLISH]", screens[^1]);
+        Assert.Contains("Settings: language en, view distance 6 chunks, FPS limit 120 FPS, volume 50 %", Logged());
+        Assert.Equal(0.5f, SoundVolume.Value);
+        Assert.Equal("en", PlayerPrefs.GetString(Texts.LanguagePreference));
+    }
+
+    [Fact]
+    public void LoadingScreenDebugOverlayResourceHelpAndSavingScreenShow()
+    {
+        var screens = Play(Open("click Single player", "click New world", "type World Name Helpland", "type Seed 42", "click Create world", "screen")
+            .Concat(["key F3", "key F1", "frames 30", "screen", "key Escape", "click Main menu", "frames 5"]));
+
+        Assert.Contains("Opening the world", screens[0]);
+        Assert.Contains("XYZ -27.500", screens[^1]);
+        Assert.Contains("Where to find things", screens[^1]);
+        Assert.Contains("In wide basins", screens[^1]);
+        Assert.DoesNotContain("help.", screens[^1]);
+        Assert.Contains("saving it behind the saving screen", Logged());
+    }
+
+    [Fact]
+    public void GamepadDrivesTheMenusThePauseMenuTheMapAndTheInventory()
+    {
+        var screens = Play(new[] { "click Single player", "pad dpad/down", "screen", "pad buttonSouth", "screen", "pad buttonEast", "screen" }
+            .Concat(NewWorld("Padland")).Concat([
+                "pad start", "screen", "pad start", "pad rightShoulder", "pad leftStick/left 10", "screen",
+                "pad buttonWest", "pad buttonSouth", "screen", "pad buttonNorth", "screen",
+            ]));
+
+        Assert.Contains("[NEW WORLD] <focus>", screens[0]);
+        Assert.Contains("[CREATE WORLD]", screens[1]);
+        Assert.Contains("[NEW WORLD] <focus>", screens[2]);
+        Assert.Contains("PAUSED", screens[^4]);
+        Assert.Matches(@"Map: .*centre \(-1\d\d, 5\)", screens[^3]);
+        Assert.Contains("centre (-28, 5), contours on, walking", screens[^2]);
+        Assert.Contains("Backpack:", screens[^1]);
+    }
+
+    private string Logged()
+    {
+        lock (_log) return _log.ToString();
+    }
+
+    /// <summary>Plays the steps from the main menu; the screens they wrote down, in order.</summary>
+    private string[] Play(IEnumerable<string> steps)
+    {
+        StandIn.QuitRequested = false;
+        int start = _screen.GetStringBuilder().Length;
+        UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(steps), _screen);
+        return _screen.ToString()[start..].Split("--- screen").Skip(1).ToArray();
+    }
+
+    private IEnumerable<string> NewWorld(string name)
+        => Open("click Single player", "click New world", $"type World Name {name}", "type Seed 42", "click Create world");
+
+    /// <summary>The steps that open a world, then frames until the chunks round the player are drawn.</summary>
+    private IEnumerable<string> Open(params string[] steps)
+    {
+        foreach (var step in steps) yield return step;
+        int from = _screen.GetStringBuilder().Length;
+        for (int i = 0; i < 60 && !_screen.ToString()[from..].Contains("25 of 25 drawn round the player"); i++)
+        {
+            yield return "frames 60";
+            yield return "screen";
+        }
+    }
+
+    private static string RepositoryRoot([CallerFilePath] string here = "")
+        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
+
+    private sealed class Script(IEnumerable<string> steps) : TextReader
+    {
+        private readonly IEnumerator<string> _steps = steps.GetEnumerator();
+        public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
+    }
+}
