@@ -38,13 +38,13 @@ public sealed class MenuWindowTests : IDisposable
     [Fact]
     public void MapShowsTheWorldAndKeepsAMarkerAfterLeaving()
     {
-        var screens = Play(NewWorld("Mapland").Concat([
-            "key M", "frames 30", "click +", "click Contours", "drag Map/Stage 40 0", "screen",
+        var screens = Play(NewWorld("Mapland").Concat(["key M"]).Concat(Until("Spawn")).Concat([
+            "click +", "click Contours", "drag Map/Stage 40 0", "screen",
             "click Center", "tap Map/Stage right", "type Name Field Camp", "click Icon House", "click Color 2", "click Save",
             "key N", "frames 2", "screen", "key N", "key Escape", "click Main menu", "frames 30", "click Single player",
         ]).Concat(Open("click Play")).Concat(["key M", "frames 2", "screen"]));
 
-        var maps = screens.Where(screen => screen.Contains("tiles shown")).ToArray();
+        var maps = screens.Where(screen => screen.Contains("tiles shown")).ToArray()[^3..];
         Assert.Contains("Spawn", maps[0]);
         Assert.Matches(@"Map: [1-9]\d* tiles shown, zoom 2 px : 1, centre \(-48, 5\), contours off, 0 markers", maps[0]);
         Assert.Contains("walking, 1 markers", maps[1]);
@@ -158,6 +158,17 @@ public sealed class MenuWindowTests : IDisposable
         for (int i = 0; i < 60 && !_screen.ToString()[from..].Contains("25 of 25 drawn round the player"); i++)
         {
             yield return "frames 60";
+            yield return "screen";
+        }
+    }
+
+    /// <summary>Frames until the screen shows the text: the game works some things out in the background.</summary>
+    private IEnumerable<string> Until(string text)
+    {
+        int from = _screen.GetStringBuilder().Length;
+        for (int i = 0; i < 30 && !_screen.ToString()[from..].Contains(text); i++)
+        {
+            yield return "frames 30";
             yield return "screen";
         }
     }
