@@ -249,7 +249,18 @@ namespace VoxelGame.Core.Items
             new ItemType(ItemId.Pump, BlockId.Pump, 100),
             new ItemType(ItemId.Tap, BlockId.Tap, 100),
             // The building site: carried and set down.
-            new ItemType(ItemId.Scaffolding, BlockId.ConstructionSite, 100)
+            new ItemType(ItemId.Scaffolding, BlockId.ConstructionSite, 100),
+            new ItemType(ItemId.PostTube, BlockId.PostTube, 100),
+            new ItemType(ItemId.DispatchStation, BlockId.DispatchStation, 100),
+            new ItemType(ItemId.IronGirder, BlockId.IronGirder, 100),
+            new ItemType(ItemId.PuddlingFurnace, BlockId.PuddlingFurnace, 100),
+            new ItemType(ItemId.RollingMill, BlockId.RollingMill, 100),
+            new ItemType(ItemId.Quicklime, BlockId.Air, 100),
+            new ItemType(ItemId.MixingTrough, BlockId.MixingTrough, 100),
+            new ItemType(ItemId.Mortar, BlockId.Air, 100),
+            new ItemType(ItemId.LimeKiln, BlockId.LimeKiln, 100),
+            new ItemType(ItemId.Cement, BlockId.Air, 100),
+            new ItemType(ItemId.ConcreteBlock, BlockId.ConcreteBlock, 100)
         });
     }
 

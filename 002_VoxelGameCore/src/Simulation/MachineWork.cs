@@ -87,6 +87,14 @@ namespace VoxelGame.Core.Simulation
                     process.AddWater(125);
                 }
 
+                // Non-mechanical machines get full speed, and Step ignores the value unless the
+                // type is driven or sped up by power.
+                int speed = type.Power == PowerKind.Mechanical ? mechanicalPower.SpeedOf(position) : MachineProcess.FullSpeed;
+                if (type.Power == PowerKind.Mechanical && speed > 0)
+                {
+                    Activities.SetDriven(position);
+                }
+
                 if (type.IsSupplier)
                 {
                     // An engine runs on what its network says about demand for it.
@@ -94,14 +102,6 @@ namespace VoxelGame.Core.Simulation
                         out int loadPermille);
                     process.StepEngine(itemCatalog, contents, ready, drawn, loadPermille);
                     continue;
-                }
-
-                // Non-mechanical machines get full speed, and Step ignores the value unless the
-                // type is driven or sped up by power.
-                int speed = type.Power == PowerKind.Mechanical ? mechanicalPower.SpeedOf(position) : MachineProcess.FullSpeed;
-                if (type.Power == PowerKind.Mechanical && speed > 0)
-                {
-                    Activities.SetDriven(position);
                 }
                 process.Step(recipes, itemCatalog, contents, speed, tick);
             }

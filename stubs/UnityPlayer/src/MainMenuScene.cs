@@ -24,6 +24,7 @@ static class MainMenuScene
         Label(canvas, "Subtitle", "menu.subtitle");
 
         var mainPanel = Panel(canvas, "Main Panel");
+        mainPanel.AddComponent<GamepadMenu>();
         var single = Button(mainPanel.transform, "Singleplayer", "menu.singleplayer", primary: true);
         var multi = Button(mainPanel.transform, "Multiplayer", "menu.multiplayer");
         var settings = Button(mainPanel.transform, "Settings", "menu.settings");

@@ -175,6 +175,8 @@ static class ScreenPrinter
                 var held = Enumerable.Range(bag.HotbarSize, bag.SlotCount - bag.HotbarSize).Where(i => !bag.GetSlot(i).IsEmpty)
                     .Select(i => $"{i + 1}: {SlotDisplay.ItemName(inventory.Content, bag.GetSlot(i).Item)} x{bag.GetSlot(i).Count}");
                 o.WriteLine("Backpack: " + (held.Any() ? string.Join(" | ", held) : "empty"));
+                if (window.IsCursorShown)
+                    o.WriteLine("Gamepad cursor: " + (window.CursorSlot < window.Slots.Count ? window.Slots[window.CursorSlot].name : "slot " + window.CursorSlot));
                 Slots(window, inventory, o);
             }
         }

@@ -117,6 +117,7 @@ static class VoxelWorldScene
 
         var pause = Child(canvas, "Pause Menu").AddComponent<PauseMenu>();
         var pausePanel = Panel(pause.transform, "Pause Panel", active: false);
+        Add<GamepadMenu>(pausePanel);
         Label(pausePanel.transform, "Title", "pause.title");
         var resume = Button(pausePanel.transform, "Resume", "pause.resume", primary: true);
         var toMenu = Button(pausePanel.transform, "Main Menu", "pause.main_menu");

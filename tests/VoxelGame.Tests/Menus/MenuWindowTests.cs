@@ -1,7 +1,13 @@
 using System.Runtime.CompilerServices;
 using System.Text;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using VoxelGame.Audio;
+using VoxelGame.Core.Persistence;
+using VoxelGame.Core.Simulation;
+using VoxelGame.Core.World;
+using VoxelGame.Net;
+using VoxelGame.Server;
 using VoxelGame.UI;
 using Xunit;
 
@@ -118,19 +124,76 @@ public sealed class MenuWindowTests : IDisposable
     [Fact]
     public void GamepadDrivesTheMenusThePauseMenuTheMapAndTheInventory()
     {
-        var screens = Play(new[] { "click Single player", "pad dpad/down", "screen", "pad buttonSouth", "screen", "pad buttonEast", "screen" }
+        var screens = Play(new[] { "pad dpad/down", "pad dpad/down", "screen", "pad dpad/up", "pad buttonSouth", "screen",
+                "pad buttonSouth", "screen", "pad buttonEast", "screen" }
             .Concat(NewWorld("Padland")).Concat([
-                "pad start", "screen", "pad start", "pad rightShoulder", "pad leftStick/left 10", "screen",
-                "pad buttonWest", "pad buttonSouth", "screen", "pad buttonNorth", "screen",
+                "pad start", "pad dpad/down", "screen", "pad dpad/up", "pad buttonSouth", "pad rightShoulder", "pad leftStick/left 10", "screen",
+                "pad buttonWest", "pad buttonSouth", "screen", "pad buttonNorth", "pad leftStick/right", "screen",
             ]));
 
-        Assert.Contains("[NEW WORLD] <focus>", screens[0]);
-        Assert.Contains("[CREATE WORLD]", screens[1]);
-        Assert.Contains("[NEW WORLD] <focus>", screens[2]);
+        Assert.Contains("[MULTIPLAYER] <focus>", screens[0]);
+        Assert.Contains("[NEW WORLD] <focus>", screens[1]);
+        Assert.Contains("[CREATE WORLD]", screens[2]);
+        Assert.Contains("[NEW WORLD] <focus>", screens[3]);
         Assert.Contains("PAUSED", screens[^4]);
+        Assert.Contains("[MAIN MENU] <focus>", screens[^4]);
         Assert.Matches(@"Map: .*centre \(-1\d\d, 5\)", screens[^3]);
         Assert.Contains("centre (-28, 5), contours on, walking", screens[^2]);
-        Assert.Contains("Backpack:", screens[^1]);
+        Assert.Contains("Gamepad cursor: Hotbar Slot 2", screens[^1]);
+    }
+
+    [Fact]
+    public void TheMapShowsWhereThePlayerDiedAndItsDialogDeletesIt()
+    {
+        var screens = Play(Open("click Single player", "click New world", "type World Name Deathland", "type Seed 42", "click Sandbox",
+            "click Create world").Concat([
+                "key Space", "key Space", "hold Space+W 200", "key T", "type Chat Field /gamemode survival", "key Enter",
+                "frames 200", "key M", "screen",
+            ]).Concat(ToTheDeath()).Concat(["tap Map/Stage", "screen", "click Delete", "screen"]));
+
+        Assert.Matches(@"Map: .*, 0 markers, death at -28, \d\d", screens[^3]);
+        Assert.Contains("Where you died\n  [Save]\n  [Delete]", screens[^2].Replace("\r", ""));
+        Assert.DoesNotContain("death at", screens[^1]);
+    }
+
+    /// <summary>Drags the map until the death's spot lies in its middle (at 1 px : 1).</summary>
+    private IEnumerable<string> ToTheDeath()
+    {
+        var at = Regex.Match(_screen.ToString(), @"centre \((-?\d+), (-?\d+)\).*death at (-?\d+), (-?\d+)", RegexOptions.RightToLeft);
+        int Of(int group) => int.Parse(at.Groups[group].Value);
+        yield return $"drag Map/Stage {Of(1) - Of(3)} {Of(2) - Of(4)}";
+    }
+
+    [Fact]
+    public void OnTheServerTheMapShowsTheOtherPlayer()
+    {
+        using var server = new GameServer(SaveGame.Open(Path.Combine(_data, "server"), new TerrainSettings { Seed = 42 }, GameMode.Survival));
+        server.Start(0);
+        using var bob = new NetworkGameClient("Bob");
+        bool stop = false;
+        var pump = new Thread(() =>
+        {
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); !Volatile.Read(ref stop); Thread.Sleep(5))
+            {
+                server.Update((float)clock.Elapsed.TotalSeconds);
+                clock.Restart();
+                bob.PollEvents();
+            }
+        });
+        bob.Connect("127.0.0.1", server.Port);
+        pump.Start();
+        try
+        {
+            var screens = Play(new[] { "click Multiplayer", $"type Address 127.0.0.1:{server.Port}", "type Name Ann", "click Connect" }
+                .Concat(Until("Other player: Bob")).Concat(["key M", "screen", "quit"]));
+
+            Assert.Matches(@"Map:\n(  .*\n)*  Bob\n", screens[^1].Replace("\r", ""));
+        }
+        finally
+        {
+            Volatile.Write(ref stop, true);
+            pump.Join();
+        }
     }
 
     private string Logged()

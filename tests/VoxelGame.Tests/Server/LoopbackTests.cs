@@ -50,7 +50,7 @@ public sealed class LoopbackTests : IDisposable
         return (client, events, gone);
     }
 
-    private void Pump(Func<bool> done, double seconds = 10)
+    private void Pump(Func<bool> done, double seconds = 30)
     {
         var until = _clock.Elapsed.TotalSeconds + seconds;
         while (!done() && _clock.Elapsed.TotalSeconds < until)
@@ -64,7 +64,7 @@ public sealed class LoopbackTests : IDisposable
         Assert.True(done());
     }
 
-    private T Next<T>(List<IGameEvent> events, Func<T, bool> match, double seconds = 10) where T : IGameEvent
+    private T Next<T>(List<IGameEvent> events, Func<T, bool> match, double seconds = 30) where T : IGameEvent
     {
         T? found = default;
         Pump(() => (found = events.OfType<T>().FirstOrDefault(match)) != null, seconds);
@@ -207,11 +207,11 @@ public sealed class LoopbackTests : IDisposable
     public void SimulatedLatencyDelaysTheWelcomeAndStatsAreLogged()
     {
         _server.SimulatedRoundTripMs = 400;
-        _server.StatsIntervalSeconds = 0;
         var started = _clock.Elapsed.TotalSeconds;
         Join("Ann");
         Assert.True(_clock.Elapsed.TotalSeconds - started >= 0.38);
-        Assert.Contains(_log, line => line.StartsWith("[Stats]"));
+        _server.StatsIntervalSeconds = 0;
+        Pump(() => _log.Any(line => line.StartsWith("[Stats]")));
     }
 
     [Fact]

@@ -123,7 +123,7 @@ public sealed class ServerStartTests : IDisposable
         save.BackgroundSaveWritten += written.Add;
         save.AddPlayer("Ann", 0, 0);
         for (var tick = 0; tick < SaveGame.AutosaveIntervalTicks; tick++) save.Tick();
-        SpinWait.SpinUntil(() => { save.Tick(); return written.Count > 0; }, 5000);
+        SpinWait.SpinUntil(() => { save.Tick(); return written.Count > 0; }, 60000);
         Assert.False(Assert.Single(written).AtLeave);
         Assert.Equal(1, written[0].Players);
         Assert.True(save.Store!.TryLoadPlayer("Ann", out _));

@@ -102,7 +102,7 @@ public sealed class InventoryWindowsTests(InventoryWindowsTests.Session run) : I
     public void ThePickerShowsItsTabsAndSearchAndGivesTheItemTaken()
     {
         Assert.Matches(@"Picker \(All\): Dirt \| Stone \| .+ \| \+\d+ more", run.Shown["picker"]);
-        Assert.Contains("Picker (Machines): Kiln (Picker Dirt)\n", run.Shown["searched"]);
+        Assert.Contains("Picker (Machines): Kiln (Picker Dirt) | Lime kiln (Picker Stone)\n", run.Shown["searched"]);
         Assert.Contains("Hotbar: [1: Kiln x100] | 2: Chest x100 | 3: Scaffolding x100 | 4: Stone x100 | 5: Wood x100 | 6: Sand x100 |", run.Shown["taken"]);
     }
 
