@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using VoxelGame.Core.Items;
 using VoxelGame.Core.Simulation;
@@ -7,6 +6,7 @@ using VoxelGame.Networking;
 using VoxelGame.Player;
 using VoxelGame.UI;
 using VoxelGame.World;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -108,7 +108,7 @@ public sealed class PlayerActionsTests(PlayerActionsTests.Session run) : IClassF
             Application.logMessageReceived += heard;
             try
             {
-                UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(Steps()), _screen);
+                UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
             }
             finally
             {
@@ -406,13 +406,6 @@ public sealed class PlayerActionsTests(PlayerActionsTests.Session run) : IClassF
             yield return "quit";
         }
 
-        private static string RepositoryRoot([CallerFilePath] string here = "")
-            => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-        private sealed class Script(IEnumerable<string> steps) : TextReader
-        {
-            private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-            public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-        }
     }
 }

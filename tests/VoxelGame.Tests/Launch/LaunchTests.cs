@@ -1,7 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text;
 using UnityEngine;
 using VoxelGame.App;
@@ -11,6 +10,7 @@ using VoxelGame.Core.World;
 using VoxelGame.Reports;
 using VoxelGame.Server;
 using VoxelGame.UI;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -49,14 +49,14 @@ public sealed class LaunchTests : IDisposable
 
     private string Play(string[] arguments, Func<IEnumerable<string>> steps)
     {
-        IEnumerable<string> Script()
+        IEnumerable<string> Played()
         {
             if (arguments.Length > 0)
                 Object.FindAnyObjectByType<MainMenu>()!.ApplyLaunchArguments(LaunchArguments.Parse(["game", .. arguments]));
             foreach (var step in steps()) yield return step;
             _stepsRanOut = true;
         }
-        UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Steps(Script()), _screen);
+        UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Played()), _screen);
         return _screen.ToString();
     }
 
@@ -235,12 +235,5 @@ public sealed class LaunchTests : IDisposable
         return $"http://127.0.0.1:{port}";
     }
 
-    private static string RepositoryRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-    private sealed class Steps(IEnumerable<string> steps) : TextReader
-    {
-        private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-        public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-    }
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -9,6 +8,7 @@ using VoxelGame.Core.World;
 using VoxelGame.Net;
 using VoxelGame.Server;
 using VoxelGame.UI;
+using VoxelGame.Tests.Player;
 using Xunit;
 
 namespace VoxelGame.Tests.Menus;
@@ -206,7 +206,7 @@ public sealed class MenuWindowTests : IDisposable
     {
         StandIn.QuitRequested = false;
         int start = _screen.GetStringBuilder().Length;
-        UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(steps), _screen);
+        UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(steps), _screen);
         return _screen.ToString()[start..].Split("--- screen").Skip(1).ToArray();
     }
 
@@ -236,12 +236,5 @@ public sealed class MenuWindowTests : IDisposable
         }
     }
 
-    private static string RepositoryRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-    private sealed class Script(IEnumerable<string> steps) : TextReader
-    {
-        private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-        public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-    }
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace VoxelGame.Tests.Player;
@@ -19,7 +18,7 @@ public sealed class PlayerRunTests : IDisposable
     [Fact]
     public void PlaysANewWorldAndComesBackToTheMenuWithTheWorldListed()
     {
-        UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(Steps()), _screen);
+        UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
 
         string shown = _screen.ToString();
         Assert.Contains("Voxineer 0.1.0", shown);
@@ -50,12 +49,5 @@ public sealed class PlayerRunTests : IDisposable
         yield return "quit";
     }
 
-    private static string RepositoryRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-    private sealed class Script(IEnumerable<string> steps) : TextReader
-    {
-        private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-        public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-    }
 }

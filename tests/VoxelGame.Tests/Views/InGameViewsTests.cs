@@ -1,10 +1,10 @@
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.UI;
 using VoxelGame.Audio;
 using VoxelGame.Player;
 using VoxelGame.UI;
 using VoxelGame.World;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -74,7 +74,7 @@ public sealed class InGameViewsTests(InGameViewsTests.Session run) : IClassFixtu
         {
             // The player before this one in the process closed the game.
             UnityEngine.StandIn.QuitRequested = false;
-            UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(Steps()), _screen);
+            UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
         }
 
         public void Dispose() => Directory.Delete(_data, true);
@@ -149,13 +149,6 @@ public sealed class InGameViewsTests(InGameViewsTests.Session run) : IClassFixtu
             yield return "quit";
         }
 
-        private static string RepositoryRoot([CallerFilePath] string here = "")
-            => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-        private sealed class Script(IEnumerable<string> steps) : TextReader
-        {
-            private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-            public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-        }
     }
 }

@@ -1,10 +1,10 @@
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using UnityEngine.Rendering;
 using VoxelGame.Core.Items;
 using VoxelGame.Core.World;
 using VoxelGame.Player;
 using VoxelGame.World;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -59,7 +59,7 @@ public sealed class MachineViewsTests(MachineViewsTests.Session run) : IClassFix
         public Session()
         {
             UnityEngine.StandIn.QuitRequested = false;
-            UnityPlayer.Player.Run(["--data", _data, "--resources", RepositoryRoot()], new Script(Steps()), _screen);
+            UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
         }
 
         public void Dispose() => Directory.Delete(_data, true);
@@ -194,13 +194,6 @@ public sealed class MachineViewsTests(MachineViewsTests.Session run) : IClassFix
             yield return "quit";
         }
 
-        private static string RepositoryRoot([CallerFilePath] string here = "")
-            => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-        private sealed class Script(IEnumerable<string> steps) : TextReader
-        {
-            private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-            public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using UnityEngine;
 using VoxelGame.Core.Items;
 using VoxelGame.Core.Persistence;
@@ -7,6 +6,7 @@ using VoxelGame.Core.World;
 using VoxelGame.Net;
 using VoxelGame.Player;
 using VoxelGame.Server;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -79,7 +79,7 @@ public sealed class OtherPlayersTests : IDisposable
 
             // The player before this one in the process closed the game.
             UnityEngine.StandIn.QuitRequested = false;
-            UnityPlayer.Player.Run(["--data", Path.Combine(_folder, "client"), "--resources", RepositoryRoot()], new Script(Steps()), _screen);
+            UnityPlayer.Player.Run(["--data", Path.Combine(_folder, "client"), "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
 
             string[] screens = _screen.ToString().Split("--- screen");
             Assert.Contains("connected, Sandbox", screens[^2]);
@@ -95,12 +95,5 @@ public sealed class OtherPlayersTests : IDisposable
         }
     }
 
-    private static string RepositoryRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
 
-    private sealed class Script(IEnumerable<string> steps) : TextReader
-    {
-        private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-        public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-    }
 }

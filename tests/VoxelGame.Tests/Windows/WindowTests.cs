@@ -1,19 +1,9 @@
-using System.Runtime.CompilerServices;
 using VoxelGame.Networking;
+using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
 
 namespace VoxelGame.Tests.Windows;
-
-/// <summary>Steps for the stand-in player, read lazily so a step can look at what the ones before it showed.</summary>
-internal sealed class Script(IEnumerable<string> steps) : TextReader
-{
-    private readonly IEnumerator<string> _steps = steps.GetEnumerator();
-    public override string? ReadLine() => _steps.MoveNext() ? _steps.Current : null;
-
-    public static string RepositoryRoot([CallerFilePath] string here = "")
-        => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(here)!, "..", "..", ".."));
-}
 
 /// <summary>The world list, played from the main menu as a new user would: two worlds made, one renamed and deleted.</summary>
 [Collection(nameof(VoxelGame.Tests.Player.PlayerRunTests))]
