@@ -274,7 +274,7 @@ namespace VoxelGame.Player
         {
             if (CanSend)
             {
-                // Only machines that pull power from output are polled; the answer arrives as a
+                // Only mechanically powered machines are polled; the answer arrives as a
                 // BlockStatusEvent.
                 if (OpenContainerBlock.HasValue && OpenMachineType?.Power == PowerKind.Mechanical &&
                     Time.unscaledTime - _powerAskedAt >= PowerAskSeconds)

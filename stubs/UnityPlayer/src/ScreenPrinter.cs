@@ -62,7 +62,7 @@ static class ScreenPrinter
         }
         if (go.GetComponent<Button>() is { enabled: true } button)
         {
-            var label = Clean(go.GetComponentInChildren<Text>()?.text);
+            var label = Clean(go.GetComponentInChildren<Text>());
             lines.Add($"[{(label.Length > 0 ? label : go.name)}]{(button.IsInteractable() ? "" : " (off)")}{Selection(go)}");
             return;
         }
@@ -73,10 +73,10 @@ static class ScreenPrinter
         }
         if (go.GetComponent<Toggle>() is { enabled: true } toggle)
         {
-            lines.Add($"[{(toggle.isOn ? "x" : " ")}] {Clean(go.GetComponentInChildren<Text>()?.text)}");
+            lines.Add($"[{(toggle.isOn ? "x" : " ")}] {Clean(go.GetComponentInChildren<Text>())}");
             return;
         }
-        if (go.GetComponent<Text>() is { enabled: true } text && Clean(text.text) is { Length: > 0 } shown) lines.Add(shown);
+        if (go.GetComponent<Text>() is { enabled: true } text && Clean(text) is { Length: > 0 } shown) lines.Add(shown);
         foreach (Transform child in t) Walk(child, lines);
     }
 
@@ -133,8 +133,12 @@ static class ScreenPrinter
         }
     }
 
-    static string Clean(string text)
-        => Regex.Replace(text ?? "", "<[^>]+>", "").Trim().Replace("\r", "").Replace("\n", " / ");
+    /// <summary>A text as it shows: rich text drops the tags it knows and shows any other text as it is.</summary>
+    static string Clean(Text text) => Clean(text?.text, text is not { supportRichText: false });
+
+    static string Clean(string text, bool richText = true)
+        => (richText ? Regex.Replace(text ?? "", @"</?(b|i|size|color|material|quad)\b[^>]*>", "") : text ?? "")
+            .Trim().Replace("\r", "").Replace("\n", " / ");
 
     static void Game(GameBootstrap game, TextWriter o)
     {
