@@ -230,7 +230,7 @@ public class TextAsset : Object
     public override string ToString() => _text;
 }
 
-/// <summary>Reads text assets from the host's Resources folder; other kinds of asset are absent.</summary>
+/// <summary>Reads text assets and 16-bit PCM .wav audio clips from the host's Resources folder; other kinds of asset are absent.</summary>
 public static class Resources
 {
     static readonly string[] TextExtensions = { ".txt", ".json", ".bytes", ".csv", ".xml", ".html", ".md", ".yaml" };
@@ -239,11 +239,35 @@ public static class Resources
     public static Object Load(string path) => Load(path, typeof(Object));
     public static Object Load(string path, Type type)
     {
+        var wav = Path.Combine(StandIn.ResourcesFolder, path + ".wav");
+        if (type.IsAssignableFrom(typeof(AudioClip)) && File.Exists(wav)) return Wav(File.ReadAllBytes(wav), Path.GetFileName(path));
         if (!type.IsAssignableFrom(typeof(TextAsset))) return null;
         foreach (var ext in TextExtensions)
         {
             var file = Path.Combine(StandIn.ResourcesFolder, path + ext);
             if (File.Exists(file)) return new TextAsset(File.ReadAllText(file)) { name = Path.GetFileName(path) };
+        }
+        return null;
+    }
+    /// <summary>A RIFF WAVE file's 16-bit PCM samples as a clip; any other file is no clip.</summary>
+    static AudioClip Wav(byte[] b, string name)
+    {
+        string Tag(int at) => System.Text.Encoding.ASCII.GetString(b, at, 4);
+        if (b.Length < 12 || Tag(0) != "RIFF" || Tag(8) != "WAVE") return null;
+        int channels = 0, frequency = 0;
+        for (int at = 12, size; at + 8 <= b.Length; at += 8 + size + (size & 1))
+        {
+            size = (int)Math.Min(BitConverter.ToUInt32(b, at + 4), (uint)b.Length);
+            if (Tag(at) == "fmt " && BitConverter.ToInt16(b, at + 8) == 1 && BitConverter.ToInt16(b, at + 22) == 16)
+                (channels, frequency) = (BitConverter.ToInt16(b, at + 10), BitConverter.ToInt32(b, at + 12));
+            else if (Tag(at) == "data" && channels > 0)
+            {
+                var data = new float[Math.Min(size, b.Length - at - 8) / 2 / channels * channels];
+                for (int i = 0; i < data.Length; i++) data[i] = BitConverter.ToInt16(b, at + 8 + 2 * i) / 32768f;
+                var clip = AudioClip.Create(name, data.Length / channels, channels, frequency, false);
+                clip.SetData(data, 0);
+                return clip;
+            }
         }
         return null;
     }

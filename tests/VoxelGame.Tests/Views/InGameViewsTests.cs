@@ -52,7 +52,7 @@ public sealed class InGameViewsTests(InGameViewsTests.Session run) : IClassFixtu
         Assert.Contains(run.Heard, h => h.Kind == SoundKind.TreeFall);
         Assert.Contains(run.Heard, h => h.Kind == SoundKind.Pickup);
         Assert.Contains(run.Heard, h => h.Kind == SoundKind.Step);
-        // The recordings are missing: a voice took the sound where it was heard, with no clip, at the volume setting.
+        // The last sound heard has no recording: a voice took it where it was heard, with no clip, at the volume setting.
         Assert.True(run.VoicePlaced);
         Assert.Equal(SoundVolume.Default, run.ListenerVolume, 3);
     }
