@@ -572,11 +572,20 @@ namespace UnityEngine.InputSystem.UI
         public float moveRepeatDelay { get; set; } = 0.5f;
         public float moveRepeatRate { get; set; } = 0.1f;
 
-        /// <summary>The module's gamepad part: the d-pad or the left stick moves the selection along its
+        /// <summary>The mouse's scroll moves 120 a wheel notch; the UI gets scrollDeltaPerTick a notch.</summary>
+        const float WheelPerNotch = 120f;
+
+        /// <summary>The wheel goes to the scroll handler on the object under the pointer, or the nearest one up its
+        /// parents. The module's gamepad part: the d-pad or the left stick moves the selection along its
         /// navigation, South presses the selected control.</summary>
         void Update()
         {
             var events = GetComponent<UnityEngine.EventSystems.EventSystem>();
+            var over = UnityEngine.EventSystems.EventSystem.PointerOver;
+            if (Mouse.current is { } mouse && mouse.scroll.ReadValue() is var wheel && wheel != Vector2.zero && over && over.activeInHierarchy
+                && over.GetComponentInParent<UnityEngine.EventSystems.IScrollHandler>() is { } scrolled)
+                scrolled.OnScroll(new UnityEngine.EventSystems.PointerEventData(events)
+                    { position = mouse.position.ReadValue(), scrollDelta = wheel / WheelPerNotch * scrollDeltaPerTick });
             var selected = events == null ? null : events.currentSelectedGameObject;
             if (Gamepad.current is not { } pad || selected == null || !selected.activeInHierarchy) return;
             bool Pushed(System.Func<StickControl, ButtonControl> side) => side(pad.dpad).wasPressedThisFrame || side(pad.leftStick).wasPressedThisFrame;

@@ -196,7 +196,7 @@ namespace UnityEngine.UI
     }
 
     /// <summary>Holds its text; the host types into it (ActivateInputField, text, DeactivateInputField).</summary>
-    public class InputField : Selectable, ISubmitHandler
+    public class InputField : Selectable, ISubmitHandler, IDeselectHandler
     {
         public enum LineType { SingleLine, MultiLineSubmit, MultiLineNewline }
         public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
@@ -262,6 +262,8 @@ namespace UnityEngine.UI
             DeactivateInputField();
         }
         public override void Select() { base.Select(); if (shouldActivateOnSelect) ActivateInputField(); }
+        /// <summary>A field that loses the selection stops editing.</summary>
+        public virtual void OnDeselect(BaseEventData eventData) => DeactivateInputField();
         /// <summary>A hidden field stops taking keys.</summary>
         protected virtual void OnDisable() => DeactivateInputField();
         /// <summary>Enter ends the editing of a field that takes no new lines: onSubmit, then onEndEdit.</summary>

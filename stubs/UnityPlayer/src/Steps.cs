@@ -12,7 +12,8 @@
 //                       object named LABEL that takes clicks (a slot); click shift|right LABEL
 //                       clicks with shift held or with the right button
 //                       (a LABEL may be PARENT/NAME where two objects share a name)
-//   point LABEL         move the pointer onto the active object named LABEL (a slot)
+//   point LABEL         move the pointer onto the active object named LABEL (a slot, Map/Stage); the
+//                       mouse wheel turns what lies under it
 //   grab [right] LABEL  press on the object named LABEL and start dragging what it holds
 //   drop LABEL|outside  let the dragged thing go over the object named LABEL, or outside every window
 //   type FIELD TEXT     type TEXT into the active field named FIELD (its name or hint)
@@ -165,6 +166,7 @@ sealed class Steps
             .FirstOrDefault(b => b.isActiveAndEnabled && b.IsInteractable() && Names(b, label, b.GetComponentInChildren<Text>()?.text));
         if (button != null)
         {
+            Press(button.gameObject);
             button.OnPointerClick(new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left });
             Frames(1);
             return;
@@ -173,6 +175,7 @@ sealed class Steps
         var target = Named<IPointerClickHandler>(label);
         if (target == null) { _output.WriteLine($"No button '{label}' on the screen."); return; }
         _keyboard[Key.LeftShift].SetPressed(shift);
+        Press(target.gameObject);
         ((IPointerClickHandler)target).OnPointerClick(Pointer(target, right));
         _keyboard[Key.LeftShift].SetPressed(false);
         Frames(1);
@@ -200,13 +203,24 @@ sealed class Steps
         position = target.transform.position, pointerEnter = target.gameObject,
     };
 
+    /// <summary>A press selects what it presses if that is selectable, else nothing, as the input module does:
+    /// a field pressed away from stops editing.</summary>
+    static void Press(GameObject pressed)
+    {
+        if (EventSystem.current is { } events)
+            events.SetSelectedGameObject(pressed.TryGetComponent(out Selectable control) && control.IsInteractable() ? pressed : null);
+    }
+
     void Point(string label)
     {
         var target = Named<IPointerEnterHandler>(label);
-        if (target == null) { _output.WriteLine($"Nothing called '{label}' on the screen."); return; }
+        var over = target != null ? target.transform as RectTransform : Named(label, out _);
+        if (over == null) { _output.WriteLine($"Nothing called '{label}' on the screen."); return; }
         if (_pointed != null && _pointed != target) (_pointed as IPointerExitHandler)?.OnPointerExit(Pointer(_pointed));
         _pointed = target;
-        ((IPointerEnterHandler)target).OnPointerEnter(Pointer(target));
+        (target as IPointerEnterHandler)?.OnPointerEnter(Pointer(target));
+        _mouse.position.SetValue(Middle(over));
+        EventSystem.PointerOver = over.gameObject;
         Frames(1);
     }
 
@@ -216,6 +230,7 @@ sealed class Steps
         var source = Named<IBeginDragHandler>(label);
         if (source == null) { _output.WriteLine($"Nothing to drag called '{label}' on the screen."); return; }
         _dragged = source;
+        Press(source.gameObject);
         _drag = Pointer(source, right);
         _drag.dragging = true;
         _drag.pointerDrag = source.gameObject;
@@ -295,9 +310,11 @@ sealed class Steps
         var rect = Object.FindObjectsByType<RectTransform>(FindObjectsSortMode.None)
             .FirstOrDefault(r => r.gameObject.activeInHierarchy && string.Equals(r.name, path[^1], StringComparison.OrdinalIgnoreCase)
                 && Inside(r.parent, path.Length - 2));
-        middle = rect == null ? default : RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
+        middle = rect == null ? default : Middle(rect);
         return rect;
     }
+
+    static Vector2 Middle(RectTransform rect) => RectTransformUtility.WorldToScreenPoint(null, rect.TransformPoint(rect.rect.center));
 
     void Tap(string[] parts)
     {
@@ -306,6 +323,7 @@ sealed class Steps
         var target = Named(name, out var middle);
         var handler = target == null ? null : target.GetComponentInParent<IPointerClickHandler>();
         if (handler == null) { _output.WriteLine($"Nothing to click at '{name}' on the screen."); return; }
+        Press(((Component)handler).gameObject);
         handler.OnPointerClick(new PointerEventData(EventSystem.current)
         {
             button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left,

@@ -45,14 +45,14 @@ public sealed class MenuWindowTests : IDisposable
     public void MapShowsTheWorldAndKeepsAMarkerAfterLeaving()
     {
         var screens = Play(NewWorld("Mapland").Concat(["key M"]).Concat(Until("Spawn")).Concat([
-            "click +", "click Contours", "drag Map/Stage 40 0", "screen",
+            "point Map/Stage", "mouse wheel up 3", "click Contours", "drag Map/Stage 40 0", "screen",
             "click Center", "tap Map/Stage right", "type Name Field Camp", "click Icon House", "click Color 2", "click Save",
             "key N", "frames 2", "screen", "key N", "key Escape", "click Main menu", "frames 30", "click Single player",
         ]).Concat(Open("click Play")).Concat(["key M", "frames 2", "screen"]));
 
         var maps = screens.Where(screen => screen.Contains("tiles shown")).ToArray()[^3..];
         Assert.Contains("Spawn", maps[0]);
-        Assert.Matches(@"Map: [1-9]\d* tiles shown, zoom 2 px : 1, centre \(-48, 5\), contours off, 0 markers", maps[0]);
+        Assert.Matches(@"Map: [1-9]\d* tiles shown, zoom 2 px : 1, centre \(-49, 5\), contours off, 0 markers", maps[0]);
         Assert.Contains("walking, 1 markers", maps[1]);
         Assert.Contains("Camp", maps[2]);
         Assert.Contains("1 markers", maps[2]);
