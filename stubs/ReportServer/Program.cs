@@ -9,7 +9,6 @@ using Microsoft.AspNetCore.Http.Features;
 
 const int MaxLogBytes = 1 << 20;        // GameReport.MaxLogBytes
 const int MaxScreenshotBytes = 5 << 20; // GameReport.MaxScreenshotBytes
-const string LogFileName = "voxineer-log.txt"; // ReportSender.LogFileName
 
 int port = 5080;
 string folder = Path.GetFullPath("reports");
@@ -75,7 +74,7 @@ app.MapPost("/api/reports", async (HttpRequest request) => {
         Directory.CreateDirectory(dir);
     }
     await File.WriteAllTextAsync(Path.Combine(dir, "report.json"), json.ToJsonString());
-    if (logs.Count == 1) await File.WriteAllBytesAsync(Path.Combine(dir, LogFileName), await ReadAll(logs[0]));
+    if (logs.Count == 1) await File.WriteAllBytesAsync(Path.Combine(dir, Path.GetFileName(logs[0].FileName)), await ReadAll(logs[0]));
     for (int i = 0; i < shots.Count; i++)
         await File.WriteAllBytesAsync(Path.Combine(dir, $"screenshot{(i == 0 ? "" : "-" + (i + 1))}{shots[i].Extension}"), shots[i].Bytes);
     string url = $"{request.Scheme}://{request.Host}/reports/{number}";

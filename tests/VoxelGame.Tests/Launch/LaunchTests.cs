@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -5,11 +6,12 @@ using System.Text;
 using UnityEngine;
 using VoxelGame.App;
 using VoxelGame.Core.Persistence;
+using VoxelGame.Core.Protocol;
 using VoxelGame.Core.Simulation;
 using VoxelGame.Core.World;
+using VoxelGame.Networking;
 using VoxelGame.Reports;
 using VoxelGame.Server;
-using VoxelGame.UI;
 using VoxelGame.Tests.Player;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -122,7 +124,7 @@ public sealed class LaunchTests : IDisposable
         string reports = Path.Combine(_data, "reports");
         string server = StartReportServer(reports);
 
-        string shown = Play([], () => SendReport(server, "Report a bug", "Quit sticks").Concat(Until("number 1.")).Append("quit"));
+        string shown = PlayStarted(["-reportServer", server], SendReport("Report a bug", "Quit sticks"), "number 1.");
 
         Assert.Contains("Thank you! Your report is number 1.", shown);
         Assert.Contains("\"title\":\"Quit sticks\"", File.ReadAllText(Path.Combine(reports, "1", "report.json")));
@@ -149,15 +151,14 @@ public sealed class LaunchTests : IDisposable
             context.Response.Close();
         });
 
-        string shown = Play([], () => SendReport($"http://127.0.0.1:{port}", "Suggest an idea", "Wider lakes")
-            .Concat(Until("Ideas are closed today.")).Append("quit"));
+        string shown = PlayStarted(["-reportServer", $"http://127.0.0.1:{port}"], SendReport("Suggest an idea", "Wider lakes"),
+            "Ideas are closed today.");
 
         Assert.Contains("Ideas are closed today.", shown[shown.LastIndexOf("Report Dialog:", StringComparison.Ordinal)..]);
     }
 
-    private static IEnumerable<string> SendReport(string server, string button, string title)
+    private static IEnumerable<string> SendReport(string button, string title)
     {
-        Object.FindAnyObjectByType<ReportDialog>()!.Sender = new ReportSender(server);
         yield return "click " + button;
         yield return "type Title Field " + title;
         yield return "type Description Field It happens each time.";
@@ -177,7 +178,7 @@ public sealed class LaunchTests : IDisposable
 
         Assert.StartsWith("=== The game when reported", state);
         Assert.Contains("Scene: MainMenu; window open: none", state);
-        Assert.Contains("[Start] Voxineer", log);
+        Assert.Contains("[Start] " + BuildVersion.GameName, log);
         Assert.Contains("[Game] Scene MainMenu loaded.", log);
     }
 
@@ -206,6 +207,86 @@ public sealed class LaunchTests : IDisposable
 
         Assert.Equal(60, Application.targetFrameRate);
         Assert.Equal(FullScreenMode.FullScreenWindow, Screen.fullScreenMode);
+    }
+
+    [Fact]
+    public void FloodArenaIsBuiltAndItsWorldOpensAgainOnTheNextStart()
+    {
+        int lake = 0;
+        bool builtAgain = false;
+        IEnumerable<string> Arena()
+        {
+            foreach (var step in Until("25 of 25 drawn round the player")) yield return step;
+            // The arena is built once the world round the player is drawn; its builder goes when it is done.
+            for (int i = 0; i < 60 && Object.FindAnyObjectByType<FloodBenchmark>() != null; i++) yield return "frames 60";
+            lake = LakeWater();
+            yield return "quit";
+        }
+
+        Play(["-floodArena", "dam"], Arena);
+        Assert.Equal(12 * 40 * 8, lake);
+
+        lake = 0;
+        _screen.GetStringBuilder().Clear();
+        Play(["-floodArena", "dam"], () =>
+        {
+            builtAgain = Object.FindAnyObjectByType<FloodBenchmark>() != null;
+            return Arena();
+        });
+        Assert.Contains($"[World] Loaded the world from {Path.Combine(_data, "Saves", FloodBenchmark.ArenaWorldName)}", _log.ToString());
+        Assert.False(builtAgain);
+        Assert.Equal(12 * 40 * 8, lake);
+    }
+
+    /// <summary>The water in the dam arena's lake, which lies one chunk over and one back from the player's.</summary>
+    private static int LakeWater()
+    {
+        var feet = Object.FindAnyObjectByType<GameBootstrap>()!.Player.transform.position;
+        var corner = VoxelMath.ChunkOrigin(VoxelMath.BlockToChunk(Mathf.FloorToInt(feet.x), Mathf.FloorToInt(feet.z)).Offset(1, -1));
+        int water = 0;
+        Object.FindAnyObjectByType<LocalGameHost>()!.Run(simulation =>
+        {
+            for (int y = simulation.World.Heights.MinY; y < simulation.World.Heights.MaxY; y++)
+                for (int z = 4; z < 44; z++)
+                    for (int x = 1; x < 13; x++)
+                        if (simulation.World.GetBlock(new BlockPos(corner.X + x, y, corner.Z + z)) == BlockId.Water) water++;
+        }).Wait(TimeSpan.FromMinutes(1));
+        return water;
+    }
+
+    /// <summary>
+    /// The stand-in player started as its own process, as a user starts it, with the game's <paramref name="arguments"/> on
+    /// its command line, where the game reads -reportServer; after the steps it looks each second until the screen shows
+    /// <paramref name="text"/> or a minute passed.
+    /// </summary>
+    private string PlayStarted(string[] arguments, IEnumerable<string> steps, string text)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+        foreach (string argument in new[] { Path.Combine(AppContext.BaseDirectory, "UnityPlayer.dll"), "--data", _data, "--resources", Script.RepositoryRoot() }.Concat(arguments))
+            start.ArgumentList.Add(argument);
+        using var player = Process.Start(start)!;
+        var shown = new StringBuilder();
+        using var screens = new SemaphoreSlim(0);
+        player.OutputDataReceived += (_, e) =>
+        {
+            lock (shown) shown.AppendLine(e.Data);
+            if (e.Data == "---") screens.Release();
+        };
+        player.BeginOutputReadLine();
+        foreach (string step in steps) player.StandardInput.WriteLine(step);
+        for (int i = 0; i < 60 && !Shown().Contains(text); i++)
+        {
+            player.StandardInput.WriteLine("frames 60\nscreen");
+            screens.Wait(TimeSpan.FromMinutes(1));
+        }
+        player.StandardInput.WriteLine("quit");
+        player.WaitForExit();
+        return Shown();
+
+        string Shown()
+        {
+            lock (shown) return shown.ToString();
+        }
     }
 
     private static int FreePort()

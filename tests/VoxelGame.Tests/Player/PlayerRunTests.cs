@@ -1,3 +1,4 @@
+using VoxelGame.Core.Protocol;
 using Xunit;
 
 namespace VoxelGame.Tests.Player;
@@ -21,7 +22,7 @@ public sealed class PlayerRunTests : IDisposable
         UnityPlayer.Player.Run(["--data", _data, "--resources", Script.RepositoryRoot()], new Script(Steps()), _screen);
 
         string shown = _screen.ToString();
-        Assert.Contains("Voxineer 0.1.0", shown);
+        Assert.Contains(BuildVersion.GameName + " 0.1.0", shown);
         Assert.Contains("25 of 25 drawn round the player", shown);
         Assert.Contains("on the ground, connected, Survival", shown);
         // The menu is back, and its world list holds the world just played.

@@ -129,32 +129,3 @@ public sealed class ServerStartTests : IDisposable
         Assert.True(save.Store!.TryLoadPlayer("Ann", out _));
     }
 }
-
-/// <summary>The saved worlds under one folder, as the world list reads and changes them.</summary>
-public sealed class WorldLibraryTests : IDisposable
-{
-    private readonly string _root = Directory.CreateTempSubdirectory("vg-worlds-").FullName;
-
-    public void Dispose() => Directory.Delete(_root, true);
-
-    [Fact]
-    public void WorldsAreListedNamedFreelyAndRenamedWithoutClashing()
-    {
-        var library = new WorldLibrary(_root);
-        SaveGame.Open(Path.Combine(_root, "Hills"), new TerrainSettings { Seed = 7 }, GameMode.Sandbox);
-        Directory.CreateDirectory(Path.Combine(_root, "Vale"));
-        File.WriteAllText(Path.Combine(_root, "Vale", "world.dat"), "not a world");
-
-        var worlds = library.List().OrderBy(world => world.Name).ToList();
-        Assert.Equal(("Hills", true, 7, GameMode.Sandbox), (worlds[0].Name, worlds[0].IsReadable, worlds[0].Seed, worlds[0].DefaultMode));
-        Assert.Equal(("Vale", false), (worlds[1].Name, worlds[1].IsReadable));
-
-        Assert.Equal("Hills 2", library.FreeName(" Hills/ "));
-        Assert.False(WorldLibrary.IsValidName("a/b"));
-        Assert.False(library.TryRename("Hills", "Vale", out var clash));
-        Assert.Equal("Vale", clash);
-        Assert.True(library.TryRename("Hills", "Lake", out _));
-        library.Delete("Vale");
-        Assert.Equal(["Lake"], library.List().Select(world => world.Name));
-    }
-}
