@@ -1603,10 +1603,17 @@ internal sealed partial class ColumnWater
         finally { _crew.End(); }
     }
 
+    /// <summary>
+    /// How long the last step took to call up its crew; zero with one thread.
+    /// </summary>
+    public double LastCallUpMilliseconds { get; private set; }
+
     public void Step()
     {
         _crewed = Threads > 1;
+        long begun = System.Diagnostics.Stopwatch.GetTimestamp();
         if (_crewed) (_crew ?? (_crew = new Crew())).Begin(Threads);
+        LastCallUpMilliseconds = _crewed ? SimulationTime.MillisecondsSince(begun) : 0;
         try { Advance(); }
         finally { if (_crewed) _crew.End(); }
     }

@@ -105,6 +105,10 @@ namespace VoxelGame.Core.Simulation
         public override int ElementsAwake => Model.AwakeTiles;
         public override int ElementsAsleep => Model.TileCount - Model.AwakeTiles;
         protected override double LastFoundingMilliseconds { get; } = 0;   // founding is part of the step
+        protected override double LastCallUpMilliseconds => Model.LastCallUpMilliseconds;
+        protected override double LastModelMilliseconds => _modelMilliseconds;
+        protected override double LastPictureMilliseconds => _pictureMilliseconds;
+        private double _modelMilliseconds, _pictureMilliseconds;
 
         /// <summary>
         /// Packs the tile coordinates into one key, x in the high half and z in the low half. The
@@ -265,8 +269,13 @@ namespace VoxelGame.Core.Simulation
             _drawTiles.Clear();
             // Copied before the step, since the step changes AwakeTileList.
             _drawTiles.AddRange(Model.AwakeTileList);   // the ones whose draw runs are still owed
+            long begun = System.Diagnostics.Stopwatch.GetTimestamp();
             Model.Step();
+            // The model's time leaves out the crew's call-up, which is told on its own.
+            _modelMilliseconds = SimulationTime.MillisecondsSince(begun) - Model.LastCallUpMilliseconds;
+            begun = System.Diagnostics.Stopwatch.GetTimestamp();
             Draw();
+            _pictureMilliseconds = SimulationTime.MillisecondsSince(begun);
             Surfaces.Note(_drawTiles);
             Surfaces.Note(Model.AwakeTileList);         // the ones still moving owe their redraw when they settle
         }

@@ -77,9 +77,9 @@ namespace VoxelGame.Core.Simulation
         protected BlockPos? OutsideWake;
         protected long OutsideWakeTick;
         protected abstract double LastFoundingMilliseconds { get; }
-        protected virtual double LastCallUpMilliseconds => 0;
-        protected virtual double LastModelMilliseconds => 0;
-        protected virtual double LastPictureMilliseconds => 0;
+        protected abstract double LastCallUpMilliseconds { get; }
+        protected abstract double LastModelMilliseconds { get; }
+        protected abstract double LastPictureMilliseconds { get; }
         public abstract long Steps { get; }
         public abstract int ElementsAwake { get; }
         public abstract int ElementsAsleep { get; }

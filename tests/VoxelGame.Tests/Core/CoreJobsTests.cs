@@ -87,6 +87,17 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void AWaterStepTellsWhereItsTimeWent()
+    {
+        var (sim, _, _) = FlatWorld(GameMode.Sandbox);
+        sim.WaterThreads = 2;
+        for (int i = 0; i < 20; i++) sim.Tick();
+
+        WaterStepSummary step = sim.LastWaterStep;
+        Assert.All(new[] { step.CallUpMilliseconds, step.ModelMilliseconds, step.PictureMilliseconds }, ms => Assert.True(ms > 0));
+    }
+
+    [Fact]
     public void HandCraftingTurnsWoodIntoBeams()
     {
         var (sim, player, _) = FlatWorld(GameMode.Survival);
