@@ -85,8 +85,6 @@ namespace UnityEngine.EventSystems
         public bool IsPointerOverGameObject() => PointerOverUI;
         public bool IsPointerOverGameObject(int pointerId) => PointerOverUI;
         public static bool PointerOverUI { get; set; }
-        /// <summary>The object under the host's pointer, as the host says (it stands in for the raycast).</summary>
-        public static GameObject PointerOver { get; set; }
     }
 
     public abstract class BaseInputModule : UIBehaviour { }

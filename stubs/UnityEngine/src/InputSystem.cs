@@ -572,20 +572,29 @@ namespace UnityEngine.InputSystem.UI
         public float moveRepeatDelay { get; set; } = 0.5f;
         public float moveRepeatRate { get; set; } = 0.1f;
 
+        /// <summary>A graphic the pointer's ray would hit: shown, a raycast target, holding the point, on an enabled
+        /// canvas and in no group that lets rays through.</summary>
+        static bool Hit(UnityEngine.UI.Graphic graphic, Vector2 at)
+            => graphic.enabled && graphic.raycastTarget && RectTransformUtility.RectangleContainsScreenPoint(graphic.rectTransform, at)
+                && graphic.GetComponentsInParent<CanvasGroup>().All(g => g.blocksRaycasts) && graphic.GetComponentsInParent<Canvas>().All(c => c.enabled);
+
         /// <summary>The mouse's scroll moves 120 a wheel notch; the UI gets scrollDeltaPerTick a notch.</summary>
         const float WheelPerNotch = 120f;
 
-        /// <summary>The wheel goes to the scroll handler on the object under the pointer, or the nearest one up its
-        /// parents. The module's gamepad part: the d-pad or the left stick moves the selection along its
-        /// navigation, South presses the selected control.</summary>
+        /// <summary>The wheel goes to the scroll handler under the pointer: nothing is laid out or drawn, so the deepest
+        /// handler holding a graphic the pointer hits stands in for the raycast. The module's gamepad part: the d-pad or
+        /// the left stick moves the selection along its navigation, South presses the selected control.</summary>
         void Update()
         {
             var events = GetComponent<UnityEngine.EventSystems.EventSystem>();
-            var over = UnityEngine.EventSystems.EventSystem.PointerOver;
-            if (Mouse.current is { } mouse && mouse.scroll.ReadValue() is var wheel && wheel != Vector2.zero && over && over.activeInHierarchy
-                && over.GetComponentInParent<UnityEngine.EventSystems.IScrollHandler>() is { } scrolled)
+            if (Mouse.current is { } mouse && mouse.scroll.ReadValue() is var wheel && wheel != Vector2.zero
+                && mouse.position.ReadValue() is var at
+                && FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+                    .Where(b => b is UnityEngine.EventSystems.IScrollHandler && b.isActiveAndEnabled
+                        && b.GetComponentsInChildren<UnityEngine.UI.Graphic>().Any(g => Hit(g, at)))
+                    .MaxBy(b => b.GetComponentsInParent<Transform>().Length) is UnityEngine.EventSystems.IScrollHandler scrolled)
                 scrolled.OnScroll(new UnityEngine.EventSystems.PointerEventData(events)
-                    { position = mouse.position.ReadValue(), scrollDelta = wheel / WheelPerNotch * scrollDeltaPerTick });
+                    { position = at, scrollDelta = wheel / WheelPerNotch * scrollDeltaPerTick });
             var selected = events == null ? null : events.currentSelectedGameObject;
             if (Gamepad.current is not { } pad || selected == null || !selected.activeInHierarchy) return;
             bool Pushed(System.Func<StickControl, ButtonControl> side) => side(pad.dpad).wasPressedThisFrame || side(pad.leftStick).wasPressedThisFrame;

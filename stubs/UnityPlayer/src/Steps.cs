@@ -220,7 +220,6 @@ sealed class Steps
         _pointed = target;
         (target as IPointerEnterHandler)?.OnPointerEnter(Pointer(target));
         _mouse.position.SetValue(Middle(over));
-        EventSystem.PointerOver = over.gameObject;
         Frames(1);
     }
 

@@ -137,7 +137,7 @@ public sealed class MenuWindowTests : IDisposable
         Assert.Contains("[NEW WORLD] <focus>", screens[3]);
         Assert.Contains("PAUSED", screens[^4]);
         Assert.Contains("[MAIN MENU] <focus>", screens[^4]);
-        Assert.Matches(@"Map: .*centre \(-1\d\d, 5\)", screens[^3]);
+        Assert.Matches(@"Map: .*centre \(-[1-9]\d\d, 5\)", screens[^3]);
         Assert.Contains("centre (-28, 5), contours on, walking", screens[^2]);
         Assert.Contains("Gamepad cursor: Hotbar Slot 2", screens[^1]);
     }

@@ -127,5 +127,7 @@ public sealed class ServerStartTests : IDisposable
         Assert.False(Assert.Single(written).AtLeave);
         Assert.Equal(1, written[0].Players);
         Assert.True(save.Store!.TryLoadPlayer("Ann", out _));
+        // The spin's ticks may have begun the next autosave; Save waits for its write before the folder goes.
+        save.Save();
     }
 }
