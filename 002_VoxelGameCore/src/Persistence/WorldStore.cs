@@ -641,7 +641,7 @@ public sealed class WorldStore
 
     private static string ChunkFileName(ChunkPos coordinate)
     {
-        return $"{coordinate.X}_{coordinate.Z}{ChunkExtension}";
+        return FormattableString.Invariant($"{coordinate.X}_{coordinate.Z}{ChunkExtension}");
     }
 
     private string PlayerPath(string name)
