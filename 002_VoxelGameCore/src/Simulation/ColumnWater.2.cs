@@ -234,14 +234,14 @@ internal sealed partial class ColumnWater
         foreach (var s in col.Spans)
         {
             if (!sHeldSpan[s.Id]) continue;
-            // The amount goes to every held span of the column, so the totals grow once per held
-            // span.
+            // The amount goes to the first held span of the column only, so the totals grow once.
             sHeldNet[s.Id] += amount;
             HeldNet += amount;
             ToSea += amount;
             Poured += amount;
             // Shifting the mark keeps a frozen column's own net unchanged by this amount.
             if (beforeItFroze) s.Mark += amount;
+            break;
         }
     }
 
