@@ -1034,7 +1034,7 @@ namespace VoxelGame.Core.Simulation
         /// <summary>The cube root by Newton steps on the inverse cube root.</summary>
         internal static double CubeRoot(double x)
         {
-            double inverse = 1d;
+            double inverse = x > 0d ? Math.Pow(x, -1d / 3d) : 1d;
             for (int i = 0; i < 40; i++)
             {
                 // When inverse settles at x^(-1/3), x·inverse² is the cube root: 8 · 0.5² = 2.
