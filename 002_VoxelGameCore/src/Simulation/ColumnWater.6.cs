@@ -975,7 +975,7 @@ namespace VoxelGame.Core.Simulation
                             // by MaxDrift. Example: V 1000 at rate -30 wakes after 33 steps.
                             long room = span.Rate < 0
                                 ? span.V
-                                : span.Ceil < int.MaxValue / 2 ? MaxDrift : Math.Max(0, span.Cap - span.V);
+                                : span.Ceil < int.MaxValue / 2 ? Math.Max(0, span.Cap - span.V) : MaxDrift;
                             long until = Math.Min(room, MaxDrift) / Math.Abs(span.Rate);
                             if (until < soonest)
                             {
