@@ -634,6 +634,7 @@ internal sealed partial class ColumnWater
                 if (Find(x + dx, z + dz) != null) { Get(x, z); return; }
             return;
         }
+        if (col.Held) { TakeOver(x, z); return; }
         Wake(col.Tile);
         Unlink(col);
         var old = col.Spans;
@@ -1011,9 +1012,9 @@ internal sealed partial class ColumnWater
                         if (s.Rate != 0)
                         {
                             // Steps until the span's volume has drifted MaxDrift, emptied, or
-                            // filled an open span. For example, rate -100 with V 5,000 gives 50
-                            // steps, and rate 100 in a closed span gives 200.
-                            long drifted = Math.Min(s.Rate < 0 ? s.V : s.Ceil < 1073741823 ? MaxDrift : Math.Max(0, s.Cap - s.V), MaxDrift) / Math.Abs(s.Rate);
+                            // filled a closed span. For example, rate -100 with V 5,000 gives 50
+                            // steps, and rate 100 in an open span gives 200.
+                            long drifted = Math.Min(s.Rate < 0 ? s.V : s.Ceil < 1073741823 ? Math.Max(0, s.Cap - s.V) : MaxDrift, MaxDrift) / Math.Abs(s.Rate);
                             if (drifted < soonest) soonest = drifted;
                         }
                     }
@@ -2038,7 +2039,7 @@ internal sealed partial class ColumnWater
     /// </summary>
     internal static double CubeRoot(double x)
     {
-        double g = 1;
+        double g = x > 0 ? Math.Pow(x, -1d / 3d) : 1;
         for (int i = 0; i < 40; i++) g = g * (4 - x * g * g * g) / 3;
         return x * g * g;
     }
