@@ -52,9 +52,9 @@ internal sealed class Crew
         // The job and count are set before the round is raised, so workers that see the new round
         // read them.
         _job = job; _count = count; _next = 0; int round = _round + 1; _round = round;
-        Work(job, count);
+        try { Work(job, count); } catch (Exception e) { Interlocked.CompareExchange(ref _failed, e, null); }
         // Closed before waiting, so late workers stop coming in.
-        _closed = round;
+        Interlocked.Exchange(ref _closed, round);
         while (Volatile.Read(ref _working) != 0) Thread.SpinWait(10);
         var failed = Interlocked.Exchange(ref _failed, null);
         // Only the first failure is kept, and it is thrown on the calling thread.
