@@ -1227,7 +1227,7 @@ namespace VoxelGame.Core.Simulation
         {
             // An empty slot or a non-positive count gives a count of 0 or less below and throws
             // nothing.
-            if (command.Slot >= player.Inventory.SlotCount)
+            if (command.Slot < 0 || command.Slot >= player.Inventory.SlotCount)
                 return false;
 
             var stack = player.Inventory.GetSlot(command.Slot);
