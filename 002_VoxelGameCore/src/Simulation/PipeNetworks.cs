@@ -156,6 +156,12 @@ internal sealed class PipeNetworks : WorldSubsystem
         {
             foreach (BlockPos pump in network.Pumps)
             {
+                // Only a pump held by this network lifts for it.
+                if (_networks.TryGet(pump, out Network? holder) && holder != network)
+                {
+                    continue;
+                }
+
                 if (!_lifting.Contains(pump))
                 {
                     // A pump that is not lifting loses its saved progress and starts again from 0.
