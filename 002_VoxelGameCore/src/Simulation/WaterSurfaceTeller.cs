@@ -257,9 +257,9 @@ namespace VoxelGame.Core.Simulation
 
             // Some told surface was not reached through the span list: look at the whole tile.
             if (tileHuh == ToldCount(told)) return;
-            // Clear resets the Seen bits and drops the news gathered so far, so every column is
-            // looked at again from scratch.
-            look.Whole = true; look.Clear();
+            // The news gathered so far is kept, and the Seen bits keep those columns from being
+            // looked at twice.
+            look.Whole = true;
             foreach (ColumnWater.Column col in tile.Made)
             {
                 LookAt(look, col, told);
