@@ -215,11 +215,11 @@ namespace VoxelGame.Core.World
         /// <summary>The boxes a body collides with - none, where the block stands clear</summary>
         public IReadOnlyList<Aabb> CollisionBoxesOf(BlockId id, byte state)
         {
-            // An id with no entry falls through to BoxesOf, which answers null for it.
+            // An id with no entry answers as Air does, with the shared empty list.
             BlockType type = _lookup[(byte)id];
             // A block that does not collide gets the shared empty list, not null. An empty list
             // means nothing to hit, while null from BoxesOf stands for a whole cube.
-            return type == null || type.Collides ? BoxesOf(id, state) : NoBoxes;
+            return type != null && type.Collides ? BoxesOf(id, state) : NoBoxes;
         }
 
         /// <summary>Whether the block stops a moving body</summary>
