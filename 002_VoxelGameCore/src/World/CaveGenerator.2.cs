@@ -127,7 +127,7 @@ internal sealed class CaveGenerator
 
                 // Clamp to what Apply can change: above the world floor, not above the surface,
                 // and inside the chunk's heights.
-                low = Math.Max(low, _minY + 1);
+                low = Math.Max(low, Math.Max(_minY + 1, chunk.Heights.MinY));
                 high = Math.Min(high, Math.Min(column.Surface, chunk.Heights.MaxY - 1));
                 for (int y = low; y <= high; y++)
                 {
