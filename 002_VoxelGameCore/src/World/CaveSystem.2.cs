@@ -78,12 +78,13 @@ public sealed class CaveSystem
             _domes.Add(new Round(splitEnds[d].X, splitEnds[d].Z, 4 + Unit(bits, 52 + d) * 3, 0));
 
         int sinkGoal = 1 + (int)(Unit(bits, 60) * 3);
-        // Route points are visited 7 apart from a random start, wrapping, until 1 to 3 sinkholes
-        // are placed.
+        // Route points are visited 7 apart (1 apart when the count is a multiple of 7) from a
+        // random start, wrapping, until 1 to 3 sinkholes are placed.
         int offset = (int)(Unit(bits, 61) * route.Count);
+        int stride = route.Count % 7 == 0 ? 1 : 7;
         for (int i = 0; i < route.Count && _sinkholes.Count < sinkGoal; i++)
         {
-            (double pointX, double pointZ) = route[(offset + i * 7) % route.Count];
+            (double pointX, double pointZ) = route[(offset + i * stride) % route.Count];
             int columnX = (int)Math.Floor(pointX), columnZ = (int)Math.Floor(pointZ);
             if (!dryLand(columnX, columnZ)) continue;
             // Sinkholes stay at least 12 apart, measured as |dx| + |dz|.
