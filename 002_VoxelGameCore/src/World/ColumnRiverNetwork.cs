@@ -4554,7 +4554,8 @@ internal sealed class ColumnRiverNetwork
     #region Carving
 
     /// <summary>
-    /// Collects points within GatherMargin blocks, nodes within 24 blocks, and channels whose half
+    /// Collects points within GatherMargin blocks, nodes within 24 blocks (sea nodes within
+    /// SeaReach), and channels whose half
     /// width plus plain plus 4 reaches the box. That last reach is what WaterFactsOf tests.
     /// </summary>
     private void Gather(int minX, int minZ, int maxX, int maxZ)
@@ -4581,7 +4582,8 @@ internal sealed class ColumnRiverNetwork
                 }
                 foreach (NodePoint node in water.Nodes)
                 {
-                    if (node.X + 24d >= minX && node.X - 24d <= maxX + 1 && node.Z + 24d >= minZ && node.Z - 24d <= maxZ + 1)
+                    double near = node.Sea ? Math.Max(24d, SeaReach) : 24d;
+                    if (node.X + near >= minX && node.X - near <= maxX + 1 && node.Z + near >= minZ && node.Z - near <= maxZ + 1)
                     {
                         _nearNodes.Add(node);
                         _anyNearLake |= node.Lake;
