@@ -258,7 +258,7 @@ public sealed class MachineType
     /// slot, and any slot of a construction site, is not refused here.
     /// </summary>
     public bool InputTakes(RecipeCatalog? recipes, int slot, ItemId item)
-        => IsSite || slot < 0 || slot >= Inputs || Takes(recipes, item);
+        => IsSite || slot < 0 || slot >= Inputs || (recipes != null && Takes(recipes, item));
 
     /// <summary>Whether it is an input of any of its recipes.</summary>
     public bool Takes(RecipeCatalog? recipes, ItemId item)
