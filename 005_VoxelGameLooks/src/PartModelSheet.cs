@@ -57,7 +57,9 @@ namespace VoxelGame.Looks {
             // land in any order.
             order.Sort((a, b) => _rects[b * 4 + 3].CompareTo(_rects[a * 4 + 3]));
             var sheetWidth = 64;
-            while (sheetWidth * (long)sheetWidth < area * 3 / 2) sheetWidth *= 2;
+            var widest = 0;
+            foreach (var face in order) widest = Math.Max(widest, _rects[face * 4 + 2]);
+            while (sheetWidth * (long)sheetWidth < area * 3 / 2 || sheetWidth < widest + Padding) sheetWidth *= 2;
             var x = 0;
             var y = 0;
             var row = 0;
