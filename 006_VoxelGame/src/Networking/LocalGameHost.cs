@@ -569,7 +569,7 @@ namespace VoxelGame.Networking
                 _save.Save();
                 return true;
             }
-            catch (IOException exception)
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 UnityEngine.Debug.LogError($"Saving the world failed: {exception.Message}");
                 return false;
