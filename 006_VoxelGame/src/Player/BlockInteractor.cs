@@ -194,6 +194,7 @@ namespace VoxelGame.Player
         {
             // Only the hit block, its face and the yaw are sent; the server works out the cell and
             // the orientation itself.
+            if (Connection == null || !Connection.IsConnected) return false;
             Connection.Send(new PlaceBlockCommand(
                 Target.Block,
                 Target.Normal,
