@@ -96,7 +96,13 @@ namespace VoxelGame.Player
             Mesh mesh = Looks != null ? Looks.GetItemMesh( item ) : null;
             // Comparing the mesh too means a looks change rebuilds even for the same item. The
             // null renderer check makes the first call create the child, even for an empty item.
-            if ( item == _shown && mesh == _shownMesh && _renderer != null ) return;
+            if ( item == _shown && mesh == _shownMesh && _renderer != null )
+            {
+                // The grip may have changed (fingers or fist), so the pose is still applied.
+                if ( mesh != null )
+                    Place( _filter.transform, Looks.Content, item, InFingers );
+                return;
+            }
 
             EnsureChild();
 
