@@ -181,6 +181,11 @@ namespace VoxelGame.Player
             UpdateTransform();
         }
 
+        private void OnEnable()
+        {
+            SetModelVisible(_viewMode != ViewMode.FirstPerson);
+        }
+
         private void OnDisable()
         {
             // Do not leave the model invisible if the camera is disabled while in first person.
