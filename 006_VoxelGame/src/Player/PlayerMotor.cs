@@ -128,7 +128,8 @@ namespace VoxelGame.Player
             {
                 // While offline, the transform leads and the state follows it every frame, so a
                 // later connection starts from where the player stands.
-                SnapTo(PlayerState.At(transform.position.ToNumerics()));
+                _serverState = PlayerState.At(transform.position.ToNumerics());
+                SnapTo(_serverState);
                 return;
             }
 
