@@ -265,10 +265,10 @@ namespace VoxelGame.Reports
         private static bool IsIpv4(string candidate)
         {
             foreach (string part in candidate.Split('.')) {
-                // The regex gives exactly four parts of one to three digits, so each is at most
-                // 999 and only the 255 bound can reject it. A leading zero, as in "010", reads as
+                // The regex gives exactly four parts of one to three digits; a part that is not
+                // ASCII digits, or is above 255, rejects it. A leading zero, as in "010", reads as
                 // 10 and counts.
-                if (int.Parse(part, CultureInfo.InvariantCulture) > 255) {
+                if (!int.TryParse(part, NumberStyles.Integer, CultureInfo.InvariantCulture, out int value) || value > 255) {
                     return false;
                 }
             }
