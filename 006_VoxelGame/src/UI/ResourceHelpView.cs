@@ -42,7 +42,7 @@ namespace VoxelGame.UI
             (BlockId.Limestone, "help.limestone_beds", "limestone"),
             (BlockId.Clay, "help.flood_clay", "clay"),
             (BlockId.Peat, "help.peat_bogs", "peat"),
-            (BlockId.Gravel, "help.sand_shores", "sand")
+            (BlockId.Sand, "help.sand_shores", "sand")
         };
 
         /// <summary>Every deposit, rows of the same block kept together in the generator's order.</summary>
