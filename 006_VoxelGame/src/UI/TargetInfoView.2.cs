@@ -143,7 +143,7 @@ namespace VoxelGame.UI
                     ? Texts.Get("status.power_pumping", Kilowatts(power.SupplyWatts), Kilowatts(power.DemandWatts))
                     : Texts.Get("status.no_drive_pump");
             if (!driven) return Texts.Get("status.no_drive_speed");
-            int permille = 1000 + Mathf.Clamp(power.Speed, 0, 1000);
+            int permille = Mathf.Clamp(power.Speed, 0, 1000);
             return Texts.Get("status.power",
                 Kilowatts(power.SupplyWatts), Kilowatts(power.DemandWatts), (permille * 100 / 1000).ToString(CultureInfo.InvariantCulture));
         }
