@@ -75,13 +75,13 @@ namespace VoxelGame.World
 
                 // A cut top is open even under an occupied cell. It takes the plain tile and looks
                 // into its own cell, since it is not the cell's real top and has no port.
-                bool partial = top < cell.y + 1;
+                bool partial = top < cell.y + 1 || (to <= cell.y + 1 && occupied.Contains(cell + Vector3Int.up));
                 if (partial || !occupied.Contains(cell + Vector3Int.up))
                     quads.Flat(cell, top, true, partial ? topTile : TileOf(cell, Vector3Int.up, topTile),
                         partial ? cell : cell + Vector3Int.up);
 
                 // The same rule holds for a bottom raised by from.
-                bool raised = bottom > cell.y;
+                bool raised = bottom > cell.y || (from >= cell.y && occupied.Contains(cell + Vector3Int.down));
                 if (raised || !occupied.Contains(cell + Vector3Int.down))
                     quads.Flat(cell, bottom, false, raised ? bottomTile : TileOf(cell, Vector3Int.down, bottomTile),
                         raised ? cell : cell + Vector3Int.down);
