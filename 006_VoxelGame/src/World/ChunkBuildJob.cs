@@ -290,6 +290,10 @@ namespace VoxelGame.World
                 // SampleLight only sets bits, so the mask is cleared before the sections are
                 // built.
                 LightGuessedTowards = 0;
+                // Without a light map of its own, the centre's map is emptied so nothing from an
+                // earlier job is read.
+                if (!_hasLight[Centre])
+                    _light[Centre].Clear(data.Heights);
 
                 // The stand-in sky columns: 18 by 18 around the chunk, the one-cell rim included.
                 int height = data.Heights.Height;
