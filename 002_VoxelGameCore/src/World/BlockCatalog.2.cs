@@ -262,15 +262,13 @@ public sealed class BlockCatalog
     }
 
     /// <summary>
-    /// A listed kind that does not collide gives the shared empty list. Everything else, including
-    /// ids with no entry, gets BoxesOf's answer, which may be null.
+    /// A kind that does not collide, and an id with no entry, gives the shared empty list.
+    /// Everything else gets BoxesOf's answer, which may be null.
     /// </summary>
     public IReadOnlyList<Aabb> CollisionBoxesOf(BlockId id, byte state)
     {
         var type = _lookup[(byte)id];
-        // An unlisted id skips this branch, so air gets null here even though Collides reports
-        // false for it.
-        if (type != null && !type.Collides)
+        if (type == null || !type.Collides)
         {
             return NoBoxes;
         }
