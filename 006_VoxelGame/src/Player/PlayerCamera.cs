@@ -214,6 +214,9 @@ namespace VoxelGame.Player
         /// </summary>
         private void OnDisable() => SetModelVisible( true );
 
+        /// <summary>Hides the model again when the camera comes back on in first person.</summary>
+        private void OnEnable() => SetModelVisible( _viewMode != ViewMode.FirstPerson );
+
         /// <summary>
         /// Where the character's eyes are: the motor's eye height, or the
         /// game's default one without a motor.
