@@ -358,9 +358,9 @@ namespace VoxelGame.UI
 
       if (!provided)
         return Texts.Get("status.no_drive_speed");
-      // The rate is 1000 plus the clamped speed, so the percent shown runs from 100 to 200: a
-      // speed of 250 reads as 125.
-      int rate = 1000 + Mathf.Clamp(power.Speed, 0, 1000);
+      // The rate is the clamped speed, so the percent shown runs from 0 to 100: a speed of 250
+      // reads as 25.
+      int rate = Mathf.Clamp(power.Speed, 0, 1000);
       return Texts.Get("status.power",
         Kilowatts(power.SupplyWatts), Kilowatts(power.DemandWatts),
         (rate * 100 / 1000).ToString(CultureInfo.InvariantCulture));
