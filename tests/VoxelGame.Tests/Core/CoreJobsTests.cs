@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using VoxelGame.Core.Items;
@@ -98,6 +99,25 @@ public class CoreJobsTests
     }
 
     [Fact]
+    public void AWaterRoundThatFailsOnTheCallingThreadEndsBeforeTheNext()
+    {
+        var model = new GameSimulation(TerrainSettings.Flat(16)).ColumnWater.Model;
+        model.Threads = 2;
+        int caller = System.Environment.CurrentManagedThreadId;
+        var workerIn = new System.Threading.ManualResetEventSlim();
+        Assert.ThrowsAny<System.Exception>(() => model.OverItems(i =>
+        {
+            if (System.Environment.CurrentManagedThreadId != caller) { workerIn.Set(); System.Threading.Thread.Sleep(2); return; }
+            workerIn.Wait(5000);
+            throw new System.InvalidOperationException("item " + i);
+        }, 64));
+
+        var ran = new int[64];
+        model.OverItems(i => { System.Threading.Interlocked.Increment(ref ran[i]); System.Threading.Thread.Sleep(1); }, 64);
+        Assert.All(ran, count => Assert.Equal(1, count));
+    }
+
+    [Fact]
     public void HandCraftingTurnsWoodIntoBeams()
     {
         var (sim, player, _) = FlatWorld(GameMode.Survival);
@@ -134,6 +154,29 @@ public class CoreJobsTests
         }
         finally
         {
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+        }
+    }
+
+    [Fact]
+    public void WorldStoreOpensAChunkWestOfZeroSavedWhereTheMinusSignIsAnother()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        string folder = Path.Combine(Path.GetTempPath(), "vg-core-" + Path.GetRandomFileName());
+        try
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("sv-SE");
+            var terrain = new TerrainSettings { Seed = 9 };
+            var world = new GameWorld(terrain, BlockCatalog.Default);
+            world.SetBlock(new BlockPos(-5, 3, 7), BlockId.Chest);
+            new WorldStore(folder).SaveAll(new SavedWorld(terrain, 77, GameMode.Sandbox, (4, 5)), world.TakeDirtyChunks(),
+                new List<PlayerRecord>(), new List<SavedItem>());
+
+            Assert.Equal(BlockId.Chest, new WorldStore(folder).LoadAllChunks().Single().GetBlock(-5 & 15, 3, 7));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
         }
     }

@@ -180,6 +180,8 @@ public sealed class LaunchTests : IDisposable
         Assert.Contains("Scene: MainMenu; window open: none", state);
         Assert.Contains("[Start] " + BuildVersion.GameName, log);
         Assert.Contains("[Game] Scene MainMenu loaded.", log);
+        // Other digits than 0 to 9 in a dotted quad are no address, and they don't stop the report.
+        Assert.Equal("at \u0661.\u0662.\u0663.\u0664", GameReport.ScrubAddresses("at \u0661.\u0662.\u0663.\u0664"));
     }
 
     [Fact]

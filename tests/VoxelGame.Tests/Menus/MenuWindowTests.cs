@@ -117,6 +117,7 @@ public sealed class MenuWindowTests : IDisposable
         Assert.Contains("XYZ -27.500", screens[^1]);
         Assert.Contains("Where to find things", screens[^1]);
         Assert.Contains("In wide basins", screens[^1]);
+        Assert.Contains("/ Peat / Sand\n", screens[^1].Replace("\r", ""));
         Assert.DoesNotContain("help.", screens[^1]);
         Assert.Contains("saving it behind the saving screen", Logged());
     }

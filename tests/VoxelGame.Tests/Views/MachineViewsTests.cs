@@ -36,6 +36,20 @@ public sealed class MachineViewsTests(MachineViewsTests.Session run) : IClassFix
     }
 
     [Fact]
+    public void ABuildCutAtACellsTopIsClosedThereAndItsRealTopKeepsItsPort()
+    {
+        var fronts = new List<Vector3Int>();
+        // The built half of a two-high well is closed on top, and the plan above it underneath.
+        BuildModel.Fill(new Mesh(), BuildShape.Well, 0, 0f, 1f, 0, 1, 2, 8, false, fronts);
+        Assert.Contains(new Vector3Int(0, 0, 0), fronts);
+        BuildModel.Fill(new Mesh(), BuildShape.Well, 0, 1f, 2f, 0, 1, 2, 8, false, fronts);
+        Assert.Contains(new Vector3Int(0, 1, 0), fronts);
+        // The whole coke oven's top looks up into the sky over it, where its charging holes open.
+        BuildModel.Fill(new Mesh(), BuildShape.CokeOven, 0, 0f, 2f, 0, 1, 2, 8, false, fronts, 3);
+        Assert.Contains(new Vector3Int(0, 2, 0), fronts);
+    }
+
+    [Fact]
     public void UnderWaterTheFogClosesInAndUnderARoofTheEyesDarken()
     {
         Assert.True(run.Underwater);

@@ -22,4 +22,15 @@ public class TargetWarningTests
         Assert.Equal(ItemId.None, TargetInfoView.MissingTool(content, BlockId.Shale, ItemStack.Empty, survival));
         Assert.Equal(ItemId.None, TargetInfoView.MissingTool(content, BlockId.HematiteVein, ItemStack.Empty, GameModes.AbilitiesOf(GameMode.Sandbox)));
     }
+
+    [Fact]
+    public void AMachineDrivenAtHalfSpeedShowsFiftyPercentAsItsNetworkDoes()
+    {
+        UnityEngine.StandIn.ResourcesFolder = Player.Script.RepositoryRoot();
+        var furnace = GameContent.Default.Blocks.MachineTypeOf(BlockId.ShaftFurnace);
+        var power = new PowerReading(1000, 2000, 500);
+
+        Assert.Equal(TargetInfoView.NetworkText(power), TargetInfoView.MachinePowerText(furnace, power));
+        Assert.Matches(@"\b50%", TargetInfoView.MachinePowerText(furnace, power));
+    }
 }
