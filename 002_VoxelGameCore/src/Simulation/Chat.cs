@@ -42,20 +42,20 @@ public static class Chat
     internal static void Accept(GameSimulation simulation, PlayerEntity player, string text,
         System.Collections.Generic.List<IGameEvent> events)
     {
-        string text2 = Clean(text);
+        string cleanedText = Clean(text);
 
         // An empty message is dropped before the allowance, so it costs nothing.
-        if (text2.Length == 0)
+        if (cleanedText.Length == 0)
             return;
 
         // Commands use the same allowance as messages.
         if (!TakeAllowance(player, simulation.CurrentTick, simulation.Rules, events))
             return;
 
-        if (Chat.IsCommand(text2))
-            RunCommand(simulation, player, text2.Substring(1), events, null);
+        if (Chat.IsCommand(cleanedText))
+            RunCommand(simulation, player, cleanedText.Substring(1), events, null);
         else
-            events.Add(new ChatMessageEvent(player.Id, player.Name, text2));
+            events.Add(new ChatMessageEvent(player.Id, player.Name, cleanedText));
     }
 
     // The player's next allowance, or false — refused and warned about once — when their balance is in
@@ -95,10 +95,10 @@ public static class Chat
     internal static void RunFromConsole(GameSimulation simulation, string text,
         System.Action<LocalText> reply, System.Collections.Generic.List<IGameEvent> events)
     {
-        string text2 = Clean(text);
+        string cleanedText = Clean(text);
 
-        if (text2.Length != 0)
-            RunCommand(simulation, null, Chat.IsCommand(text2) ? text2.Substring(1) : text2, events, reply);
+        if (cleanedText.Length != 0)
+            RunCommand(simulation, null, Chat.IsCommand(cleanedText) ? cleanedText.Substring(1) : cleanedText, events, reply);
     }
 
     // The command named and its arguments split into words, the command looked up by its name, and either

@@ -558,10 +558,10 @@ internal sealed partial class ColumnWater
                     if (HeldInflow != null && sHeldSpan[a.Id] != sHeldSpan[b.Id])
                     {
                         var held = sHeldSpan[a.Id] ? a : b;
-                        var other2 = held == a ? b : a;
+                        var unheld = held == a ? b : a;
                         // A fed link goes on the lowest sill below the held head, between a held
                         // span and a span of a column that is not held.
-                        if (!other2.Col.Held && sOpen[held.Id] && sill < sSeaHead[held.Id] && (heldLink == null || sill < heldLink.Sill)) heldLink = link;
+                        if (!unheld.Col.Held && sOpen[held.Id] && sill < sSeaHead[held.Id] && (heldLink == null || sill < heldLink.Sill)) heldLink = link;
                     }
                 }
             }

@@ -231,12 +231,12 @@ namespace VoxelGame.Core.Simulation
             const long Unit = 15625;
             // Counts spans that have a remembered level. It is checked below against the number of
             // told surfaces.
-            int tileHuh = 0;
+            int remembered = 0;
             for (int u = 0, n = active ? tile.ActSpanCount : tile.SpanCount; u < n; u++)
             {
                 int id = idsArr[u];
                 int old = stAll[id];
-                if (old >= 0) tileHuh++;
+                if (old >= 0) remembered++;
                 // Sea spans count as holding no water.
                 long wa = seaAll[id] ? 0L : vAll[id];
                 bool full = wa >= Unit;
@@ -256,7 +256,7 @@ namespace VoxelGame.Core.Simulation
             }
 
             // Some told surface was not reached through the span list: look at the whole tile.
-            if (tileHuh == ToldCount(told)) return;
+            if (remembered == ToldCount(told)) return;
             // The news gathered so far is kept, and the Seen bits keep those columns from being
             // looked at twice.
             look.Whole = true;
@@ -361,7 +361,7 @@ namespace VoxelGame.Core.Simulation
                 if (told != null)
                     foreach (WaterSurfaces.Surface u in told)
                         if (u.Level >= floor && u.Level <= ceil) { if (count++ == 0) only = u; }
-                // -1 when no level or several levels fall in the span. Look's tileHuh does not
+                // -1 when no level or several levels fall in the span. Look's remembered does not
                 // count such spans, so the tile is looked at whole next time.
                 model.sTold[id] = count == 1 ? only.Level : -1;
                 // When count is not 1, only is the default, so the stored flow is 0.
@@ -501,16 +501,16 @@ namespace VoxelGame.Core.Simulation
                         if (!WaterSurfaces.FlowMoved(records, recX, recZ) || encoded == records) continue;
                         off++;
                         // The model's flow, clamped to the client's magnitude of 4.
-                        double model_x = recX, model_z = recZ;
-                        double told_mag = Math.Sqrt(model_x * model_x + model_z * model_z);
-                        if (told_mag > 4) { model_x *= 4 / told_mag; model_z *= 4 / told_mag; told_mag = 4; }
+                        double modelX = recX, modelZ = recZ;
+                        double modelMagnitude = Math.Sqrt(modelX * modelX + modelZ * modelZ);
+                        if (modelMagnitude > 4) { modelX *= 4 / modelMagnitude; modelZ *= 4 / modelMagnitude; modelMagnitude = 4; }
                         // The told word read back.
-                        WaterSurfaces.DecodeFlow(records, out double received_x, out double received_z);
-                        double recv_mag = Math.Sqrt(received_x * received_x + received_z * received_z);
-                        double dx = model_x - received_x, dz = model_z - received_z;
+                        WaterSurfaces.DecodeFlow(records, out double receivedX, out double receivedZ);
+                        double receivedMagnitude = Math.Sqrt(receivedX * receivedX + receivedZ * receivedZ);
+                        double dx = modelX - receivedX, dz = modelZ - receivedZ;
                         // Badly off means one side is still while the other runs at 0.5 or more,
                         // or the two are at least a block per second apart.
-                        if ((records == 0 && told_mag >= 0.5 || encoded == 0 && recv_mag >= 0.5
+                        if ((records == 0 && modelMagnitude >= 0.5 || encoded == 0 && receivedMagnitude >= 0.5
                             || (dx * dx + dz * dz) >= 1.0)) badly++; // a unit apart
                     }
                 }

@@ -492,14 +492,14 @@ namespace VoxelGame.Player
 
             // Indicator only: the server decides the moment from its own hardness.
             var block = TargetBlock;
-            var held2 = _inventory.Inventory.SelectedStack;
+            var heldStack = _inventory.Inventory.SelectedStack;
             // Trees take their time from the held stack and the tree's stack; other blocks take it
             // from the block and the held item.
             int ticks = World.TryGetTree(Target.Block, out var shape, out int targetStack)
                 ? InteractionRules.FellingTicks(
-                    GameConnections.ContentOrDefault(Connection), held2, targetStack)
+                    GameConnections.ContentOrDefault(Connection), heldStack, targetStack)
                 : InteractionRules.MiningTicks(
-                    GameConnections.ContentOrDefault(Connection), block, held2);
+                    GameConnections.ContentOrDefault(Connection), block, heldStack);
             // Ticks are turned into seconds at 0.02 s each: 40 ticks make 0.8 s, so 0.4 s of
             // digging shows 0.5. A block that may not be broken shows 0, and zero or negative
             // ticks show full progress.

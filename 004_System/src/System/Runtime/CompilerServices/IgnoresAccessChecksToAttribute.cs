@@ -5,8 +5,8 @@ namespace System.Runtime.CompilerServices
     /// </summary>
     internal class IgnoresAccessChecksToAttribute : System.Attribute
     {
-        readonly string _backing;
-        public IgnoresAccessChecksToAttribute(string assemblyName) => _backing= assemblyName;
-        internal string AssemblyName => _backing;
+        readonly string _assemblyName;
+        public IgnoresAccessChecksToAttribute(string assemblyName) => _assemblyName= assemblyName;
+        internal string AssemblyName => _assemblyName;
     }
 }
