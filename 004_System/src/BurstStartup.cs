@@ -5,6 +5,6 @@ internal static class BurstStartup
     [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterAssembliesLoaded)]
     static void Initialize() {
     // Reading the options initialises Burst before any kernel is requested.
-    var __compilerOptions = Unity.Burst.BurstCompiler.Options;
+    _ = Unity.Burst.BurstCompiler.Options;
     }
 }

@@ -147,7 +147,7 @@ namespace VoxelGame.Looks {
                     var origin3 = default(Vector3);
                     // Only unturned parts are tested against ports. A turned part's faces never
                     // get a mark.
-                    var marked = break_.Turned == 0f ? PortOn(ports, origin, break_, face, out origin3) : (Color32?)null;
+                    var marked = break_.Turned == 0f ? PortOn(ports, origin, break_, face, out origin3) : null;
                     var flow = cold ? 0 : FlowOf(part, face);
                     // On a doubled face the pattern repeats at the single size. For a width of 48
                     // doubled from 24, column 30 paints like column 6.

@@ -832,7 +832,7 @@ public static class GameProtocol
     /// (-512), and the right shift gives -2.
     /// </summary>
     private static int ReadInt24(PacketReader reader) =>
-        (int)((reader.ReadByte() | reader.ReadByte() << 8 | reader.ReadByte() << 16) << 8) >> 8;
+        ((reader.ReadByte() | reader.ReadByte() << 8 | reader.ReadByte() << 16) << 8) >> 8;
 
     /// <summary>
     /// ReadItem takes these three fields in this same order.

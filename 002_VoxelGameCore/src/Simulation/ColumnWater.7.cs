@@ -2214,7 +2214,7 @@ internal sealed partial class ColumnWater
         double upper = settled > 0 ? headA : headB;
         double lower = settled > 0 ? headB : headA;
         if (upper <= link.Sill + 1e-6) { link.Q = 0; link.Amt = 0; return; }
-        double drop = Math.Max(0, upper - Math.Max((double)link.Sill, lower));
+        double drop = Math.Max(0, upper - Math.Max(link.Sill, lower));
         // The same limit as FlowRange.
         double limit = Rise(giver) > 1 || lower > link.Sill && Rise(taker) > 1 || lower <= link.Sill ? 0.5 * drop / (Rise(giver) + (lower > link.Sill ? Rise(taker) : 0)) : double.MaxValue;
         // A sea giver is limited only when drowned into a pressed span.

@@ -337,7 +337,7 @@ namespace VoxelGame.App
             // The menu's request is taken once and cleared, and applied before the connection is
             // chosen, since it can change the mode.
             ApplyLaunchRequest(GameLaunch.TakeRequest());
-            _connection = _connectionMode == ConnectionMode.SinglePlayer ? _host : (IGameConnection)_remote;
+            _connection = _connectionMode == ConnectionMode.SinglePlayer ? _host : _remote;
 
             // Every start needs the connection its mode uses, the world and the player; without
             // them the component turns itself off and nothing connects.

@@ -221,7 +221,7 @@ public static class SoundSynth
 
             // A linear ramp over the attack samples, times an exponential fall with a time
             // constant of decay samples.
-            var envelope = Math.Min(1.0, (double)i / attack) * Math.Exp(-i / decay);
+            var envelope = Math.Min(1.0, i / attack) * Math.Exp(-i / decay);
             noise[i] = (float)(random.Next() * envelope * ampLevel);
         }
         Band(noise, recipe.NoiseLowHz * pitch, recipe.NoiseHighHz * pitch);

@@ -323,7 +323,7 @@ namespace VoxelGame.Networking
                 if (IsConnected) throw new
                     InvalidOperationException("WaterThreads must be set before StartHost.");
                 // Example: -3 is stored as 1; null keeps the processor-based default.
-                _waterThreads = value.HasValue ? Math.Max(1, value.Value) : (int?)null;
+                _waterThreads = value.HasValue ? Math.Max(1, value.Value) : null;
             }
         }
         private int? _waterThreads;

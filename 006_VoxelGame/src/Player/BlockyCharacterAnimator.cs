@@ -236,7 +236,7 @@ namespace VoxelGame.Player
             BonePose.Turn(pose, hand, rest, _turns);
 
             // Bone 0's turn is always identity, so only its position carries the pelvis shift.
-            _bones[0].localPosition = Blocky.PelvisAt + (Vector3)pose.Root;
+            _bones[0].localPosition = Blocky.PelvisAt + pose.Root;
             for (var i = 0; i < _bones.Length; ++i)
                 _bones[i].localRotation = _turns[i];
         }
@@ -412,7 +412,7 @@ namespace VoxelGame.Player
             turns[(int)thigh + 2] = ankle;
             // The next joint's position for this pose: the pelvis shift plus the hip's turn
             // applied to the thigh's pivot offset.
-            var shin = Pivot(thigh) + (Vector3)pose.Root + hip * (Pivot(thigh + 1) - Pivot(thigh));
+            var shin = Pivot(thigh) + pose.Root + hip * (Pivot(thigh + 1) - Pivot(thigh));
             var folded = hip * knee;
             var planted = folded * ankle;
             var toe = shin + folded * (Pivot(thigh + 2) - Pivot(thigh + 1))

@@ -129,7 +129,7 @@ namespace VoxelGame.Reports
                 CleanDescription(description),
                 CleanInfo(version.Version),
                 // A development build reports no build number.
-                version.IsDevelopment ? (int?)null : version.Build,
+                version.IsDevelopment ? null : version.Build,
                 CleanInfo(os),
                 CleanInfo(playerName),
                 reportedLog,

@@ -218,7 +218,7 @@ namespace VoxelGame.Reports
             // ends. The quiet time starts at zero, so the first slow steps are written at once.
             if (_slowWaterSteps == 0 || now < _waterQuietUntil) return;
 
-            Vector3? player = Game.Player != null ? Game.Player.transform.position : (Vector3?)null;
+            Vector3? player = Game.Player != null ? Game.Player.transform.position : null;
             Debug.Log(string.Format(CultureInfo.InvariantCulture, "[Water] {0} {1} of {2:0} ms or more within {3:0} s, the slowest {4}",
                 _slowWaterSteps, _slowWaterSteps == 1 ? "step" : "steps",
                 SlowWaterStepMilliseconds, Mathf.Max(1f, now - _waterSince),
@@ -241,7 +241,7 @@ namespace VoxelGame.Reports
 
             var census = stats.FarWater;
             var before = stats.FarWaterBefore;
-            Vector3? player = Game.Player != null ? Game.Player.transform.position : (Vector3?)null;
+            Vector3? player = Game.Player != null ? Game.Player.transform.position : null;
             Debug.Log(FarWaterLine(census, before, player));
         }
 
@@ -454,7 +454,7 @@ namespace VoxelGame.Reports
             if (IsSinglePlayer())
             {
                 var stats = Game.Host.Stats;
-                Vector3? player = Game.Player != null ? Game.Player.transform.position : (Vector3?)null;
+                Vector3? player = Game.Player != null ? Game.Player.transform.position : null;
                 text.Append("Water, the last step: ")
                     .Append(DescribeWaterStep(stats.LastWaterStep, stats.CurrentTick, stats.WaterElementsAsleep, player)).Append('\n');
                 text.Append(FarWaterState(stats.FarWater, stats.FarWaterBefore, stats.CurrentTick)).Append('\n');

@@ -466,7 +466,7 @@ namespace VoxelGame.UI {
                 foreach (ItemStack output in recipe.Outputs) {
                     // A by-product gets a node of its own in the band of the recipe making it.
                     bool byProduct = KindOf(output.Item) == ItemKind.ByProduct;
-                    Node outputNode = ItemNode(output.Item, byProduct ? (int?)band : null);
+                    Node outputNode = ItemNode(output.Item, byProduct ? band : null);
                     _edges.Add(new Edge(process, outputNode, output.Item, output.Count, false));
                 }
             }

@@ -564,7 +564,7 @@ namespace VoxelGame.UI
                 return; // the pointer has not moved
             }
             _lastMouse = current;
-            HoverAt(TreePointAt(current, out Vector2 point) ? (Vector2?)point : null);
+            HoverAt(TreePointAt(current, out Vector2 point) ? point : null);
         }
 
         /// <summary>Takes the keys to the search field.</summary>

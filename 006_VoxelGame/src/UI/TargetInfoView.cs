@@ -597,7 +597,7 @@ namespace VoxelGame.UI
       // The block and state are read at the cell BuildCells.MainOf gives for the reply's position,
       // not necessarily at that position itself. Without a world they read as Air and 0.
       BlockPos position = inWorld ? BuildCells.MainOf(_interactor.World, status.Position) : status.Position;
-      BlockId block = inWorld ? (BlockId)_interactor.World.GetBlock(position.ToVector3Int()) : BlockId.Air;
+      BlockId block = inWorld ? _interactor.World.GetBlock(position.ToVector3Int()) : BlockId.Air;
       byte state = inWorld ? _interactor.World.GetState(position) : (byte)0;
 
       string line = StatusText(content, block, status.Status, state);

@@ -333,7 +333,7 @@ namespace VoxelGame.World
             if (built != null && _world.Looks.TryGetPartModel(block, out PartModelLook model))
             {
                 // The plan is the part above the built height, the built block the part below it.
-                int turn = BuildCells.TurnOf(((IBlockView)_world).GetState(site.Position));
+                int turn = BuildCells.TurnOf(_world.GetState(site.Position));
                 // The full height is scaled by the eighths built. A full height of 16 at 3 eighths
                 // gives 6.
                 float height = BuildModel.HeightOf(built) * eighths / 8f;
@@ -347,7 +347,7 @@ namespace VoxelGame.World
             }
             if (built != null)
             {
-                int turn = BuildCells.TurnOf(((IBlockView)_world).GetState(site.Position));
+                int turn = BuildCells.TurnOf(_world.GetState(site.Position));
                 int sixteenths = BuildModel.HeightOf(built);
                 float height = sixteenths * eighths / 8f;
                 BuildModel.Fill(site.Plan.sharedMesh, built, turn, height, sixteenths, PlanSide, PlanTop, PlanBottom, Tiles, true, null, PlanPutsIn, PlanTakesOut, PlanShaft, PlanWater);

@@ -39,7 +39,7 @@ namespace VoxelGame.World
 
             // A conveyor cell that is part of a larger build answers with its anchor's activity.
             if (World != null
-                && ((IBlockView)World).GetBlock(position) == BlockId.BuildPart
+                && World.GetBlock(position) == BlockId.BuildPart
                 && BuildCells.TryResolve(World, position, out BlockPos builtAt, out _, out _)
                 && _activity.TryGetValue(builtAt, out activity))
                 return activity;

@@ -188,7 +188,7 @@ namespace VoxelGame.World
 
 		BlockId BlockAt(BlockPos block)
 		{
-			return ((IBlockView)_world).GetBlock(block);
+			return _world.GetBlock(block);
 		}
 
 		/// <summary>
