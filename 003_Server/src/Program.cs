@@ -17,7 +17,7 @@ string version = BuildVersion.Parse(
 if (args.Length == 1 && args[0] == "--version")
 {
     // The protocol number is also printed at startup, and the two must stay equal.
-    Console.WriteLine($"{version} (protocol 170)");
+    Console.WriteLine($"{version} (protocol {GameProtocol.Version})");
     return 0;
 }
 
@@ -57,7 +57,7 @@ catch (Exception exception) when (exception is IOException or UnauthorizedAccess
     Console.Error.WriteLine($"Cannot write a log file in '{logFolder}', the log goes to this console only: {exception.Message}");
 }
 
-Console.WriteLine($"Talrivan server {version} (protocol 170)");
+Console.WriteLine($"Talrivan server {version} (protocol {GameProtocol.Version})");
 if (logFile != null)
 {
     Console.WriteLine($"Log file {logFile.Path}.");

@@ -181,7 +181,7 @@ namespace VoxelGame.Looks
                     _joinedTileIndex[definition.Id] = tile;
                     // Index 0 of FaceJoins is the unjoined shape and gets no tile here. GetUvRect
                     // subtracts 1 to match.
-                    for(int index = 1; index < 47 ; index++)
+                    for(int index = 1; index < FaceJoins.DistinctCount ; index++)
                     {
                         if(!PaintedFromCache)
                         {

@@ -941,7 +941,7 @@ public static class GameProtocol
             var amount = reader.ReadInt();
 
             // An order needs a real recipe and an amount from 1 to 999.
-            if (recipe == RecipeId.None || amount < 1 || amount > 999)
+            if (recipe == RecipeId.None || amount < 1 || amount > CraftQueue.MaxCount)
                 throw new ProtocolException($"Invalid craft order {recipe} x{amount}.");
 
             var ingredients = ReadOrderStacks(reader);
@@ -1065,7 +1065,7 @@ public static class GameProtocol
         var speed = withSpeed ? reader.ReadUShort() : 1000;
 
         // Speed is in thousandths, so 0 to 2000 means up to twice the normal pace.
-        if (speed > 2000) throw new ProtocolException($"Invalid machine speed {speed}.");
+        if (speed > MachineProcess.MostSpeed) throw new ProtocolException($"Invalid machine speed {speed}.");
         if (progress < 0) throw new ProtocolException($"Invalid machine progress {progress}.");
         // The fuel left must lie between 0 and the full burn time. For example, 30 of 100 is
         // accepted, and 120 of 100 is not.
@@ -1507,7 +1507,7 @@ public static class GameProtocol
                     {
                         var level = reader.ReadUShort();
                         // A level must fit in 15 bits, so 0 to 32767 are accepted.
-                        if (level > 32767) throw new ProtocolException($"A surface's level {level} over 15 bits.");
+                        if (level > WaterSurfaces.MostLevel) throw new ProtocolException($"A surface's level {level} over 15 bits.");
                         news[i] = SurfaceNews.Whole(column, level, reader.ReadByte());
                     }
                     else
@@ -1515,7 +1515,7 @@ public static class GameProtocol
                         // -32 is the one value the six bits can hold that is refused, so a surface
                         // moves by -31 to 31. A Whole news ignores its delta bits, because its
                         // level follows in full.
-                        if (delta < -31) throw new ProtocolException($"A surface moved by {delta}.");
+                        if (delta < -SurfaceNews.MostDelta) throw new ProtocolException($"A surface moved by {delta}.");
                         if (kind == SurfaceNewsKind.Level) news[i] = SurfaceNews.Moved(column, delta);
                         else news[i] = kind == SurfaceNewsKind.LevelAndFlow
                             ? SurfaceNews.MovedAndFlows(column, delta, reader.ReadByte())

@@ -484,9 +484,9 @@ internal sealed class BlockActions : WorldSubsystem
     private bool TryFillTank(PlayerEntity player, BlockPos aimed, BlockPos machine)
     {
         if (!IsWithinReach(player, aimed) || !IsPaced(player, player.LastPlace) || !IsInSight(player, aimed)) return false;
-        // A barrel adds 125 units to the machine; the barrel is emptied only if the machine
+        // A barrel adds 125 liters to the machine; the barrel is emptied only if the machine
         // accepts them.
-        if (!_simulation.ContainerBlocks.TryGetMachine(machine, out var process) || !process.AddWater(125)) return false;
+        if (!_simulation.ContainerBlocks.TryGetMachine(machine, out var process) || !process.AddWater(WaterVolume.LitersPerUnit)) return false;
 
         player.LastPlace = Now(player);
         if (!player.Abilities.BarrelsStayFull) player.Inventory.SetSlot(player.Inventory.SelectedSlot, new ItemStack(ItemId.Barrel, 1));

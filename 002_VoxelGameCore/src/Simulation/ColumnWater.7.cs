@@ -500,7 +500,7 @@ internal sealed partial class ColumnWater
                 {
                     var c = cells[y - lo];
                     if (c == SeaCell) span.Sea = true;
-                    else if (c != 0) span.V += (long)(c * Block / 8);
+                    else if (c != 0) span.V += c * Block / WaterUnitsPerBlock;
                 }
                 // A full closed span whose roof is at or below sea level and whose top cell is
                 // flooded is pressed to sea level. For example, ceiling 60, sea 63 and Stiff 6
@@ -2839,7 +2839,7 @@ internal sealed partial class ColumnWater
                 {
                     if (s.Sea) continue;
                     // The world's water, in eighths, is kept before the saved water replaces it.
-                    s.Shown = (int)Math.Min(int.MaxValue, s.V * 8 / Block);
+                    s.Shown = (int)Math.Min(int.MaxValue, s.V * WaterUnitsPerBlock / Block);
                     s.V = 0;
                     s.Made = 0;
                 }

@@ -157,7 +157,7 @@ namespace VoxelGame.Core.Simulation
                 throw new ArgumentOutOfRangeException(nameof(column), column, "A column of a tile.");
             if (delta < -MostDelta || delta > MostDelta)
                 throw new ArgumentOutOfRangeException(nameof(delta), delta, $"At most {MostDelta} sixty-fourths either way.");
-            if (level < 0 || level > 32767)
+            if (level < 0 || level > WaterSurfaces.MostLevel)
                 throw new ArgumentOutOfRangeException(nameof(level), level, "A level in 15 bits.");
             Column = (byte)column;
             Kind = kind;

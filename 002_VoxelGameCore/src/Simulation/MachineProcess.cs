@@ -368,7 +368,7 @@ namespace VoxelGame.Core.Simulation
                 case PowerUse.Pumps:
                     // 125 liters is what one pumped unit adds, so a pump draws only while a whole
                     // unit would fit.
-                    return TankRoom >= 125 && waterBeside;
+                    return TankRoom >= WaterVolume.LitersPerUnit && waterBeside;
                 default:
                     return WouldWork(recipes, contents, tick);
             }

@@ -80,11 +80,11 @@ namespace VoxelGame.Core.Simulation
                 MachineType type = process.Type;
                 // TakeUnitBeside comes last, after the room check, so a unit is only taken once
                 // all 125 liters are sure to fit and AddWater can't refuse them.
-                if (scanWater && process.TankRoom >= 125 &&
+                if (scanWater && process.TankRoom >= WaterVolume.LitersPerUnit &&
                     process.PumpsNow(mechanicalPower.IsEngineReady(position), mechanicalPower.SpeedOf(position)) &&
                     containers.TakeUnitBeside(position))
                 {
-                    process.AddWater(125);
+                    process.AddWater(WaterVolume.LitersPerUnit);
                 }
 
                 // Non-mechanical machines get full speed, and Step ignores the value unless the

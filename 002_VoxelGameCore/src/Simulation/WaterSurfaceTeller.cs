@@ -56,7 +56,7 @@ namespace VoxelGame.Core.Simulation
                 int st = (s.Floor - minY) * 64;
                 // A Ceil at or above int.MaxValue / 2 is treated as open to the sky, so every
                 // level above the floor is inside it.
-                long sh = s.Ceil >= int.MaxValue / 2 ? long.MaxValue : (s.Ceil - minY) * 64L;
+                long sh = s.Ceil >= ColumnWater.Unbounded ? long.MaxValue : (s.Ceil - minY) * 64L;
                 if (st <= level && level <= sh)
                 {
                     floor = st;
@@ -356,7 +356,7 @@ namespace VoxelGame.Core.Simulation
                 int id = s.Id;
                 int floor = (s.Floor - model.MinY) * 64;
                 int count = 0;
-                long ceil = s.Ceil >= int.MaxValue / 2 ? long.MaxValue : (s.Ceil - model.MinY) * 64L;
+                long ceil = s.Ceil >= ColumnWater.Unbounded ? long.MaxValue : (s.Ceil - model.MinY) * 64L;
                 WaterSurfaces.Surface only = default;
                 if (told != null)
                     foreach (WaterSurfaces.Surface u in told)
@@ -403,7 +403,7 @@ namespace VoxelGame.Core.Simulation
                 bool full = wa >= 15625;
                 if (!full && toldCount == 0) continue; // its surface isn't told and wasn't
                 int floor = (s.Floor - _model.MinY) * 64;
-                long ceil = s.Ceil >= int.MaxValue / 2 ? long.MaxValue : (s.Ceil - _model.MinY) * 64L;
+                long ceil = s.Ceil >= ColumnWater.Unbounded ? long.MaxValue : (s.Ceil - _model.MinY) * 64L;
                 int toldHere = 0;
                 WaterSurfaces.Surface told_ = default;
                 for (int u = 0; u < toldCount; u++)
@@ -456,7 +456,7 @@ namespace VoxelGame.Core.Simulation
 
                 // Deltas go only to a column with a single told surface and a move within ±31. A
                 // move of 40 is sent whole.
-                if (toldCount != 1 || Math.Abs(moved) > 31)
+                if (toldCount != 1 || Math.Abs(moved) > SurfaceNews.MostDelta)
                     wholes.Add(SurfaceNews.Whole(column, level, flow));
                 else if (levelMoved && flowMoved)
                     moves.Add(SurfaceNews.MovedAndFlows(column, moved, flow));

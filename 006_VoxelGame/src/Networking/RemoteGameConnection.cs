@@ -19,7 +19,7 @@ namespace VoxelGame.Networking
         private NetworkGameClient? _client;
 
         /// <summary>How long the connection may take to answer before giving up, in milliseconds.</summary>
-        public int TimeoutMs { get; set; } = 5000;
+        public int TimeoutMs { get; set; } = NetworkSettings.DisconnectTimeoutMs;
 
         /// <inheritdoc />
         public event Action? Connected;

@@ -128,7 +128,7 @@ namespace VoxelGame.Player
         {
             HeldItem = item;
             if (_animator != null)
-                _animator.HoldsItem = (ushort)item != 0;
+                _animator.HoldsItem = item != ItemId.None;
             ShowHeldItem();
         }
 

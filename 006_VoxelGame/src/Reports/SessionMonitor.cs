@@ -438,7 +438,7 @@ namespace VoxelGame.Reports
             // Seed, mode and player id are only written while connected.
             if (connection.IsConnected)
                 text.AppendFormat(CultureInfo.InvariantCulture, "; seed {0}, mode {1}, player {2}", connection.Terrain.Seed, connection.LocalPlayerMode, connection.LocalPlayerId);
-            text.AppendFormat(CultureInfo.InvariantCulture, "; protocol {0}, save format {1}\n", 170, 59);
+            text.AppendFormat(CultureInfo.InvariantCulture, "; protocol {0}, save format {1}\n", GameProtocol.Version, SaveFormat.Version);
 
             if (Game.Player != null)
             {

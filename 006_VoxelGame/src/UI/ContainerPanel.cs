@@ -315,14 +315,14 @@ internal sealed class ContainerPanel : IGamepadTargets
             row.Group.alpha = InventoryActions.HoldsInputsFor(player, row.Recipe) ? 1f : 0.35f;
             // A zero id means nothing is being made, so no row is marked even if a recipe's own id
             // is zero.
-            bool making = active != (RecipeId)0 && row.Recipe.Id == active;
+            bool making = active != RecipeId.None && row.Recipe.Id == active;
             // IsRecipeMarked tests for exactly this colour, so the marking colour and that check
             // must change together.
             row.Frame.effectColor = making ? UiPalette.CopperOrange : UiPalette.PanelStroke;
             row.Frame.effectDistance = making ? new Vector2(2f, -2f) : new Vector2(1f, -1f);
             // IsRecipeChosen tests for HoverFill, so this colour and that check must change
             // together.
-            row.Background.color = chosen != (RecipeId)0 && row.Recipe.Id == chosen
+            row.Background.color = chosen != RecipeId.None && row.Recipe.Id == chosen
                 ? UiPalette.HoverFill : UiPalette.ListWell;
         }
     }

@@ -254,7 +254,7 @@ namespace VoxelGame.UI
             // nothing.
             int craftable = Craftable(recipe, 999);
             int want = shift ? craftable
-                       : button == PointerEventData.InputButton.Right ? 5
+                       : button == PointerEventData.InputButton.Right ? RightClickCount
                        : 1;
             if (craftable > 0) _crafting.RequestCraft(recipe.Id, want);
         }

@@ -240,7 +240,7 @@ namespace VoxelGame.UI
         int speed = status.Power.InNetwork ? status.Power.Speed : 1000;
         int watts = content.Blocks.MachineTypeOf(block).PowerWatts;
         return Texts.Get("status.pump_lifting",
-          (125 * speed / 1000).ToString(invariant),
+          (WaterVolume.LitersPerUnit * speed / 1000).ToString(invariant),
           Kilowatts(watts * speed / 1000));
       }
 

@@ -193,7 +193,7 @@ namespace VoxelGame.World
             }
 
             // An item that places a block and has no look of its own is shown as that block.
-            if (!ItemLooks.TryGet(item, out var itemLook) && Content.Items.PlacedBlock(item) != (BlockId)0)
+            if (!ItemLooks.TryGet(item, out var itemLook) && Content.Items.PlacedBlock(item) != BlockId.Air)
             {
                 return GetBlockMesh(Content.Items.PlacedBlock(item));
             }

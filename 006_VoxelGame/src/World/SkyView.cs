@@ -369,7 +369,7 @@ namespace VoxelGame.World
             {
                 hideFlags = HideFlags.DontSave,
             };
-            _starMesh = BuildStarMesh(NightSky.Catalogue(2026));
+            _starMesh = BuildStarMesh(NightSky.Catalogue(NightSky.Seed));
             _quadMesh = BuildQuad();
             _moonTexture = PaintMoon();
             _sunTexture = PaintSun();

@@ -586,14 +586,14 @@ public sealed class GameServer : IDisposable
         // The version is stored before it is checked, so even the protocol rejection can carry a
         // reason a newer client can show in its own language.
         session.ProtocolVersion = hello.ProtocolVersion;
-        if (hello.ProtocolVersion != 170)
+        if (hello.ProtocolVersion != GameProtocol.Version)
         {
-            Kick(session, LocalText.Of("reject.protocol", LocalText.Number(hello.ProtocolVersion), LocalText.Number(170)));
+            Kick(session, LocalText.Of("reject.protocol", LocalText.Number(hello.ProtocolVersion), LocalText.Number(GameProtocol.Version)));
             return;
         }
         if (!GameProtocol.IsValidPlayerName(hello.PlayerName))
         {
-            Kick(session, LocalText.Of("reject.invalid_name", LocalText.Number(16)));
+            Kick(session, LocalText.Of("reject.invalid_name", LocalText.Number(GameProtocol.MaxPlayerNameLength)));
             return;
         }
         // A name already in use is refused. Ordinal rather than current culture, which
@@ -673,7 +673,7 @@ public sealed class GameServer : IDisposable
         _writer.Reset();
         // The English sentence always goes along; a client new enough also gets the reason
         // itself, to show in its own language.
-        GameProtocol.WriteRejected(_writer, text, session.ProtocolVersion >= 33 ? reason : null);
+        GameProtocol.WriteRejected(_writer, text, session.ProtocolVersion >= GameProtocol.FirstVersionWithRejectedText ? reason : null);
 
         _manager.DisconnectPeer(session.Peer, _writer.Buffer, 0, _writer.Length);
     }
