@@ -59,6 +59,16 @@ public sealed class TickClock
 
         _accumulator += deltaSeconds;
 
+        // A backlog past the cap is dropped in one step, not drained a tick at a time: after days
+        // asleep that would loop millions of times, and once a tick is below the float's
+        // precision the subtraction is lost and the loop never ends.
+        var beyond = Math.Floor(_accumulator / (double)SimulationTime.TickDuration) - MaxTicksPerAdvance;
+        if (beyond > 0)
+        {
+            DroppedTicks += (long)beyond;
+            _accumulator = (float)(_accumulator - beyond * SimulationTime.TickDuration);
+        }
+
         var ticks = 0;
         // Drains whole ticks one at a time. For example, 0.05 s banked gives 2 ticks of 0.02 s and
         // leaves 0.01 s, so Alpha reads 0.5.
@@ -68,8 +78,8 @@ public sealed class TickClock
             ticks++;
         }
 
-        // Ticks beyond the cap were already drained above, so they are dropped, not deferred. With
-        // a cap of 5, a 0.2 s gap counts 10 ticks and runs 5.
+        // Ticks beyond the cap were already dropped or drained above, so they are dropped, not
+        // deferred. With a cap of 5, a 0.2 s gap drops 5 ticks and runs 5.
         DroppedTicks += Math.Max(0, ticks - MaxTicksPerAdvance);
         return Math.Min(ticks, MaxTicksPerAdvance);
     }

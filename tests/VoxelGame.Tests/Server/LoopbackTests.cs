@@ -126,6 +126,14 @@ public sealed class LoopbackTests : IDisposable
     }
 
     [Fact]
+    public void AnUpdateAfterAWeekAsleepRunsItsCappedTicksAndReturns()
+    {
+        var before = _server.Simulation.CurrentTick;
+        Assert.True(Task.Run(() => _server.Update(7 * 24 * 3600f)).Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal(before + 10, _server.Simulation.CurrentTick);
+    }
+
+    [Fact]
     public void AnInvalidOrTakenNameIsRefusedWithItsReason()
     {
         Join("Ann");
