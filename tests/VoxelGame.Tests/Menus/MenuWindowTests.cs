@@ -185,6 +185,8 @@ public sealed class MenuWindowTests : IDisposable
         pump.Start();
         try
         {
+            // Bob's join seeks the world's spawn, which holds the server longer than the game tries to connect.
+            Assert.True(SpinWait.SpinUntil(() => bob.IsConnected, TimeSpan.FromSeconds(60)));
             var screens = Play(new[] { "click Multiplayer", $"type Address 127.0.0.1:{server.Port}", "type Name Ann", "click Connect" }
                 .Concat(Until("Other player: Bob")).Concat(["key M", "screen", "quit"]));
 
