@@ -20,9 +20,9 @@ namespace VoxelGame.Looks
 
         public static IReadOnlyList<MovingPartLook> All { get; } = Array.AsReadOnly(new[]
         {
-            new MovingPartLook(Blocks.Shaft,     MovingModel.Shaft,     PartDrive.Network, isCentered: true,  spinsWhenDriven: true, turnsPerSecond: ShaftTurnsPerSecond),
-            new MovingPartLook(Blocks.AngleGear, MovingModel.AngleGear, PartDrive.Network, isCentered: false, spinsWhenDriven: true, turnsPerSecond: ShaftTurnsPerSecond),
-            new MovingPartLook(Blocks.Tap,       MovingModel.Tap,       PartDrive.Lever,   isCentered: false, spinsWhenDriven: true, turnsPerSecond: ShaftTurnsPerSecond),
+            new MovingPartLook(BlockId.Shaft,     MovingModel.Shaft,     PartDrive.Network, turnsOnItsAxis: true,  isOpenModel: true, turnsPerSecond: ShaftTurnsPerSecond),
+            new MovingPartLook(BlockId.AngleGear, MovingModel.AngleGear, PartDrive.Network, turnsOnItsAxis: false, isOpenModel: true, turnsPerSecond: ShaftTurnsPerSecond),
+            new MovingPartLook(BlockId.Tap,       MovingModel.Tap,       PartDrive.Lever,   turnsOnItsAxis: false, isOpenModel: true, turnsPerSecond: ShaftTurnsPerSecond),
         });
 
         /// <summary>
