@@ -95,15 +95,20 @@ public sealed class LaunchTests : IDisposable
     }
 
     [Fact]
-    public void GenerationFingerprintsWriteTheSameFileAsAnotherRun()
+    public void GenerationFingerprintsWriteTheGoldenValues()
     {
-        var other = Task.Run(GenerationFingerprints.All);
-
-        Play(["-generationFingerprints"], () => ["frames 6000"]);
+        // A run takes a minute and a half on two cores, so the values are written here and not taken again.
+        Play(["-generationFingerprints"], () => ["frames 24000"]);
 
         Assert.False(_stepsRanOut);
         string[] lines = File.ReadAllLines(Path.Combine(_data, "generation-fingerprints.txt"));
-        Assert.Equal(other.Result.Select(f => $"{f.Name}: {f.Code}"), lines.Skip(2));
+        Assert.Equal(
+        [
+            "random: 2454886589211414944", "noise: 0.62666195152103499", "terrain: -165898293", "trees: -1671929814",
+            "deposits: 648073806", "small deposits: 932675132", "caves: -210128779", "ores: 1953852558", "iron: 271733473",
+            "clay: -1389862781", "sea: -448853662", "biomes: -1475595833", "rocks: -1828109381", "rivers: 372891170",
+            "lowered lakes: 831073496", "open mouths: 1535632151", "dry dell: 443423388",
+        ], lines.Skip(2));
     }
 
     [Fact]
